@@ -1,0 +1,8 @@
+namespace Norvalix.Api.Contracts;
+
+/// <summary>Estado de bloqueo de un backup (RPS-019).</summary>
+public sealed record BackupLockDto(
+    int Failures,
+    int AttemptsLeft,
+    DateTimeOffset? LockedUntilUtc,
+    bool Blocked);

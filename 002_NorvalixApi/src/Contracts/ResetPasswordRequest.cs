@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace Norvalix.Api.Contracts;
+
+/// <summary>
+/// The password must be 8 to 128 characters; both attributes share one message even when too long.
+/// </summary>
+public sealed record ResetPasswordRequest(
+    [Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")]
+    [StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")]
+    string NewPassword);

@@ -1,0 +1,113 @@
+using Norvalix.Core.Entities;
+
+namespace Norvalix.Api.Contracts;
+
+/// <summary>
+/// Una línea de venta tal como se envía al backend. El cliente llega en la venta (no por línea),
+/// exactamente igual que en Odoo: el cliente se asigna al pedido (account.move.partner_id), no a su línea.
+/// El IGV no ajustable no lo declara el cliente: lo aplica el backend según el catálogo (§5).
+/// </summary>
+public sealed record SaleLineRequest(
+    Guid ProductVariantId,
+    string Description,
+    decimal Quantity,
+    decimal UnitPrice,
+    decimal DiscountPercent = 0m);
+
+/// <summary>Una forma de pago de la venta. Suman la venta completa (§4.3; account.payment).</summary>
+public sealed record PaymentRequest(PaymentMethod Method, decimal Amount);
+
+/// <summary>Cobro de una venta a crédito pendiente (registrar el pago de la deuda): método y monto pagado ahora.</summary>
+public sealed record PayCreditRequest(PaymentMethod Method, decimal Amount);
+
+/// <summary>
+/// Una línea del canje de puntos: producto del catálogo (catálogo de premios) cuya venta crece el balance al pago total
+/// con el descuento Canje puntos. El backend arma la venta con el descuento dado por las reglas de precio del programa.
+/// </summary>
+public sealed record LoyaltyLineRequest(Guid ProductVariantId, decimal Quantity);
+
+/// <summary>
+/// Crear una venta. El punto de venta la inserta cifrada (SAL-01); el backend descuenta el stock (RF-03), imputa las
+/// líneas al turno abierto y recalcula totales y vuelto (SAL-01 a SAL-06). No devuelve confirmación (SAL-05).
+/// Devolución: lleva AMBAS (OriginalSaleId + OriginalSaleNumber) — el backend exige el id; el número es la traza legible.
+/// CorrelationId: id de negocio fuera de línea (colas): el backend inserta o reencuela las ventas con el mismo,
+/// sin duplicados — un reintento de la cola nunca inserta dos veces.
+/// </summary>
+public sealed record CreateSaleRequest(
+    SaleType Type,
+    Guid TerminalId,
+    IReadOnlyList<SaleLineRequest> Lines,
+    IReadOnlyList<PaymentRequest> Payments,
+    Guid? CustomerId = null,
+    decimal? CashReceived = null,
+    Guid? OriginalSaleId = null,
+    string? OriginalSaleNumber = null,
+    IReadOnlyList<LoyaltyLineRequest>? LoyaltyLines = null,
+    string? CorrelationId = null);
+
+/// <summary>
+/// Una línea de una venta ya registrada. PaidAmount es el total pagado de la línea en el documento (precio completo —
+/// no es el anulable lógico— + IGV + total − descuento). Ampliación (v12.49.2): SKU / código de barras / mes de validez
+/// del producto, y las cantidades devueltas por línea (para el panel "líneas de la venta" en la pestaña Ventas).
+/// </summary>
+public sealed record SaleLineDto(
+    Guid Id,
+    Guid ProductId,
+    string Sku,
+    string Description,
+    decimal Quantity,
+    decimal UnitPrice,
+    decimal DiscountPercent,
+    decimal PaidAmount,
+    string? ShortCode,
+    string? Barcode,
+    int? ValidityMonths,
+    decimal? ReturnedQty = null,
+    decimal? CompReturnedQty = null);
+
+/// <summary>Un instrumento de cobro de una venta ya registrada.</summary>
+public sealed record PaymentDto(PaymentMethod Method, decimal Amount);
+
+/// <summary>
+/// Una venta completa con sus líneas y pagos.
+/// </summary>
+public sealed record SaleDto(
+    Guid Id,
+    string Number,
+    SaleType Type,
+    Guid TerminalId,
+    string TerminalCode,
+    Guid ShiftId,
+    string CashierName,
+    Guid? CustomerId,
+    string? CustomerName,
+    DateTimeOffset CreatedAt,
+    decimal Subtotal,
+    decimal DiscountTotal,
+    decimal Total,
+    decimal VatTotal,
+    decimal? CashReceived,
+    decimal? Change,
+    Guid? OriginalSaleId,
+    string? OriginalSaleNumber,
+    IReadOnlyList<SaleLineDto> Lines,
+    IReadOnlyList<PaymentDto> Payments);
+
+/// <summary>
+/// Fila del historial de ventas: cabecera con los medios de cobro pero sin líneas.
+/// </summary>
+public sealed record SaleListItem(
+    Guid Id,
+    string Number,
+    SaleType Type,
+    DateTimeOffset CreatedAt,
+    string CashierName,
+    string TerminalCode,
+    string? CustomerName,
+    decimal Total,
+    IReadOnlyList<PaymentMethod> PaymentMethods);
+
+/// <summary>
+/// Devolver una línea: las unidades que el cliente devuelve.
+/// </summary>
+public sealed record ReturnLineRequest(Guid SaleLineId, decimal Quantity);

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Norvalix.Api.Data.Migrations
+{
+    /// <inheritdoc />
+    public partial class BranchCatalogAndTransfers : Migration
+    {
+    }
+}
