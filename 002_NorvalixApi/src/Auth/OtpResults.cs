@@ -44,7 +44,7 @@ public static class OtpResults
         }
         // The title is looked up by code; codes not in the list get the generic text.
         return ApiProblem.Create(outcome.Error.Status, Title(outcome.Error.Code),
-            code: outcome.Error.Code, extensions: extensions);
+            code: outcome.Error.Code, extra: extensions);
     }
 
     /// <summary>
@@ -55,7 +55,7 @@ public static class OtpResults
     {
         OtpCheckStatus.Invalid => ApiProblem.Create(StatusCodes.Status400BadRequest,
             "Kod yanlışdır", code: "otp_invalid",
-            extensions: new Dictionary<string, object?> { ["attemptsLeft"] = check.AttemptsLeft }),
+            extra: new Dictionary<string, object?> { ["attemptsLeft"] = check.AttemptsLeft }),
         OtpCheckStatus.Expired => Expired(),
         OtpCheckStatus.TooManyAttempts => ApiProblem.Create(StatusCodes.Status429TooManyRequests,
             "Çox sayda səhv kod daxil edildi", "Yenidən daxil olun və ya kodu yenidən istəyin.",

@@ -358,7 +358,7 @@ public sealed class BranchService(
         // one of the two numbers.
         var outbox = await db.SyncOutbox.CountAsync(m => m.SentAtUtc == null && m.FailedAtUtc == null, ct);
         var failed = await db.SyncOutbox.CountAsync(m => m.FailedAtUtc != null, ct);
-        var inboxDead = await db.SyncInbox.CountAsync(m => m.Status == SyncInboxStatus.DeadLetter, ct);
+        var inboxDead = await db.SyncInbox.CountAsync(m => m.Status == SyncInboxStatus.Failed, ct);
         var orgKeyRecord = await scope.ServiceProvider.GetRequiredService<SettingsJson>()
             .GetAsync<OrgKeyRecord>("sync:org-key", ct);
 

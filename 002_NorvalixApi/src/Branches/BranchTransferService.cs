@@ -161,7 +161,7 @@ public sealed class BranchTransferService(
             throw BranchErrors.TransferTooLarge();
         }
 
-        // The sender stores its own Pending copy so it can track the status that comes back.
+        // The sender stores its own InTransit copy so it can track the status that comes back.
         db.BranchTransfers.Add(new BranchTransfer
         {
             Id = doc.Id,
@@ -177,7 +177,7 @@ public sealed class BranchTransferService(
             SentByName = doc.CreatedByName,
             SourceWarehouseName = sourceWarehouseName,
             Note = doc.Note,
-            Status = BranchTransferStatus.Pending,
+            Status = BranchTransferStatus.InTransit,
             Total = doc.Total,
             Lines = SerializeLines(snapshot.Select(ToData)),
             LineCount = snapshot.Count,
@@ -193,10 +193,10 @@ public sealed class BranchTransferService(
         }
 
         audit.Add("branch.transfer_sent", entityType: "BranchTransfer", entityId: doc.Id.ToString(),
-            metadata: new { number = doc.Number, branchId = target.BranchId, lines = lines.Count, total = doc.Total });
+            details: new { number = doc.Number, branchId = target.BranchId, lines = lines.Count, total = doc.Total });
     }
 
-    /// <summary>Qəbul edən filialda hələ Pending olan transferi qəbul edir və mədaxil sənədi yaradır.</summary>
+    /// <summary>Qəbul edən filialda hələ InTransit olan transferi qəbul edir və mədaxil sənədi yaradır.</summary>
     public async Task<BranchTransfer> AcceptAsync(
         Guid id,
         Guid warehouseId,
@@ -207,7 +207,7 @@ public sealed class BranchTransferService(
     {
         var active = RequireActive();
         // The transaction and the FOR UPDATE lock in LockIncomingAsync keep two concurrent
-        // decisions on the same transfer from both seeing Pending.
+        // decisions on the same transfer from both seeing InTransit.
         await using var tx = await db.Database.BeginTransactionAsync(ct);
         var transfer = await LockIncomingAsync(active, id, ct);
         var warehouse = await db.Warehouses.AsNoTracking().SingleOrDefaultAsync(w => w.Id == warehouseId, ct)
@@ -263,8 +263,8 @@ public sealed class BranchTransferService(
         var locked = await stock.LockProductsAsync(map.Values, ct);
         var doc = new StockDocument
         {
-            Number = await numbering.StockDocumentNumberAsync(StockDocumentType.TransferIn, ct),
-            Type = StockDocumentType.TransferIn,
+            Number = await numbering.StockDocumentNumberAsync(StockDocumentType.BranchTransferIn, ct),
+            Type = StockDocumentType.BranchTransferIn,
             Status = DocumentStatus.Posted,
             Date = Period.Today(time),
             WarehouseId = warehouse.Id,
@@ -315,7 +315,7 @@ public sealed class BranchTransferService(
         transfer.UpdatedAtUtc = now;
         AddStatusMessages(active, transfer, accepted, now);
         audit.Add("branch.transfer_accepted", entityType: "BranchTransfer", entityId: transfer.Id.ToString(),
-            metadata: new { number = transfer.Number, fromBranchId = transfer.FromBranchId, documentNumber = doc.Number, transfer.HasDifference });
+            details: new { number = transfer.Number, fromBranchId = transfer.FromBranchId, documentNumber = doc.Number, transfer.HasDifference });
         // A save conflict is reported as "not pending" and the transaction is not committed.
         await SaveDecisionAsync(ct);
         await tx.CommitAsync(ct);
@@ -337,7 +337,7 @@ public sealed class BranchTransferService(
         transfer.UpdatedAtUtc = now;
         AddStatusMessages(active, transfer, ReadLines(transfer.Lines), now);
         audit.Add("branch.transfer_rejected", entityType: "BranchTransfer", entityId: transfer.Id.ToString(),
-            metadata: new { number = transfer.Number, fromBranchId = transfer.FromBranchId, transfer.RejectReason });
+            details: new { number = transfer.Number, fromBranchId = transfer.FromBranchId, transfer.RejectReason });
         await SaveDecisionAsync(ct);
         await tx.CommitAsync(ct);
         return transfer;
@@ -379,7 +379,7 @@ public sealed class BranchTransferService(
             SentByName = ClipNull(p.SentByName, 128),
             SourceWarehouseName = ClipNull(p.WarehouseName, 128),
             Note = ClipNull(p.Note, 1000),
-            Status = BranchTransferStatus.Pending,
+            Status = BranchTransferStatus.InTransit,
             Total = p.Total,
             Lines = SerializeLines(p.Lines.Select(ToData)),
             LineCount = p.Lines.Count,
@@ -389,7 +389,7 @@ public sealed class BranchTransferService(
         if (incoming)
         {
             audit.Add("branch.transfer_received", entityType: "BranchTransfer", entityId: p.TransferId.ToString(),
-                metadata: new { number = p.Number, fromBranchId = p.FromBranchId, lines = p.Lines.Count });
+                details: new { number = p.Number, fromBranchId = p.FromBranchId, lines = p.Lines.Count });
         }
         return true;
     }
@@ -397,7 +397,7 @@ public sealed class BranchTransferService(
     public async Task<bool> ApplyTransferStatusAsync(SyncActive active, SyncIncomingMessage message, SyncTransferStatusPayload p, CancellationToken ct)
     {
         // Status is accepted only from the receiving branch, and only for a final status.
-        if (message.From != p.ToBranchId || p.Status == BranchTransferStatus.Pending)
+        if (message.From != p.ToBranchId || p.Status == BranchTransferStatus.InTransit)
         {
             return false;
         }
@@ -408,7 +408,7 @@ public sealed class BranchTransferService(
         }
         var now = time.GetUtcNow();
         var transfer = await db.BranchTransfers.SingleOrDefaultAsync(t => t.Id == p.TransferId, ct);
-        // A status can arrive before, or without, the transfer copy. A Pending stub with empty
+        // A status can arrive before, or without, the transfer copy. An InTransit stub with empty
         // lines is created so the decision below can still be applied to it.
         if (transfer is null)
         {
@@ -424,7 +424,7 @@ public sealed class BranchTransferService(
                 ToBranchName = ClipNull(p.ToBranchName, 128),
                 Date = p.Date,
                 SentAtUtc = p.SentAtUtc,
-                Status = BranchTransferStatus.Pending,
+                Status = BranchTransferStatus.InTransit,
                 Total = p.Total,
                 Lines = "[]",
                 ReceivedAtUtc = now
@@ -434,14 +434,14 @@ public sealed class BranchTransferService(
                 // On the sender, the stub is linked to its own outgoing document, which shares the
                 // transfer id.
                 transfer.OutDocumentId = await db.StockDocuments.AsNoTracking()
-                    .Where(d => d.TransferId == p.TransferId && d.Type == StockDocumentType.TransferOut)
+                    .Where(d => d.TransferId == p.TransferId && d.Type == StockDocumentType.BranchTransferOut)
                     .Select(d => (Guid?)d.Id).FirstOrDefaultAsync(ct);
             }
             db.BranchTransfers.Add(transfer);
         }
         // The first decision wins. Later or repeated status messages return true and change
         // nothing.
-        if (transfer.Status != BranchTransferStatus.Pending)
+        if (transfer.Status != BranchTransferStatus.InTransit)
         {
             return true;
         }
@@ -467,7 +467,7 @@ public sealed class BranchTransferService(
     private async Task ReturnAsync(BranchTransfer transfer, DateTimeOffset now, CancellationToken ct)
     {
         var doc = await db.StockDocuments.Include(d => d.Lines).SingleOrDefaultAsync(d =>
-            d.TransferId == transfer.Id && d.Type == StockDocumentType.TransferOut, ct);
+            d.TransferId == transfer.Id && d.Type == StockDocumentType.BranchTransferOut, ct);
         // Only a posted document is reversed. Once it is cancelled, a repeated rejection cannot
         // return the goods twice.
         if (doc is null || doc.Status != DocumentStatus.Posted)
@@ -481,7 +481,7 @@ public sealed class BranchTransferService(
         doc.CancelledAtUtc = now;
         transfer.ReturnedAtUtc = now;
         audit.Add("branch.transfer_returned", entityType: "BranchTransfer", entityId: transfer.Id.ToString(),
-            metadata: new { number = transfer.Number, transfer.ToBranchId, transfer.RejectReason });
+            details: new { number = transfer.Number, transfer.ToBranchId, transfer.RejectReason });
     }
 
     public IReadOnlyList<string> Recipients(SyncActive self, string otherBranchId)
@@ -523,7 +523,7 @@ public sealed class BranchTransferService(
         {
             throw BranchErrors.TransferNotFound();
         }
-        if (transfer.Status != BranchTransferStatus.Pending)
+        if (transfer.Status != BranchTransferStatus.InTransit)
         {
             throw BranchErrors.TransferNotPending();
         }

@@ -143,7 +143,7 @@ public sealed class SyncInboxProcessor
     private async Task<SyncInboxStatus> HandleAsync(IServiceScope scope, NorvalixDbContext db,
         SyncActive active, SyncIncomingMessage message, SyncInboxMessage row, bool isNew, CancellationToken ct)
     {
-        // Attempts counts every pass, including decrypt failures and Unsupported or Ignored
+        // Attempts counts every pass, including decrypt failures and Unsupported or Skipped
         // outcomes. RetryFailedAsync stops picking a message up once this reaches MaxAttempts.
         row.Attempts++;
 
@@ -173,12 +173,12 @@ public sealed class SyncInboxProcessor
         // Types meant for head office are only applied on the head office; anywhere
         // else they are dropped rather than failed so they are not retried.
         if (HeadOfficeTypes.Contains(message.Type) && !active.IsHeadOffice)
-            return await FinishAsync(db, row, isNew, SyncInboxStatus.Ignored, null, ct);
+            return await FinishAsync(db, row, isNew, SyncInboxStatus.Skipped, null, ct);
 
         // Catalog masters are head-office-owned: a branch only applies messages
         // sent by its head office (or by anyone, when none is designated yet).
         if (CatalogTypes.Contains(message.Type) && (active.IsHeadOffice || !FromHeadOffice(message)))
-            return await FinishAsync(db, row, isNew, SyncInboxStatus.Ignored, null, ct);
+            return await FinishAsync(db, row, isNew, SyncInboxStatus.Skipped, null, ct);
 
         try
         {
@@ -186,7 +186,7 @@ public sealed class SyncInboxProcessor
             {
                 var now = time.GetUtcNow();
                 // False means nothing was applied. The transaction is rolled back and the message
-                // is recorded as Ignored, not Failed, so it is not retried.
+                // is recorded as Skipped, not Failed, so it is not retried.
                 if (await ApplyAsync(scope, db, active, message, plaintext, now, ct))
                 {
                     row.Status = SyncInboxStatus.Processed;
@@ -212,7 +212,7 @@ public sealed class SyncInboxProcessor
             // Adding it twice would track it twice.
             if (!isNew)
                 db.Entry(row).State = EntityState.Modified;
-            return await FinishAsync(db, row, isNew, SyncInboxStatus.Ignored, null, ct);
+            return await FinishAsync(db, row, isNew, SyncInboxStatus.Skipped, null, ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {

@@ -305,7 +305,7 @@ public sealed partial class SyncWorker : BackgroundService
         await db.SyncOutbox.Where(m => m.SentAtUtc != null && m.SentAtUtc < sentBefore)
             .ExecuteDeleteAsync(ct);
         await db.SyncInbox.Where(m => m.ReceivedAtUtc < inboxBefore
-                && (m.Status == SyncInboxStatus.Applied || m.Status == SyncInboxStatus.Ignored))
+                && (m.Status == SyncInboxStatus.Processed || m.Status == SyncInboxStatus.Skipped))
             .ExecuteDeleteAsync(ct);
         await UpdateStateAsync(s => s.LastCleanupAtUtc = now, ct);
     }

@@ -47,13 +47,13 @@ public sealed class Numbering
     {
         var prefix = type switch
         {
-            StockDocumentType.Purchase => "MQ", StockDocumentType.Sale => "SL",
-            StockDocumentType.Transfer => "TR", StockDocumentType.Writeoff => "SY",
-            StockDocumentType.Return => "QT", StockDocumentType.Inventory => "IQ",
-            StockDocumentType.Acceptance => "FT", StockDocumentType.ReAcceptance => "FQ",
+            StockDocumentType.Receipt => "MQ", StockDocumentType.WriteOff => "SL",
+            StockDocumentType.Transfer => "TR", StockDocumentType.Inventory => "SY",
+            StockDocumentType.SupplierReturn => "QT", StockDocumentType.OpeningBalance => "IQ",
+            StockDocumentType.BranchTransferOut => "FT", StockDocumentType.BranchTransferIn => "FQ",
             _ => "SN"
         };
-        // Counters are per prefix, so purchases and sales each run their own sequence; unknown
+        // Counters are per prefix, so receipts and write-offs each run their own sequence; unknown
         // types share the "SN" counter.
         var n = await NextAsync("doc:" + prefix, ct);
         // D6 pads to six digits, e.g. 42 becomes "MQ-000042"; values above 999999 simply get

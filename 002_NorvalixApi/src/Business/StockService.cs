@@ -65,8 +65,8 @@ public sealed class StockService(NorvalixDbContext db, Numbering numbering)
         if (expected == counted)
             throw BusinessException.BadRequest("stock_unchanged", "Faktiki miqdar uçot qalığı ilə eynidir");
 
-        var number = await numbering.StockDocumentNumberAsync(StockDocumentType.Adjustment, ct);
-        var doc = NewPostedDocument(StockDocumentType.Adjustment, number, warehouseId, actor, now, date);
+        var number = await numbering.StockDocumentNumberAsync(StockDocumentType.Inventory, ct);
+        var doc = NewPostedDocument(StockDocumentType.Inventory, number, warehouseId, actor, now, date);
         doc.Note = reason;
         doc.Lines.Add(new StockDocumentLine
         {
@@ -81,7 +81,7 @@ public sealed class StockService(NorvalixDbContext db, Numbering numbering)
         // Only the difference is applied, and it may be negative, so negative results are allowed
         // to match the physical count.
         await ApplyAsync([new StockMove(productId, warehouseId, counted - expected)],
-            products, MovementSource.Adjustment, doc.Id, doc.Number, now, allowNegative: true, ct);
+            products, MovementSource.Inventory, doc.Id, doc.Number, now, allowNegative: true, ct);
         return doc;
     }
 

@@ -65,13 +65,13 @@ public sealed class AccountingController(NorvalixDbContext db, Ledger ledger, Ti
                     throw BusinessException.BadRequest("counterparty_required", "Kontragenti seçin");
                 var payingSupplier = input.Kind == ManualTransactionKind.SupplierPayment;
                 transaction = ledger.AddMoney(input.AccountId, payingSupplier ? -amount : amount,
-                    payingSupplier ? MoneyTransactionKind.SupplierPayment : MoneyTransactionKind.CustomerReceipt,
+                    payingSupplier ? MoneyTransactionKind.SupplierPayment : MoneyTransactionKind.CustomerPayment,
                     date, actor, null, null, counterpartyId, note, true);
                 // The debt moves opposite to the cash: paying a supplier adds the amount to the
                 // debt entry, receiving from a customer subtracts it; both point back to the money
                 // row by its id.
                 ledger.AddDebt(counterpartyId, payingSupplier ? amount : -amount,
-                    payingSupplier ? DebtSource.SupplierPayment : DebtSource.CustomerReceipt,
+                    payingSupplier ? DebtSource.SupplierPayment : DebtSource.CustomerPayment,
                     transaction.Id, date, null, note);
                 break;
             case ManualTransactionKind.Transfer:
@@ -144,12 +144,12 @@ public sealed class AccountingController(NorvalixDbContext db, Ledger ledger, Ti
             .ToListAsync(ct);
         // Sales are grouped by type, so each type appears at most once; a missing type counts as
         // zero below.
-        var receipts = sales.SingleOrDefault(s => s.Type == SaleType.Receipt);
+        var receipts = sales.SingleOrDefault(s => s.Type == SaleType.Sale);
         var refunds = sales.SingleOrDefault(s => s.Type == SaleType.Return);
 
         var loss = await db.StockMovements.AsNoTracking()
             .Where(m => m.DateUtc >= period.StartUtc && m.DateUtc < period.EndUtc
-                        && (m.Source == StockMovementSource.Loss || m.Source == StockMovementSource.Explosion))
+                        && (m.Source == MovementSource.WriteOff || m.Source == MovementSource.Inventory))
             .SumAsync(m => -m.Quantity * m.UnitCost, ct);
 
         var expenses = await db.MoneyTransactions.AsNoTracking()

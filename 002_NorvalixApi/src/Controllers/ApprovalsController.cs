@@ -62,7 +62,7 @@ public sealed class ApprovalsController : ControllerBase
         await _control.SaveAsync(settings, ct);
         // The audit entry is saved by the SaveChangesAsync call below, after the settings are
         // stored.
-        _audit.Add("settings.pos_control_updated", entityType: "Settings", entityId: "pos-control", detail: settings);
+        _audit.Add("settings.pos_control_updated", entityType: "Settings", entityId: "pos-control", details: settings);
         await _db.SaveChangesAsync(ct);
 
         return Ok(await ToDtoAsync(settings, ct));
@@ -125,7 +125,7 @@ public sealed class ApprovalsController : ControllerBase
             _hasher.SimulateVerify(request.Password);
             // No user row exists here, so nothing is locked out and only the typed name, trimmed,
             // goes into the audit entry.
-            _audit.Add("approval.password_failed", detail: new { reason = "unknown_user", Kind = entry.Kind.ToString() }, entityType: "Approval", entityId: id.ToString(), userName: request.UserName.Trim());
+            _audit.Add("approval.password_failed", details: new { reason = "unknown_user", Kind = entry.Kind.ToString() }, entityType: "Approval", entityId: id.ToString(), userName: request.UserName.Trim());
             await _db.SaveChangesAsync(ct);
             // The response is the same as for a wrong password, with no attempt count, so the
             // caller cannot tell whether the name exists.
@@ -150,7 +150,7 @@ public sealed class ApprovalsController : ControllerBase
                 userName: user.UserName,
                 entityType: "Approval",
                 entityId: id.ToString(),
-                detail: new { reason = "wrong_password", Kind = entry.Kind.ToString() });
+                details: new { reason = "wrong_password", Kind = entry.Kind.ToString() });
             await _db.SaveChangesAsync(ct);
             return lockedNow
                 ? LockedOut(user.LockoutEndUtc!.Value, now)
@@ -166,7 +166,7 @@ public sealed class ApprovalsController : ControllerBase
         {
             _audit.Add("approval.password_failed", userId: user.Id, userName: user.UserName,
                 entityType: "Approval", entityId: id.ToString(),
-                detail: new { reason = user.IsActive ? "no_permission" : "inactive", Kind = entry.Kind.ToString() });
+                details: new { reason = user.IsActive ? "no_permission" : "inactive", Kind = entry.Kind.ToString() });
             await _db.SaveChangesAsync(ct);
             return ApiProblem.Create(StatusCodes.Status403Forbidden,
                 "Bu istifadəçinin icazə vermək hüququ yoxdur",
@@ -222,13 +222,13 @@ public sealed class ApprovalsController : ControllerBase
         StatusCodes.Status409Conflict,
         "Bu sorğu artıq həll olunub",
         code: "approval_not_pending",
-        extensions: new Dictionary<string, object?> { ["approval"] = entry.ToDto() });
+        extra: new Dictionary<string, object?> { ["approval"] = entry.ToDto() });
 
     private static ObjectResult InvalidCredentials(int? attemptsLeft) => ApiProblem.Create(
         StatusCodes.Status400BadRequest,
         "İstifadəçi adı və ya parol yanlışdır",
         code: "invalid_credentials",
-        extensions: attemptsLeft is null ? null : new Dictionary<string, object?> { ["attemptsLeft"] = attemptsLeft.Value });
+        extra: attemptsLeft is null ? null : new Dictionary<string, object?> { ["attemptsLeft"] = attemptsLeft.Value });
 
     private static ObjectResult LockedOut(DateTimeOffset lockoutEnd, DateTimeOffset now)
     {
@@ -240,6 +240,6 @@ public sealed class ApprovalsController : ControllerBase
             "Hesab müvəqqəti bloklanıb",
             $"Çox sayda səhv parol daxil edildi. {minutes} dəqiqədən sonra yenidən cəhd edin.",
             code: "locked_out",
-            extensions: new Dictionary<string, object?> { ["lockoutEndUtc"] = lockoutEnd, ["minutesLeft"] = minutes });
+            extra: new Dictionary<string, object?> { ["lockoutEndUtc"] = lockoutEnd, ["minutesLeft"] = minutes });
     }
 }

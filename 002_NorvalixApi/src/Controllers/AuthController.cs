@@ -42,7 +42,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
             // The dummy verification keeps the unknown-user path about as slow as a real hash
             // check, so response time does not reveal whether the user name exists.
             hasher.SimulateVerify(request.Password);
-            audit.Add("auth.login_failed", null, request.UserName.Trim(), data: new { reason = "unknown_user" });
+            audit.Add("auth.login_failed", null, request.UserName.Trim(), details: new { reason = "unknown_user" });
             await db.SaveChangesAsync(ct);
             return ApiProblem.Create(401, InvalidCredentialsTitle, code: "invalid_credentials");
         }
@@ -60,19 +60,19 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         {
             var lockedNow = lockout.RegisterFailure(user, now);
             audit.Add(lockedNow ? "auth.locked_out" : "auth.login_failed", user.Id, user.UserName,
-                data: new { reason = "wrong_password" });
+                details: new { reason = "wrong_password" });
             await db.SaveChangesAsync(ct);
 
             return lockedNow
                 ? LockedOut(user.LockoutEndUtc!.Value, now)
                 : ApiProblem.Create(401, InvalidCredentialsTitle, code: "invalid_credentials",
-                    extensions: new Dictionary<string, object?> { ["attemptsLeft"] = lockout.MaxFailedAttempts - user.FailedLoginCount });
+                    extra: new Dictionary<string, object?> { ["attemptsLeft"] = lockout.MaxFailedAttempts - user.FailedLoginCount });
         }
 
         if (!user.IsActive)
         {
             audit.Add("auth.login_failed", user.Id, user.UserName,
-                data: new { reason = user.IsPendingApproval ? "pending_approval" : "inactive" });
+                details: new { reason = user.IsPendingApproval ? "pending_approval" : "inactive" });
             await db.SaveChangesAsync(ct);
             // Gözləyən hesab ayrı cavabdır — "təsdiqləndikdən sonra daxil ola bilərsiniz"i demək olar.
             return user.IsPendingApproval
@@ -128,7 +128,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         }
 
         var check = otp.Check(challenge, request.Code);
-        if (check.Status != OtpOnlyStatus.Valid)
+        if (check.Status != OtpCheckStatus.Ok)
         {
             audit.Add("otp.failed", user.Id, user.UserName, nameof(OtpChallenge), challenge.Id.ToString(),
                 new { challenge.Purpose, status = check.Status.ToString() });
@@ -381,7 +381,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
             && user.Email is not null && user.EmailVerifiedAtUtc is not null;
 
         audit.Add("password.reset_email_requested", eligible ? user!.Id : null,
-            eligible ? user!.UserName : null, data: new { matched = eligible });
+            eligible ? user!.UserName : null, details: new { matched = eligible });
 
         // Cavab vaxtı hesabın tapılıb-tapılmadığını göstərməsin.
         if (!eligible)
@@ -423,7 +423,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         var check = otp.Check(challenge, request.Code);
         // A challenge with no user always fails here, even with any code, and is reported like a
         // wrong code.
-        if (check.Status != OtpOnlyStatus.Valid || user is null)
+        if (check.Status != OtpCheckStatus.Ok || user is null)
         {
             audit.Add("otp.failed", user?.Id, user?.UserName, nameof(OtpChallenge), challenge.Id.ToString(),
                 new { challenge.Purpose, status = check.Status.ToString() });
@@ -459,7 +459,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         {
             // "İstifadəçi yoxdur" ilə "kod səhvdir"i fərqləndirmə — adların yoxlanmasından qaçırıq.
             hasher.SimulateVerify(code);
-            audit.Add("auth.recovery_failed", user?.Id, request.UserName.Trim(), data: new
+            audit.Add("auth.recovery_failed", user?.Id, request.UserName.Trim(), details: new
             {
                 reason = user is null ? "unknown_user" : !user.IsActive ? "inactive" : "no_code",
             });
@@ -469,7 +469,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
         if (!RecoveryCode.IsWellFormed(code) || !hasher.Verify(code, user.RecoveryCodeHash))
         {
-            audit.Add("auth.recovery_failed", user.Id, user.UserName, data: new { reason = "wrong_code" });
+            audit.Add("auth.recovery_failed", user.Id, user.UserName, details: new { reason = "wrong_code" });
             await db.SaveChangesAsync(ct);
             return InvalidRecoveryCode();
         }
@@ -722,7 +722,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         return ApiProblem.Create(423, "Hesab müvəqqəti bloklanıb",
             $"Çox sayda səhv parol daxil edildi. {minutes} dəqiqədən sonra yenidən cəhd edin.",
             code: "locked_out",
-            extensions: new Dictionary<string, object?>
+            extra: new Dictionary<string, object?>
             {
                 ["lockoutEndUtc"] = lockoutEnd,
                 ["minutesLeft"] = minutes,

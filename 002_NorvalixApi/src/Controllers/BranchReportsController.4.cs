@@ -17,7 +17,7 @@ namespace Norvalix.Api.Controllers;
 [Route("api/reports/branches")]
 [Authorize(Policy = "reports.view")]
 public sealed partial class BranchReportsController(
-    HeldDbContext db,
+    NorvalixDbContext db,
     ILicenseService lic,
     TimeProvider time,
     IOptionsMonitor<NorvalixApiOptions> opts) : ControllerBase

@@ -14,7 +14,7 @@ namespace Norvalix.Api.Controllers;
 [ApiController]
 [Route("api/reports/branches")]
 [Authorize(Policy = "reports.view")]
-public sealed partial class BranchReportsController(AppDbContext db, IWebHostEnvironment env)
+public sealed partial class BranchReportsController(NorvalixDbContext db, IWebHostEnvironment env)
     : ControllerBase
 {
     // GET /api/reports/branches — {from?,to?}.
@@ -81,7 +81,7 @@ public sealed partial class BranchReportsController(AppDbContext db, IWebHostEnv
 
         // Shpenzimet e degëve, të grupuara sipas degës.
         var expenses = await db.BranchMoney.AsNoTracking()
-            .Where(t => !t.Deleted && t.Kind == MoneyKind.Expense
+            .Where(t => !t.Deleted && t.Kind == MoneyTransactionKind.Expense
                 && t.DateUtc >= start && t.DateUtc < end)
             .GroupBy(t => t.BranchId)
             .Select(g => new { g.Key, Sum = g.Sum(t => -t.Amount) })
@@ -93,7 +93,7 @@ public sealed partial class BranchReportsController(AppDbContext db, IWebHostEnv
 
         // Shpenzimet e qendrës janë në bazën e qendrës.
         var own = await db.MoneyTransactions.AsNoTracking()
-            .Where(t => t.Kind == MoneyKind.Expense && t.DateUtc >= start && t.DateUtc < end)
+            .Where(t => t.Kind == MoneyTransactionKind.Expense && t.DateUtc >= start && t.DateUtc < end)
             .SumAsync(t => -t.Amount, ct);
 
         // Indexing overwrites any grouped expense total already keyed by the head office's own
@@ -107,8 +107,8 @@ public sealed partial class BranchReportsController(AppDbContext db, IWebHostEnv
         // counts as one non-retail sale but reduces the money figures.
         static BranchSalesRow Row(string id, IEnumerable<SaleFact> fs, decimal expenses) =>
             new(id,
-                fs.Count(f => f.Type == SaleType.Retail),
-                fs.Count(f => f.Type != SaleType.Retail),
+                fs.Count(f => f.Type == SaleType.Sale),
+                fs.Count(f => f.Type != SaleType.Sale),
                 fs.Sum(f => Signed(f.Type, f.Total)),
                 fs.Sum(f => Signed(f.Type, f.Total - f.Cost)),
                 expenses);
@@ -127,7 +127,7 @@ public sealed partial class BranchReportsController(AppDbContext db, IWebHostEnv
         var days = facts
             .GroupBy(f => new { Date = Period.LocalDate(f.CreatedAtUtc), f.BranchId })
             .Select(g => new BranchDayRow(g.Key.Date, g.Key.BranchId,
-                g.Count(f => f.Type == SaleType.Retail),
+                g.Count(f => f.Type == SaleType.Sale),
                 g.Sum(f => Signed(f.Type, f.Total)),
                 g.Sum(f => Signed(f.Type, f.Total - f.Cost))))
             .OrderBy(d => d.Date)

@@ -54,13 +54,13 @@ public sealed partial class BranchReportsController : ControllerBase
                 // Refunds are stored with positive totals and subtracted here, so net = sales -
                 // returns; e.g. sales 500 and returns 80 give a net of 420.
                 var sales = own.Where(s => s.Type == SaleType.Sale).Sum(s => s.Total);
-                var returns = own.Where(s => s.Type == SaleType.Refund).Sum(s => s.Total);
+                var returns = own.Where(s => s.Type == SaleType.Return).Sum(s => s.Total);
 
                 // ClosedAtUtc is non-null here because the query kept only closed shifts.
                 localRows.Add(new BranchShiftRow(
                     headOffice.BranchId, shift.Id, shift.Number,
                     shift.Terminal?.Code, shift.Terminal?.Name, shift.OpenedAtUtc, shift.ClosedAtUtc!.Value, shift.ClosedByName,
-                    own.Count(s => s.Type == SaleType.Sale), own.Count(s => s.Type == SaleType.Refund),
+                    own.Count(s => s.Type == SaleType.Sale), own.Count(s => s.Type == SaleType.Return),
                     sales, returns, own.Where(s => s.Type == SaleType.Sale).Sum(s => s.DiscountTotal),
                     Sum(PaymentMethod.Cash), Sum(PaymentMethod.Card), Sum(PaymentMethod.Credit),
                     sales - returns, shift.ExpectedCash, shift.ClosingCash, Difference(shift.ClosingCash, shift.ExpectedCash)));

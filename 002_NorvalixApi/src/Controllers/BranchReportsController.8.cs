@@ -11,7 +11,7 @@ namespace Norvalix.Api.Controllers;
 public sealed partial class BranchReportsController : ControllerBase
 {
     /// <summary>Existencia por sucursal: en vivo para la sucursal propia y desde cortes completos para las demás. Sin branchId trae todas.</summary>
-    private async Task<(List<BranchStockRowDto> Rows, IReadOnlyList<BranchSyncInfoDto> Branches)> LoadBranchStockAsync(string? branchId, AuthContext self, string? search, CancellationToken ct)
+    private async Task<(List<BranchStockRowDto> Rows, IReadOnlyList<BranchSyncInfoDto> Branches)> LoadBranchStockAsync(string? branchId, SyncActive self, string? search, CancellationToken ct)
     {
         // The lowercased term is used for the name substring match, while the trimmed original is
         // used for exact SKU and barcode equality.

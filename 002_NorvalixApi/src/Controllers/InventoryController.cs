@@ -260,7 +260,7 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
 
         switch (doc.Type)
         {
-            case StockDocumentType.TransferOut:
+            case StockDocumentType.BranchTransferOut:
                 await transfers.PostOutAsync(doc, lines, products, settings.AllowNegativeStock, now, ct);
                 break;
             case StockDocumentType.Receipt:
@@ -307,7 +307,7 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
                     }
                 }
                 break;
-            case StockDocumentType.Waste:
+            case StockDocumentType.WriteOff:
                 // Waste and transfers are valued at the current average cost, frozen onto each
                 // line at posting so that the document keeps its value after the average moves.
                 doc.Total = lines.Sum(l => Money.Round2(l.Quantity * products[l.ProductId].AverageCost));
@@ -327,7 +327,7 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
                     .Concat(lines.Select(l => new StockMove(l.ProductId, doc.TargetWarehouseId!.Value, l.Quantity, null, false))).ToList();
                 await stock.ApplyAsync(moves, products, source, doc.Id, doc.Number, now, settings.AllowNegativeStock, ct);
                 break;
-            case StockDocumentType.Count:
+            case StockDocumentType.Inventory:
                 // Expected quantities are read at posting time, not when the draft was saved, so
                 // the count's difference reflects the stock as it stands when it is confirmed,
                 // inside the same transaction that applies it.
@@ -345,7 +345,7 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
                 // found, and the difference alone never makes it go below zero.
                 await stock.ApplyAsync(lines.Select(l => new StockMove(l.ProductId, doc.WarehouseId, l.Quantity - l.ExpectedQuantity!.Value, null, false)).ToList(), products, source, doc.Id, doc.Number, now, true, ct);
                 break;
-            case StockDocumentType.Accounting:
+            case StockDocumentType.SupplierReturn:
                 foreach (var l in lines)
                 {
                     // An accounting line keeps a cost entered on the form and falls back to the
@@ -357,8 +357,8 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
                 if (doc.CounterpartyId is { } owner)
                 {
                     // The accounting total is added to the counterparty as a positive debt under
-                    // OpeningBalance, with the sign opposite to a receipt's.
-                    ledger.AddDebt(owner, doc.Total, DebtSource.OpeningBalance, doc.Id, now, doc.Number, null);
+                    // SupplierReturn, with the sign opposite to a receipt's.
+                    ledger.AddDebt(owner, doc.Total, DebtSource.SupplierReturn, doc.Id, now, doc.Number, null);
                 }
                 break;
         }
@@ -383,7 +383,7 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
         }
         // Branch shipments and the receipts made from them exist on both sides and cannot be
         // undone from one side alone, so they are refused before any stock is reversed.
-        if (doc.Type is StockDocumentType.TransferOut or StockDocumentType.PeerReceipt)
+        if (doc.Type is StockDocumentType.BranchTransferOut or StockDocumentType.BranchTransferIn)
         {
             throw BranchErrors.TransferCannotCancel();
         }
@@ -431,14 +431,14 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
         // The opening balance is entered by the install wizard; a form created
         // one used to arrive as a <c>Draft</c> indistinguishable from any other,
         // and one confirmation later it had the count folded into stock.
-        if (input.Type == StockDocumentType.Opening)
+        if (input.Type == StockDocumentType.OpeningBalance)
         {
             throw BusinessException.BadRequest("validation_failed", "İlkin qalıq sənədi əl ilə yaradılmır");
         }
         // The same, from the branch's side: this document is the head office's
         // to create, confirmed when its shipment arrives. Accepting one here
         // would count the goods before they are anywhere.
-        if (input.Type == StockDocumentType.PeerReceipt)
+        if (input.Type == StockDocumentType.BranchTransferIn)
         {
             throw BusinessException.BadRequest("validation_failed", "Filialdan qəbul sənədi əl ilə yaradılmır");
         }
@@ -450,9 +450,9 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
         // Decided before anything else about it is checked: the two are not
         // interchangeable, and validating the target as though it were a
         // warehouse would refuse a transfer that is perfectly sound.
-        if (input.Type == StockDocumentType.TransferOut)
+        if (input.Type == StockDocumentType.BranchTransferOut)
         {
-            // TargetBranchId is assumed present for TransferOut; how a missing value is handled
+            // TargetBranchId is assumed present for BranchTransferOut; how a missing value is handled
             // depends on ResolveTargetAsync.
             var peer = await transfers.ResolveTargetAsync(input.TargetBranchId!, ct);
             doc.PeerBranchId = peer.BranchId;
@@ -495,7 +495,7 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
             }
         }
 
-        var hasCounterparty = input.Type is StockDocumentType.Receipt or StockDocumentType.Accounting;
+        var hasCounterparty = input.Type is StockDocumentType.Receipt or StockDocumentType.SupplierReturn;
         if (hasCounterparty && input.CounterpartyId is { } cp
             && !await db.Counterparties.AnyAsync(c => c.Id == cp, ct))
         {
@@ -523,11 +523,11 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
             throw BusinessException.BadRequest("product_not_found", "Məhsul tapılmadı");
         }
 
-        var hasUnitCost = input.Type is StockDocumentType.Receipt or StockDocumentType.Accounting;
+        var hasUnitCost = input.Type is StockDocumentType.Receipt or StockDocumentType.SupplierReturn;
         var lineNo = 0;
         foreach (var line in input.Lines)
         {
-            var quantityOk = input.Type is StockDocumentType.Count
+            var quantityOk = input.Type is StockDocumentType.Inventory
                 ? line.Quantity >= 0 // a count of zero is a legitimate finding
                 : line.Quantity > 0;
             if (!quantityOk
@@ -557,10 +557,10 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
         doc.PaymentAccountId = paid > 0 ? input.PaymentAccountId : null;
         // Only types that carry costs hold a total while in draft; the others get theirs at
         // posting from the average cost of that moment.
-        doc.Total = doc.Type is StockDocumentType.Receipt or StockDocumentType.Accounting
+        doc.Total = doc.Type is StockDocumentType.Receipt or StockDocumentType.SupplierReturn
             ? doc.Lines.Sum(l => Money.Round2(l.Quantity * (l.UnitCost ?? 0)))
             : 0m;
     }
 
-    private static StockDocumentDto ToDto(StockDocument d) => new StockDocumentDto(d.Id, d.Number, d.Type, d.Status, d.Date, d.WarehouseId, d.Warehouse?.Name ?? string.Empty, d.TargetWarehouseId, d.TargetWarehouse?.Name, d.CounterpartyId, d.Counterparty?.Name, d.Total, d.Lines.Count, d.CreatedByName, d.Note, d.PaidAmount, d.PaymentAccountId, d.CreatedAtUtc, d.PostedAtUtc, d.Lines.OrderBy(l => l.LineNo).Select(l => new StockDocumentLineDto(l.Id, l.ProductId, l.Product?.Name ?? string.Empty, l.Product?.Unit ?? Unit.Ədəd, l.Quantity, l.UnitCost, l.UnitCost is { } c ? Money.Round2(l.Quantity * c) : null, l.ExpectedQuantity, l.NewSalePrice, l.Product?.SalePrice)).ToList(), d.PeerBranchId, d.PeerBranchName, d.TransferId, d.CancelledAtUtc);
+    private static StockDocumentDto ToDto(StockDocument d) => new StockDocumentDto(d.Id, d.Number, d.Type, d.Status, d.Date, d.WarehouseId, d.Warehouse?.Name ?? string.Empty, d.TargetWarehouseId, d.TargetWarehouse?.Name, d.CounterpartyId, d.Counterparty?.Name, d.Total, d.Lines.Count, d.CreatedByName, d.Note, d.PaidAmount, d.PaymentAccountId, d.CreatedAtUtc, d.PostedAtUtc, d.Lines.OrderBy(l => l.LineNo).Select(l => new StockDocumentLineDto(l.Id, l.ProductId, l.Product?.Name ?? string.Empty, l.Product?.Unit ?? Unit.Piece, l.Quantity, l.UnitCost, l.UnitCost is { } c ? Money.Round2(l.Quantity * c) : null, l.ExpectedQuantity, l.NewSalePrice, l.Product?.SalePrice)).ToList(), d.PeerBranchId, d.PeerBranchName, d.TransferId, d.CancelledAtUtc);
 }

@@ -58,7 +58,7 @@ public sealed class LicenseController : ControllerBase
         var document = (await _online.StartTrialAsync(
             string.IsNullOrWhiteSpace(company.Name) ? null : company.Name.Trim(), ct)).Document;
         _audit.Add("license.trial_started", entityType: "License", entityId: document.Id,
-            payload: new { document.ExpiresAtUtc, document.MaxTerminals, document.MaxUsers });
+            details: new { document.ExpiresAtUtc, document.MaxTerminals, document.MaxUsers });
         // The audit entry is only queued by Add, so SaveChangesAsync must run before the status is
         // rebuilt, or the entry is lost when the request ends.
         await _db.SaveChangesAsync(ct);
@@ -76,13 +76,13 @@ public sealed class LicenseController : ControllerBase
         if (outcome is { Kind: LicenseOperationKind.Offline, Document: { } offline })
         {
             _audit.Add("license.activated", entityType: "License", entityId: offline.Id,
-                payload: new { offline.Customer, Plan = offline.Plan.ToString(),
+                details: new { offline.Customer, Plan = offline.Plan.ToString(),
                     offline.ExpiresAtUtc, offline.MaxTerminals, offline.MaxUsers });
         }
         else if (outcome is { Status: Norvalix.Licensing.Online.OnlineLicenseStatus.Active, Document: { } document })
         {
             _audit.Add("license.online_activated", entityType: "License", entityId: document.Id,
-                payload: new { Key = MaskedKey(outcome.Key), document.Customer, Plan = document.Plan.ToString(),
+                details: new { Key = MaskedKey(outcome.Key), document.Customer, Plan = document.Plan.ToString(),
                     document.ExpiresAtUtc, document.MaxTerminals, document.MaxUsers });
         }
         else
@@ -90,7 +90,7 @@ public sealed class LicenseController : ControllerBase
             // Everything else, such as a pending or rejected online request, is logged against the
             // request id rather than a licence id, because no active document exists yet.
             _audit.Add("license.change_requested", entityType: "LicenseRequest", entityId: outcome.RequestId,
-                payload: new { Key = MaskedKey(outcome.Key), Status = StatusText(outcome.Status) });
+                details: new { Key = MaskedKey(outcome.Key), Status = StatusText(outcome.Status) });
         }
 
         await _db.SaveChangesAsync(ct);
@@ -105,7 +105,7 @@ public sealed class LicenseController : ControllerBase
         // Every check is audited, even when no document is returned, in which case the entity id
         // is null.
         _audit.Add("license.checked", entityType: "License", entityId: outcome.Document?.Id,
-            payload: new { Key = MaskedKey(outcome.Key), Status = StatusText(outcome.Status) });
+            details: new { Key = MaskedKey(outcome.Key), Status = StatusText(outcome.Status) });
         await _db.SaveChangesAsync(ct);
         return await BuildStatusAsync(ct);
     }

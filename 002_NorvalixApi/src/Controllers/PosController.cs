@@ -197,7 +197,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
         {
             throw BusinessException.BadRequest("payment_mismatch", "Ödəniş çekin cəminə bərabər deyil");
         }
-        if (payments.Any(p => p.Method == PaymentMethod.Debt))
+        if (payments.Any(p => p.Method == PaymentMethod.Credit))
         {
             if (customerId is null)
             {
@@ -325,7 +325,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
 
         // A refund to debt needs a customer, and the refund receipt takes its customer from the
         // original sale.
-        if (request.RefundMethod == PaymentMethod.Debt && original.CustomerId is null)
+        if (request.RefundMethod == PaymentMethod.Credit && original.CustomerId is null)
         {
             throw BusinessException.BadRequest(
                 "customer_required", "Nisyə qaytarma üçün çekdə müştəri olmalıdır");
@@ -412,7 +412,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
         await stock.ApplyAsync(
             [.. refund.Lines.Select(l => new StockMove(
                 l.ProductId, terminal.WarehouseId, l.Quantity, l.UnitCost, Reverse: true))],
-            products, MovementSource.Return, refund.Id, refund.Number, now, true, ct);
+            products, MovementSource.SaleReturn, refund.Id, refund.Number, now, true, ct);
         // A sign of -1 reverses each payment. Cash and card are paid out of the accounts, and debt
         // reduces the customer's balance.
         await PostPaymentsAsync(refund, terminal, settings, actor, sign: -1, ct);
@@ -503,7 +503,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
     private async Task PostPaymentsAsync(Sale sale, PosTerminal terminal, CompanySettingsDto settings,
         Actor actor, int sign, CancellationToken ct)
     {
-        var kind = sign > 0 ? MoneyTransactionKind.Sale : MoneyTransactionKind.Refund;
+        var kind = sign > 0 ? MoneyTransactionKind.Sale : MoneyTransactionKind.SaleReturn;
         foreach (var payment in sale.Payments)
         {
             switch (payment.Method)
@@ -517,13 +517,13 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
                         sign * payment.Amount, kind, sale.CreatedAtUtc,
                         actor, sale.Number, sale.Id, sale.CustomerId);
                     break;
-                case PaymentMethod.Debt:
+                case PaymentMethod.Credit:
                     // This is reached only when a customer is set. Sales check this before
                     // posting, and returns copy the customer from the original sale after the same
                     // check.
                     ledger.AddDebt(
                         sale.CustomerId!.Value, sign * payment.Amount,
-                        sign > 0 ? DebtSource.Sale : DebtSource.Return,
+                        sign > 0 ? DebtSource.Sale : DebtSource.SaleReturn,
                         sale.Id, sale.CreatedAtUtc, sale.Number);
                     break;
             }
@@ -610,7 +610,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
                 ownSales.Count(x => x.Type == SaleType.Sale), ownSales.Count(x => x.Type == SaleType.Return),
                 saleTotal, refundTotal,
                 ownSales.Where(x => x.Type == SaleType.Sale).Sum(x => x.DiscountTotal),
-                cashNet, Cash(PaymentMethod.Card), Cash(PaymentMethod.Debt),
+                cashNet, Cash(PaymentMethod.Card), Cash(PaymentMethod.Credit),
                 saleTotal - refundTotal, s.OpeningCash + cashNet);
         });
     }

@@ -65,7 +65,7 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
                 // as the label.
                 var key = System.Text.Json.JsonNamingPolicy.CamelCase.ConvertName(g.Key.ToString());
                 var sales_ = g.Where(p => p.Type == SaleType.Sale).ToList();
-                var devs = g.Where(p => p.Type == SaleType.Devolution).ToList();
+                var devs = g.Where(p => p.Type == SaleType.Return).ToList();
                 var revenue = sales_.Sum(p => p.Amount);
                 var refunds = devs.Sum(p => p.Amount);
                 // A sale paid with two methods counts once under each method, so the per-method
@@ -90,12 +90,12 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
             // are summed over sales only.
             rows = groups.Select(g => new SalesReportRow(
                 g.Key.Item1, g.Key.Item2,
-                g.Count(s => s.Type == SaleType.Sale), g.Count(s => s.Type == SaleType.Devolution),
+                g.Count(s => s.Type == SaleType.Sale), g.Count(s => s.Type == SaleType.Return),
                 g.Where(s => s.Type == SaleType.Sale).Sum(s => s.Total),
-                g.Where(s => s.Type == SaleType.Devolution).Sum(s => s.Total),
+                g.Where(s => s.Type == SaleType.Return).Sum(s => s.Total),
                 g.Where(s => s.Type == SaleType.Sale).Sum(s => s.DiscountTotal),
                 g.Where(s => s.Type == SaleType.Sale).Sum(s => s.Total)
-                    - g.Where(s => s.Type == SaleType.Devolution).Sum(s => s.Total)))
+                    - g.Where(s => s.Type == SaleType.Return).Sum(s => s.Total)))
                 .ToList();
 
             // Orden coherente con lo que se devuelve (clave asc para el día;
@@ -109,11 +109,11 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
         // grouping is chosen.
         var totals = new SalesReportTotals(
             sales.Count(s => s.Type == SaleType.Sale),
-            sales.Count(s => s.Type == SaleType.Devolution),
+            sales.Count(s => s.Type == SaleType.Return),
             sales.Where(s => s.Type == SaleType.Sale).Sum(s => s.Total),
-            sales.Where(s => s.Type == SaleType.Devolution).Sum(s => s.Total),
+            sales.Where(s => s.Type == SaleType.Return).Sum(s => s.Total),
             sales.Where(s => s.Type == SaleType.Sale).Sum(s => s.DiscountTotal),
-            sales.Where(s => s.Type == SaleType.Sale).Sum(s => s.Total) - sales.Where(s => s.Type == SaleType.Devolution).Sum(s => s.Total));
+            sales.Where(s => s.Type == SaleType.Sale).Sum(s => s.Total) - sales.Where(s => s.Type == SaleType.Return).Sum(s => s.Total));
 
         return new SalesReport(period.From, period.To, groupBy_, rows, totals);
     }

@@ -110,8 +110,8 @@ public sealed partial class TelegramController : ControllerBase
             _pollStatus.Reset();
         }
 
-        _audit.Add("telegram.configured", targetType: "Telegram",
-            meta: new { BotUserName = me.Username, Replaced = previousBot != me.Id });
+        _audit.Add("telegram.configured", entityType: "Telegram",
+            details: new { BotUserName = me.Username, Replaced = previousBot != me.Id });
         await _db.SaveChangesAsync(ct);
 
         return Ok(ToDto(updated));
@@ -124,7 +124,7 @@ public sealed partial class TelegramController : ControllerBase
         _linkCodes.Clear();
         _pollStatus.Reset();
 
-        _audit.Add("telegram.removed", targetType: "Telegram");
+        _audit.Add("telegram.removed", entityType: "Telegram");
         await _db.SaveChangesAsync(ct);
         return NoContent();
     }
@@ -179,9 +179,9 @@ public sealed partial class TelegramController : ControllerBase
         // between the read and the update.
         var chat = updated.Chat(chatId) ?? throw SettingsController.NotFoundError();
 
-        _audit.Add("telegram.chat_updated", targetType: "TelegramChat",
-            targetId: chatId.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            meta: new { chat.Title, chat.Language, chat.Notifications, chat.CanApprove });
+        _audit.Add("telegram.chat_updated", entityType: "TelegramChat",
+            entityId: chatId.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            details: new { chat.Title, chat.Language, chat.Notifications, chat.CanApprove });
         await _db.SaveChangesAsync(ct);
 
         return Ok(ToDto(chat));
@@ -198,9 +198,9 @@ public sealed partial class TelegramController : ControllerBase
             Chats = c.Chats.Where(x => x.ChatId != chatId).ToList()
         }, ct);
 
-        _audit.Add("telegram.chat_unlinked", targetType: "TelegramChat",
-            targetId: chatId.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            meta: new { chat.Title });
+        _audit.Add("telegram.chat_unlinked", entityType: "TelegramChat",
+            entityId: chatId.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            details: new { chat.Title });
         await _db.SaveChangesAsync(ct);
 
         // YALNIZ bu çat susdu — token qaldı, qalan çatlara axın davam edir.

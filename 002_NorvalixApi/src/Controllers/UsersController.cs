@@ -70,7 +70,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         user.Roles.AddRange(roles.Select(r => new UserRole { User = user, Role = r }));
         db.Users.Add(user);
         audit.Add("user.created", entityType: "UserEntity", entityId: user.Id.ToString(),
-            detail: new { user.UserName, request.RoleCodes });
+            details: new { user.UserName, request.RoleCodes });
 
         var saved = false;
         try
@@ -123,7 +123,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         // qalan hesab kimi: geri dönüş yoxdur.
         if (isSelf && !request.IsActive)
         {
-            return ApiProblem.Create(StatusCodes.Status400BadRequest, "Öz hesabınızı deaktiv edə bilməzsiniz", errorCode: "cannot_deactivate_self");
+            return ApiProblem.Create(StatusCodes.Status400BadRequest, "Öz hesabınızı deaktiv edə bilməzsiniz", code: "cannot_deactivate_self");
         }
 
         // Son aktiv administratoru alçaltmaq olmaz — sistem özünü idarə edə
@@ -202,7 +202,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         var emailChanged = emailBefore != user.NormalizedEmail;
 
         audit.Add("user.updated", entityType: "UserEntity", entityId: user.Id.ToString(),
-            detail: new { request.IsActive, request.RoleCodes, passwordChanged, emailChanged, phoneChanged = phoneBefore != user.Phone });
+            details: new { request.IsActive, request.RoleCodes, passwordChanged, emailChanged, phoneChanged = phoneBefore != user.Phone });
 
         var saved = false;
         try
@@ -283,7 +283,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         user.Roles.AddRange(roles.Select(r => new UserRole { UserId = user.Id, Role = r }));
 
         audit.Add("user.registration_approved", entityType: "UserEntity", entityId: user.Id.ToString(),
-            detail: new { user.UserName, request.RoleCodes });
+            details: new { user.UserName, request.RoleCodes });
 
         try
         {
@@ -321,7 +321,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         // UserName + FullName — rədd sonradan geri qaytarılmayacaq, amma kim,
         // nə və nəyi rədd etdi sorusu eyni gün baş tutanda izah tələb edir.
         audit.Add("user.registration_rejected", entityType: "UserEntity", entityId: user.Id.ToString(),
-            detail: new { user.UserName, user.FullName });
+            details: new { user.UserName, user.FullName });
         await db.SaveChangesAsync(ct);
         return NoContent();
     }
@@ -340,7 +340,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         SetPasswordByAdmin(user, request.NewPassword, id == User.GetUserId());
 
         audit.Add("user.password_reset", entityType: "UserEntity", entityId: user.Id.ToString(),
-            detail: new { user.UserName });
+            details: new { user.UserName });
         await db.SaveChangesAsync(ct);
         // The hash is saved before sessions and trusted devices are revoked, so old logins are not
         // ended unless the new password is stored.
@@ -410,7 +410,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         // sual oldu.
         if (role.Code == "admin")
         {
-            return ApiProblem.Create(StatusCodes.Status409Conflict, "Administrator rolunun icazələri dəyişdirilmir", errorCode: "role_locked");
+            return ApiProblem.Create(StatusCodes.Status409Conflict, "Administrator rolunun icazələri dəyişdirilmir", code: "role_locked");
         }
 
         // Duplicate permission codes are collapsed. If any code is unknown, the whole request is
@@ -418,7 +418,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         var requested = request.Permissions.Distinct().ToList();
         if (requested.Any(p => !Permissions.All.Contains(p)))
         {
-            return ApiProblem.Create(400, "Naməlum icazə", errorCode: "validation_failed");
+            return ApiProblem.Create(400, "Naməlum icazə", code: "validation_failed");
         }
 
         // The role's permission set is replaced by the request: missing entries are removed and
@@ -431,7 +431,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
 
         // The role change is audited under the same "user.updated" event name, with the role code
         // as entity id.
-        audit.Add("user.updated", entityType: "Role", entityId: role.Code, detail: new { permissions = requested });
+        audit.Add("user.updated", entityType: "Role", entityId: role.Code, details: new { permissions = requested });
         await db.SaveChangesAsync(ct);
         return Ok(new RoleWithPermissionsDto(
             role.Code,
@@ -474,11 +474,11 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
     }
 
     private static ObjectResult UserNameTaken() =>
-        ApiProblem.Create(StatusCodes.Status409Conflict, "Bu istifadəçi adı artıq mövcuddur", errorCode: "username_taken");
+        ApiProblem.Create(StatusCodes.Status409Conflict, "Bu istifadəçi adı artıq mövcuddur", code: "username_taken");
 
     private static ObjectResult UnknownRole() =>
-        ApiProblem.Create(StatusCodes.Status400BadRequest, "Seçilmiş rollardan biri tapılmadı", errorCode: "unknown_role");
+        ApiProblem.Create(StatusCodes.Status400BadRequest, "Seçilmiş rollardan biri tapılmadı", code: "unknown_role");
 
     private static ObjectResult NotPending() =>
-        ApiProblem.Create(StatusCodes.Status409Conflict, "Bu müraciət artıq baxılıb", errorCode: "not_pending");
+        ApiProblem.Create(StatusCodes.Status409Conflict, "Bu müraciət artıq baxılıb", code: "not_pending");
 }

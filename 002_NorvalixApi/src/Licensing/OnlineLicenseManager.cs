@@ -209,7 +209,7 @@ public sealed class OnlineLicenseManager(
 		using var scope = scopes.CreateScope();
 		var db = scope.ServiceProvider.GetRequiredService<NorvalixDbContext>();
 		var audit = scope.ServiceProvider.GetRequiredService<AuditLogger>();
-		audit.Add("license.revoked", entityType: "License", entityId: revoked.Id, data: new { status = statusText });
+		audit.Add("license.revoked", entityType: "License", entityId: revoked.Id, details: new { status = statusText });
 		await db.SaveChangesAsync(ct);
 	}
 

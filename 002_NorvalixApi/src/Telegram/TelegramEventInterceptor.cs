@@ -198,18 +198,18 @@ public sealed class TelegramEventInterceptor : ISaveChangesInterceptor, IDbTrans
                 break;
 
             case StockDocument document:
-                // A document inserted already in Completed state counts the same as one completed
+                // A document inserted already in Posted state counts the same as one posted
                 // later.
-                if (entry.State == EntityState.Added && document.Status == DocumentStatus.Completed)
+                if (entry.State == EntityState.Added && document.Status == DocumentStatus.Posted)
                     Add(ref events, new StockDocumentEvent(document.Id, false, now, actor.Value));
                 else if (entry.State == EntityState.Modified)
                 {
                     DocumentStatus before = Original<DocumentStatus>(entry, nameof(StockDocument.Status));
-                    // Only a transition into Completed, or from Completed to Reversed, counts; any
+                    // Only a transition into Posted, or from Posted to Cancelled, counts; any
                     // other status change is ignored.
-                    if (before != DocumentStatus.Completed && document.Status == DocumentStatus.Completed)
+                    if (before != DocumentStatus.Posted && document.Status == DocumentStatus.Posted)
                         Add(ref events, new StockDocumentEvent(document.Id, false, now, actor.Value));
-                    else if (before == DocumentStatus.Completed && document.Status == DocumentStatus.Reversed)
+                    else if (before == DocumentStatus.Posted && document.Status == DocumentStatus.Cancelled)
                         Add(ref events, new StockDocumentEvent(document.Id, true, now, actor.Value));
                 }
                 break;
@@ -248,7 +248,7 @@ public sealed class TelegramEventInterceptor : ISaveChangesInterceptor, IDbTrans
                 // The movement must be manual, added in this save, strictly negative, and of one
                 // of the three outgoing kinds; a zero amount sends nothing.
                 if (money.IsManual && money.Amount < 0m && entry.State == EntityState.Added
-                    && money.Kind is MoneyTransactionKind.Out or MoneyTransactionKind.Payout or MoneyTransactionKind.Refund)
+                    && money.Kind is MoneyTransactionKind.Expense or MoneyTransactionKind.SupplierPayment or MoneyTransactionKind.Transfer)
                     Add(ref events, new MoneyOutEvent(money.Id, money.Kind, now, actor.Value));
                 break;
         }

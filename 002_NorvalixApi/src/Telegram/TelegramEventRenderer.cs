@@ -197,7 +197,7 @@ public sealed class TelegramEventRenderer(NorvalixDbContext db, TelegramMessages
             ? TelegramMessages.H(doc.Warehouse?.Name) + " → " + TelegramMessages.H(doc.TargetWarehouse?.Name)
             : TelegramMessages.H(doc.Warehouse?.Name);
         // Only receipts and returns show a counterparty, labelled as the supplier.
-        var usesSupplier = doc.Type is StockDocumentType.Receipt or StockDocumentType.Return;
+        var usesSupplier = doc.Type is StockDocumentType.Receipt or StockDocumentType.SupplierReturn;
 
         return t => TelegramMessages.Lines(
             $"{icon} <b>{(e.Cancelled ? t.DocumentCancelled(doc.Type) : t.DocumentPosted(doc.Type))}</b> · {TelegramMessages.H(doc.Number)}",
@@ -268,7 +268,7 @@ public sealed class TelegramEventRenderer(NorvalixDbContext db, TelegramMessages
                     "🏦 " + t.Account + ": " + TelegramMessages.H(tx.Account?.Name),
                     note is null ? null : "📝 " + t.Note + ": " + TelegramMessages.H(note), by, at);
 
-            case MoneyTransactionKind.CounterpartyPayment:
+            case MoneyTransactionKind.SupplierPayment:
                 return t => TelegramMessages.Lines(
                     $"💸 <b>{t.SupplierPayment}</b>: <b>{TelegramMessages.Money(amount)}</b>",
                     tx.Counterparty is null ? null : $"🚚 {t.Supplier}: <b>{TelegramMessages.H(tx.Counterparty.Name)}</b>",

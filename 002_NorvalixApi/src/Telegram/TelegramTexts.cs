@@ -235,7 +235,7 @@ public sealed class TelegramTexts
             StockDocumentType.Receipt => "Mal qəbulu təsdiqləndi",
             StockDocumentType.WriteOff => "Silinmə təsdiqləndi",
             StockDocumentType.Transfer => "Transfer təsdiqləndi",
-            StockDocumentType.Stocktaking => "Sayım təsdiqləndi",
+            StockDocumentType.Inventory => "Sayım təsdiqləndi",
             _ => "Təchizatçıya qaytarma təsdiqləndi"
         },
         DocumentCancelled = type => type switch
@@ -243,7 +243,7 @@ public sealed class TelegramTexts
             StockDocumentType.Receipt => "Mal qəbulu ləğv edildi",
             StockDocumentType.WriteOff => "Silinmə ləğv edildi",
             StockDocumentType.Transfer => "Transfer ləğv edildi",
-            StockDocumentType.Stocktaking => "Sayım ləğv edildi",
+            StockDocumentType.Inventory => "Sayım ləğv edildi",
             _ => "Təchizatçıya qaytarma ləğv edildi"
         },
 
@@ -344,7 +344,7 @@ public sealed class TelegramTexts
             StockDocumentType.Receipt => "Приёмка товара проведена",
             StockDocumentType.WriteOff => "Списание проведено",
             StockDocumentType.Transfer => "Перемещение проведено",
-            StockDocumentType.Stocktaking => "Инвентаризация проведена",
+            StockDocumentType.Inventory => "Инвентаризация проведена",
             _ => "Возврат поставщику проведён"
         },
         DocumentCancelled = type => type switch
@@ -352,7 +352,7 @@ public sealed class TelegramTexts
             StockDocumentType.Receipt => "Приёмка товара отменена",
             StockDocumentType.WriteOff => "Списание отменено",
             StockDocumentType.Transfer => "Перемещение отменено",
-            StockDocumentType.Stocktaking => "Инвентаризация отменена",
+            StockDocumentType.Inventory => "Инвентаризация отменена",
             _ => "Возврат поставщику отменён"
         },
 
@@ -452,7 +452,7 @@ public sealed class TelegramTexts
             StockDocumentType.Receipt => "Mal kabulü onaylandı",
             StockDocumentType.WriteOff => "Fire kaydı onaylandı",
             StockDocumentType.Transfer => "Transfer onaylandı",
-            StockDocumentType.Stocktaking => "Sayım onaylandı",
+            StockDocumentType.Inventory => "Sayım onaylandı",
             _ => "Tedarikçiye iade onaylandı"
         },
         DocumentCancelled = type => type switch
@@ -460,7 +460,7 @@ public sealed class TelegramTexts
             StockDocumentType.Receipt => "Mal kabulü iptal edildi",
             StockDocumentType.WriteOff => "Fire kaydı iptal edildi",
             StockDocumentType.Transfer => "Transfer iptal edildi",
-            StockDocumentType.Stocktaking => "Sayım iptal edildi",
+            StockDocumentType.Inventory => "Sayım iptal edildi",
             _ => "Tedarikçiye iade iptal edildi"
         },
 
@@ -560,7 +560,7 @@ public sealed class TelegramTexts
             StockDocumentType.Receipt => "Goods receipt posted",
             StockDocumentType.WriteOff => "Write-off posted",
             StockDocumentType.Transfer => "Transfer posted",
-            StockDocumentType.Stocktaking => "Stocktaking posted",
+            StockDocumentType.Inventory => "Stocktaking posted",
             _ => "Return to supplier posted"
         },
         DocumentCancelled = type => type switch
@@ -568,7 +568,7 @@ public sealed class TelegramTexts
             StockDocumentType.Receipt => "Goods receipt cancelled",
             StockDocumentType.WriteOff => "Write-off cancelled",
             StockDocumentType.Transfer => "Transfer cancelled",
-            StockDocumentType.Stocktaking => "Stocktaking cancelled",
+            StockDocumentType.Inventory => "Stocktaking cancelled",
             _ => "Return to supplier cancelled"
         },
 
@@ -669,7 +669,7 @@ public sealed class TelegramTexts
             StockDocumentType.Receipt => "Tovar qabuli tasdiqlandi",
             StockDocumentType.WriteOff => "Hisobdan chiqarish tasdiqlandi",
             StockDocumentType.Transfer => "Koʻchirish tasdiqlandi",
-            StockDocumentType.Stocktaking => "Inventarizatsiya tasdiqlandi",
+            StockDocumentType.Inventory => "Inventarizatsiya tasdiqlandi",
             _ => "Yetkazib beruvchiga qaytarish tasdiqlandi"
         },
         DocumentCancelled = type => type switch
@@ -677,7 +677,7 @@ public sealed class TelegramTexts
             StockDocumentType.Receipt => "Tovar qabuli bekor qilindi",
             StockDocumentType.WriteOff => "Hisobdan chiqarish bekor qilindi",
             StockDocumentType.Transfer => "Koʻchirish bekor qilindi",
-            StockDocumentType.Stocktaking => "Inventarizatsiya bekor qilindi",
+            StockDocumentType.Inventory => "Inventarizatsiya bekor qilindi",
             _ => "Yetkazib beruvchiga qaytarish bekor qilindi"
         },
 
