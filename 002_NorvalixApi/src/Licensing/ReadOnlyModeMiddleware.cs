@@ -58,7 +58,7 @@ public sealed class ReadOnlyModeMiddleware(RequestDelegate next)
 	{
 		// A missing licence and a lapsed one share the 403 but carry different codes so the client
 		// can tell them apart.
-		var none = state.Status == LicenseStatus.NotActivated;
+		var none = state.Status == LicenseStatus.Unlicensed;
 		var problem = new ProblemDetails
 		{
 			Status = StatusCodes.Status403Forbidden,
