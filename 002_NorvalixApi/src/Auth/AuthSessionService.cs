@@ -13,7 +13,7 @@ using Norvalix.Core.Security;
 
 namespace Norvalix.Api.Auth;
 
-public sealed partial class AuthSessionService(NorvalixDbContext db, TokenService tokens, ITenantContext tenant, BackupKeyStore backupKeys, TimeProvider time)
+public sealed class AuthSessionService(NorvalixDbContext db, TokenService tokens, ITenantContext tenant, BackupKeyStore backupKeys, TimeProvider time)
 {
     private NorvalixDbContext db = db;
     private TokenService tokens = tokens;
@@ -65,21 +65,22 @@ public sealed partial class AuthSessionService(NorvalixDbContext db, TokenServic
     /// Expects Roles, Role and Permissions loaded, as UsersWithRoles does; otherwise roles and
     /// permissions come out empty.
     /// </summary>
-    private MeResponse BuildMe(User user)
+    public static MeResponse BuildMe(User user)
     {
         var roles = user.Roles.Select(ur => ur.Role).ToList();
         var me = new MeResponse(
             user.Id,
             user.UserName,
             user.FullName,
-            user.Email,
-            user.Phone,
-            roles.Select(r => r.Name).ToList(),
             roles.Select(r => new RoleDto(r.Code, r.Name)).ToList(),
-            ResolveModules(roles),
             roles.SelectMany(r => r.Permissions.Select(p => p.Permission)).Distinct().ToList(),
-            roles.Any(r => r.Code == "admin"));
-        var requirement = ContactRules.Requirement(user, me.IsAdmin);
+            user.MustChangePassword,
+            user.RecoveryCodeHash is not null,
+            Languages.Resolve(user.PreferredLanguage),
+            user.Email,
+            user.EmailVerifiedAtUtc is not null,
+            user.Phone);
+        var requirement = ContactRules.Requirement(user, roles.Any(r => r.Code == "admin"));
         return requirement == null ? me : me with { ProfileRequired = requirement };
     }
 

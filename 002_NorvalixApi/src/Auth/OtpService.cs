@@ -24,6 +24,9 @@ public sealed record OtpOutcome(OtpChallenge Challenge, OtpSendError? Error, str
 /// </summary>
 public sealed record OtpCheck(OtpCheckStatus Status, int AttemptsLeft = 0);
 
+/// <summary>How a code check ended.</summary>
+public enum OtpCheckStatus { Ok, Invalid, Expired, TooManyAttempts, NotFound }
+
 // One place for the lifecycle (issue / deliver / verify / resend), so every flow that
 // asks for a code shares identical rules and can never drift apart.
 public sealed class OtpService

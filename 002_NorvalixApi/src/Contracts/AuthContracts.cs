@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text;
+using System.Text.Json.Serialization;
 
 namespace Norvalix.Api.Contracts;
 
@@ -35,9 +36,9 @@ public static class Languages
 }
 
 public sealed record LoginRequest(
-    [property: Required(ErrorMessage = "İstifadəçi adını daxil edin.")] string UserName,
-    [property: Required(ErrorMessage = "Parolu daxil edin.")] string Password,
-    [property: StringLength(16)] string? Language = null)
+    [Required(ErrorMessage = "İstifadəçi adını daxil edin.")] string UserName,
+    [Required(ErrorMessage = "Parolu daxil edin.")] string Password,
+    [StringLength(16)] string? Language = null)
 {
     /// <summary>
     /// Replaces the compiler-generated member printer, so ToString and logs always show "***"
@@ -52,17 +53,17 @@ public sealed record LoginRequest(
 }
 
 public sealed record CreateAdminRequest(
-    [property: Required(ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır."), StringLength(128, MinimumLength = 2, ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır.")] string FullName,
-    [property: Required(ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."), StringLength(64, MinimumLength = 3, ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."), RegularExpression(@"^[\p{L}\p{N}._-]+$", ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər.")] string UserName,
-    [property: Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır."), StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string Password,
+    [Required(ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır."), StringLength(128, MinimumLength = 2, ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır.")] string FullName,
+    [Required(ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."), StringLength(64, MinimumLength = 3, ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."), RegularExpression(@"^[\p{L}\p{N}._-]+$", ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər.")] string UserName,
+    [Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır."), StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string Password,
     string? Email = null,
     string? Phone = null,
-    [property: StringLength(16)] string? Language = null);
+    [StringLength(16)] string? Language = null);
 
 public sealed record RegisterRequest(
-    [property: Required(ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır."), StringLength(128, MinimumLength = 2, ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır.")] string FullName,
-    [property: Required(ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."), StringLength(64, MinimumLength = 3, ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."), RegularExpression(@"^[\p{L}\p{N}._-]+$", ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər.")] string UserName,
-    [property: Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır."), StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string Password,
+    [Required(ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır."), StringLength(128, MinimumLength = 2, ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır.")] string FullName,
+    [Required(ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."), StringLength(64, MinimumLength = 3, ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."), RegularExpression(@"^[\p{L}\p{N}._-]+$", ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər.")] string UserName,
+    [Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır."), StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string Password,
     string? Phone = null,
     string? Email = null);
 
@@ -73,13 +74,127 @@ public sealed record RegisterResponse(string Status);
 /// rule, but neither the minimum nor the pattern is enforced on this request.
 /// </summary>
 public sealed record ForgotPasswordRequest(
-    [property: Required(ErrorMessage = "İstifadəçi adını daxil edin."), StringLength(64, ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər.")] string UserName);
+    [Required(ErrorMessage = "İstifadəçi adını daxil edin."), StringLength(64, ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər.")] string UserName);
 
 public sealed record RecoverPasswordRequest(
-    [property: Required(ErrorMessage = "İstifadəçi adını daxil edin."), StringLength(64, ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər.")] string UserName,
-    [property: Required(ErrorMessage = "Bərpa kodunu daxil edin."), StringLength(64, ErrorMessage = "Bərpa kodunu daxil edin.")] string RecoveryCode,
-    [property: Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır."), StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string NewPassword);
+    [Required(ErrorMessage = "İstifadəçi adını daxil edin."), StringLength(64, ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər.")] string UserName,
+    [Required(ErrorMessage = "Bərpa kodunu daxil edin."), StringLength(64, ErrorMessage = "Bərpa kodunu daxil edin.")] string RecoveryCode,
+    [Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır."), StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string NewPassword);
 
 public sealed record ChangePasswordRequest(
-    [property: Required(ErrorMessage = "Hazırkı parolu daxil edin.")] string CurrentPassword,
-    [property: Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır."), StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string NewPassword);
+    [Required(ErrorMessage = "Hazırkı parolu daxil edin.")] string CurrentPassword,
+    [Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır."), StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string NewPassword);
+
+/// <summary>
+/// Required rejects a missing or null password during model validation; StringLength is not set, so
+/// length is unchecked here.
+/// </summary>
+public sealed record RegenerateRecoveryCodeRequest(
+    [Required(ErrorMessage = "Hazırkı parolu daxil edin.")]
+    string CurrentPassword);
+
+public sealed record RecoveryCodeResponse(string RecoveryCode);
+
+/// <summary>
+/// Language is capped at eight characters by validation.
+/// </summary>
+public sealed record SetLanguageRequest(
+    [Required(ErrorMessage = "Dili seçin."), StringLength(8)]
+    string Language);
+
+public sealed record RoleDto(string Code, string Name);
+
+public sealed record MeResponse(
+    Guid Id,
+    string UserName,
+    string FullName,
+    IReadOnlyList<RoleDto> Roles,
+    IReadOnlyList<string> Permissions,
+    bool MustChangePassword,
+    bool HasRecoveryCode,
+    string PreferredLanguage,
+    string? Email = null,
+    bool EmailVerified = false,
+    string? Phone = null,
+    string? ProfileRequired = null,
+    bool BackupPasswordRequired = false);
+
+public sealed record LoginResponse(string AccessToken, DateTimeOffset ExpiresAtUtc, MeResponse User)
+{
+    /// <summary>
+    /// Status defaults to "ok" unless the creator sets it with an initializer.
+    /// </summary>
+    public string Status { get; init; } = "ok";
+
+    /// <summary>
+    /// Null RecoveryCode is left out of the serialized JSON entirely, so clients see the field only
+    /// when a code is actually being returned.
+    /// </summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? RecoveryCode { get; init; }
+}
+
+public sealed record OtpChallengeResponse(
+    Guid ChallengeId,
+    string Purpose,
+    string? EmailMasked,
+    int ResendAfterSeconds,
+    DateTimeOffset ExpiresAtUtc,
+    bool CanChangeEmail)
+{
+    /// <summary>
+    /// Constant discriminator letting clients tell this shape from ProfileRequiredResponse
+    /// ("profile").
+    /// </summary>
+    public string Status => "otp";
+    /// <summary>
+    /// Omitted from JSON when null, so the field only appears when a value is set.
+    /// </summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? DebugCode { get; init; }
+}
+
+public sealed record ProfileRequiredResponse(
+    string ProfileToken,
+    bool EmailRequired,
+    string? FullName,
+    string? UserName,
+    string? Email,
+    string? Phone)
+{
+    public string Status => "profile";
+}
+
+public sealed record OtpVerifyRequest(
+    Guid ChallengeId,
+    [Required(ErrorMessage = "Kodu daxil edin."), StringLength(16)] string Code)
+{
+    /// <summary>
+    /// Replaces the compiler-generated member list, so ToString and logging print the challenge id
+    /// but mask the code as "***".
+    /// </summary>
+    private bool PrintMembers(System.Text.StringBuilder builder)
+    {
+        builder.Append("ChallengeId = ").Append(ChallengeId).Append(", Code = ***");
+        return true;
+    }
+}
+
+public sealed record OtpResendRequest(
+    Guid ChallengeId,
+    [StringLength(16)] string? Language = null);
+
+public sealed record OtpChangeEmailRequest(
+    Guid ChallengeId,
+    string Email,
+    [StringLength(16)] string? Language = null);
+
+public sealed record CompleteProfileRequest(
+    [Required, StringLength(512)] string ProfileToken,
+    string? Email,
+    string? Phone,
+    [StringLength(16)] string? Language = null);
+
+public sealed record UpdateContactRequest(
+    string? Email,
+    string? Phone);

@@ -223,8 +223,8 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
         if (string.IsNullOrWhiteSpace(request.Email)) return ContactUpdater.Problem("email_required");
 
-        // ApplyAsync changes the tracked user; nothing is written until the resend saves, which is
-        // why the duplicate-address conflict is caught around the resend.
+        // ApplyAsync changes the tracked user; the change is saved before the resend, so a refused
+        // resend does not drop it, and a duplicate address is caught around both.
         var invalid = await contacts.ApplyAsync(user, request.Email, user.Phone, ContactRules.IsAdmin(user), true, ct);
         if (invalid is not null) return invalid;
 
@@ -235,6 +235,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
         try
         {
+            await db.SaveChangesAsync(ct);
             var started = await otp.ResendAsync(challenge, user, Languages.Resolve(user.PreferredLanguage, request.Language, challenge.Language), ct, true);
             return OtpResults.From(started);
         }
@@ -519,6 +520,8 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         user.MustChangePassword = false;
         user.PasswordResetRequestedAtUtc = null;
         audit.Add("auth.password_changed", user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
+        // The new password is saved before the revocation runs, so a failed save keeps the sessions.
+        await db.SaveChangesAsync(ct);
 
         // Köhnə parolla açılmış hər sessiya və cihaz etibarı ləğv edilir — cari sessiya yenidən yaradılır.
         await sessions.RevokeAllAsync(user.Id, ct);
@@ -603,7 +606,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
     [HttpPost("me/verify-email")]
     [Authorize]
     [EnableRateLimiting("otp")]
-    public async Task<IActionResult> StartEmailVerification(StartEmailVerificationRequest request, CancellationToken ct)
+    public async Task<IActionResult> StartEmailVerification(StartEmailVerificationRequest? request, CancellationToken ct)
     {
         var userId = User.GetUserId();
         var user = userId is null ? null : await db.Users.SingleOrDefaultAsync(u => u.Id == userId, ct);

@@ -137,6 +137,6 @@ public sealed class SetupController : ControllerBase
         // The one-time code is started only after commit and outside the lock, so a failure here
         // leaves the admin created but unverified.
         var result = await _otp.StartAsync(admin, "verifyEmail", Contracts.Languages.Resolve(request.Language), ct);
-        return OtpResults.From(result, forLogin: false);
+        return OtpResults.From(result, hideEmail: false);
     }
 }

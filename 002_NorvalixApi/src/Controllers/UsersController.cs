@@ -459,6 +459,13 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         user.LockoutEndUtc = null;
     }
 
+    /// <summary>Expects Roles and Role loaded.</summary>
+    private UserListItem ToListItem(User u, DateTimeOffset now) => new(
+        u.Id, u.UserName, u.FullName, u.IsActive, lockout.IsLockedOut(u, now),
+        u.Roles.Select(ur => new RoleDto(ur.Role.Code, ur.Role.Name)).ToList(),
+        u.CreatedAtUtc, u.LastLoginAtUtc, u.IsPendingApproval, u.MustChangePassword,
+        u.PasswordResetRequestedAtUtc, u.Email, u.EmailVerifiedAtUtc is not null, u.Phone);
+
     private Task<User?> LoadUserAsync(Guid id, CancellationToken ct) =>
         db.Users.Include(u => u.Roles).ThenInclude(ur => ur.Role).SingleOrDefaultAsync(u => u.Id == id, ct);
 

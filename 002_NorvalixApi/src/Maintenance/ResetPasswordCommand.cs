@@ -70,13 +70,6 @@ public static class ResetPasswordCommand
         user.LockoutEndUtc = null;
         user.PasswordResetRequestedAtUtc = null;
 
-        // The bulk update and delete commit immediately and are not part of SaveChanges below, so
-        // if the save fails, sessions and devices are already gone while the old hash remains.
-        await db.RefreshTokens
-            .Where(t => t.UserId == user.Id && t.RevokedAtUtc == null)
-            .ExecuteUpdateAsync(s => s.SetProperty(t => t.RevokedAtUtc, time.GetUtcNow()));
-        await db.TrustedDevices.Where(d => d.UserId == user.Id).ExecuteDeleteAsync();
-
         db.AuditLog.Add(new AuditLogEntry
         {
             TimestampUtc = time.GetUtcNow(),
@@ -88,6 +81,13 @@ public static class ResetPasswordCommand
         });
         // Hash, flags and audit entry are saved together in one SaveChanges.
         await db.SaveChangesAsync();
+
+        // The bulk update and delete run straight against the database, after the save, so old
+        // sessions and devices end only once the new hash is stored.
+        await db.RefreshTokens
+            .Where(t => t.UserId == user.Id && t.RevokedAtUtc == null)
+            .ExecuteUpdateAsync(s => s.SetProperty(t => t.RevokedAtUtc, time.GetUtcNow()));
+        await db.TrustedDevices.Where(d => d.UserId == user.Id).ExecuteDeleteAsync();
 
         Console.WriteLine("İstifadəçi: " + user.UserName);
         // The password is printed only after the save succeeds, so a shown password is always the
