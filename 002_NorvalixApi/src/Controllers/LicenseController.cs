@@ -121,7 +121,7 @@ public sealed class LicenseController : ControllerBase
         var seats = await _seats.GetUsageAsync(ct);
 
         // Enum values are turned into camelCase strings here so they match the JSON naming of the
-        // rest of the response, for example "GracePeriod" becomes "gracePeriod".
+        // rest of the response, for example "ExpiringSoon" becomes "expiringSoon".
         return new LicenseStatusResponse(
             Status: CamelCase(state.Status.ToString()),
             Plan: state.Plan is { } plan ? CamelCase(plan.ToString()) : null,
@@ -138,15 +138,15 @@ public sealed class LicenseController : ControllerBase
             LicenseKey: MaskedKey(stored.Key),
             RenewBeforeUtc: state.RenewBeforeUtc,
             RenewalOverdue: state.RenewalOverdue,
-            Request: stored.Request is { } request
+            PendingRequest: stored.Request is { } request
                 ? new LicensePendingRequestDto(request.RequestedAtUtc, request.Rejected)
                 : null,
             OnlineStatus: stored.Online?.Status,
             LastCheckAtUtc: stored.Online?.LastCheckAtUtc,
-            LastError: stored.Online?.LastError,
+            LastCheckError: stored.Online?.LastError,
             OnlineEnabled: _online.Enabled,
-            Seats: seats.Limit,
-            SeatsActive: seats.Active);
+            MaxUsers: seats.Limit,
+            ActiveUsers: seats.Active);
     }
 
     private static string? MaskedKey(string? key) => key is null ? null : OnlineLicenseKey.Mask(key);

@@ -1,5 +1,3 @@
-using Norvalix.Licensing.Models;
-
 namespace Norvalix.Api.Licensing;
 
 /// <summary>
