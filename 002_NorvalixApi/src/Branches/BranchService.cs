@@ -199,8 +199,8 @@ public sealed class BranchService(
             var response = await relay.JoinAsync(new SyncJoinRequest(
                 licenses.Key ?? throw LicenseErrors.NoKey(), licenses.MachineId,
                 pending.PublicKeyPem,
-                Name: me.BranchName ?? (string.IsNullOrWhiteSpace(company) ? null : company.Trim()),
-                Machine: Environment.MachineName,
+                BranchName: me.BranchName ?? (string.IsNullOrWhiteSpace(company) ? null : company.Trim()),
+                MachineName: Environment.MachineName,
                 AppVersion: AppInfo.Version), ct);
 
             pending = pending with
@@ -376,7 +376,7 @@ public sealed class BranchService(
             snapshot?.FetchedAtUtc,
             refreshError,
             orgKeyDto,
-            CanCreateOrgKey: me != null && !me.IsHeadOffice && me.Joined && !sameKey,
+            KeyMissing: me != null && !me.IsHeadOffice && me.Joined && !sameKey,
             join == null ? null : new BranchJoinDto(join.Status, join.Code, join.Fingerprint, join.RequestedAtUtc, join.DecidedAtUtc),
             new BranchSyncDto(
                 syncState?.LastPushAtUtc, syncState?.LastPullAtUtc, syncState?.LastSnapshotAtUtc,

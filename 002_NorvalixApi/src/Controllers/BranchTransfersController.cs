@@ -5,7 +5,6 @@ using Norvalix.Api.Branches;
 using Norvalix.Api.Business;
 using Norvalix.Api.Contracts;
 using Norvalix.Api.Data;
-using Norvalix.Api.Errors;
 using Norvalix.Core.Business;
 using Norvalix.Core.Entities;
 
@@ -106,4 +105,36 @@ public sealed partial class BranchTransfersController(
     /// </summary>
     internal static string Direction(BranchTransfer t, string? self)
         => t.FromBranchId == self ? "outgoing" : t.ToBranchId == self ? "incoming" : "observed";
+
+    internal static BranchTransferListItem ToListItem(BranchTransfer t, string? self) => new(
+        t.Id, t.Number, Direction(t, self),
+        t.FromBranchId, t.FromBranchCode, t.FromBranchName,
+        t.ToBranchId, t.ToBranchCode, t.ToBranchName,
+        t.Date, t.SentAtUtc, t.SentByName, t.Status, t.HasDifference,
+        t.Total, t.AcceptedTotal, t.LineCount,
+        t.DecidedAtUtc, t.DecidedByName, t.RejectReason, t.ReturnedAtUtc != null);
+
+    /// <summary>The transfer with its lines; each line names the local product with the same global id, if any.</summary>
+    internal static async Task<BranchTransferDto> ToDtoAsync(NorvalixDbContext db, BranchTransfer t, string? self, CancellationToken ct)
+    {
+        var lines = BranchTransferService.ReadLines(t.Lines);
+        var globalIds = lines.Select(l => l.ProductGlobalId).Distinct().ToList();
+        var local = await db.Products.AsNoTracking()
+            .Where(p => p.GlobalId != null && globalIds.Contains(p.GlobalId.Value))
+            .Select(p => new { GlobalId = p.GlobalId!.Value, p.Id })
+            .ToDictionaryAsync(p => p.GlobalId, p => p.Id, ct);
+        return new BranchTransferDto(
+            t.Id, t.Number, Direction(t, self),
+            t.FromBranchId, t.FromBranchCode, t.FromBranchName ?? "",
+            t.ToBranchId, t.ToBranchCode, t.ToBranchName ?? "",
+            t.Date, t.SentAtUtc, t.SentByName ?? "",
+            t.Status, t.HasDifference, t.Total, t.AcceptedTotal, t.LineCount,
+            t.DecidedAtUtc, t.DecidedByName, t.RejectReason, t.ReturnedAtUtc != null,
+            t.Note, t.SourceWarehouseName ?? "", t.TargetWarehouseName ?? "", t.ReceiverDocumentNumber,
+            t.OutDocumentId, t.InDocumentId,
+            [.. lines.Select(l => new BranchTransferLineDto(
+                l.LineNo, l.ProductGlobalId, local.TryGetValue(l.ProductGlobalId, out var id) ? id : null,
+                l.Name, l.Sku, l.Barcode, l.Unit, l.Quantity, l.UnitCost,
+                Money.Round2(l.Quantity * l.UnitCost), l.AcceptedQuantity))]);
+    }
 }
