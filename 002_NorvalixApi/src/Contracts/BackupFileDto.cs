@@ -7,9 +7,9 @@ public sealed record BackupFileDto(
     string BackupId,
     DateTimeOffset CreatedAtUtc,
     long SizeBytes,
-    string CompanyName,
+    string? CompanyName,
     string AppVersion,
     string KeyId,
     bool CurrentKey,
-    string Reason,
+    string? Reason,
     IReadOnlyList<string> Paths);

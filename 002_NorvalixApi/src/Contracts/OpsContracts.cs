@@ -32,14 +32,14 @@ public sealed record BranchStockByProductReport(
 /// </summary>
 public sealed record CompanySettingsDto(
     [Required, StringLength(200)] string Name,
-    [StringLength(32)] string TaxId,
-    [StringLength(256)] string Address,
-    [StringLength(64)] string Phone,
-    BusinessType BusinessType,
-    [StringLength(500)] string ReceiptHeader,
-    [StringLength(500)] string ReceiptFooter,
-    bool AllowNegativeStock,
-    Guid? CardAccountId
+    [StringLength(32)] string? TaxId = null,
+    [StringLength(256)] string? Address = null,
+    [StringLength(64)] string? Phone = null,
+    BusinessType BusinessType = BusinessType.Market,
+    [StringLength(500)] string? ReceiptHeader = null,
+    [StringLength(500)] string? ReceiptFooter = null,
+    bool AllowNegativeStock = false,
+    Guid? CardAccountId = null
 );
 
 public sealed record WarehouseDto(Guid Id, string Name, string Address, bool IsActive);
@@ -50,6 +50,6 @@ public sealed record WarehouseDto(Guid Id, string Name, string Address, bool IsA
 /// </summary>
 public sealed record WarehouseInput(
     [Required, StringLength(128, MinimumLength = 1)] string Name,
-    [StringLength(256)] string Address,
+    [StringLength(256)] string? Address,
     bool IsActive
 );

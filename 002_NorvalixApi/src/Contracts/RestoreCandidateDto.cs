@@ -11,7 +11,7 @@ public sealed record RestoreCandidateDto(
     string BackupId,
     DateTimeOffset CreatedAtUtc,
     long SizeBytes,
-    string CompanyName,
+    string? CompanyName,
     string AppVersion,
     string KeyId,
     bool Compatible,

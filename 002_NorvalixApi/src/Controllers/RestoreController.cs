@@ -103,7 +103,7 @@ public sealed class RestoreController(
             var entry = await BackupCatalog.TryReadAsync(target, ct);
             if (entry is null)
             {
-                File.Delete(target);
+                System.IO.File.Delete(target);
                 throw BackupErrors.NotABackup();
             }
 
@@ -114,7 +114,7 @@ public sealed class RestoreController(
         {
             // Only I/O, cancellation and business errors remove the partial file. Any other
             // exception leaves it in the upload folder, where later candidate scans will see it.
-            if (File.Exists(target)) File.Delete(target);
+            if (System.IO.File.Exists(target)) System.IO.File.Delete(target);
             throw;
         }
     }
@@ -263,7 +263,7 @@ public sealed class RestoreController(
         // original path may still carry whitespace.
         var full = Path.GetFullPath(path.Trim());
         if (BackupPaths.IsNetworkPath(full)) throw BackupErrors.NetworkPathNotAllowed("backup_file_invalid");
-        if (!File.Exists(full)) throw BackupErrors.FileMissing();
+        if (!System.IO.File.Exists(full)) throw BackupErrors.FileMissing();
 
         // A file that exists but cannot be parsed is rejected the same way as one with the wrong
         // extension.

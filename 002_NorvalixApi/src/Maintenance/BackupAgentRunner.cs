@@ -276,7 +276,7 @@ public sealed class BackupAgentRunner(
     {
         // Only names that BackupRetention can parse are counted; other files, including .partial
         // downloads, are never pruned here.
-        var backups = Directory.EnumerateFiles(directory, "daldabex-*.oblerel")
+        var backups = Directory.EnumerateFiles(directory, $"{BackupRetention.FilePrefix}*{BackupRetention.FileExtension}")
             .Select(path => (path, valid: BackupRetention.TryParse(Path.GetFileName(path), out var date), date))
             .Where(entry => entry.valid)
             .OrderByDescending(entry => entry.date);

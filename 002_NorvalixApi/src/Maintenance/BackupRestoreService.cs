@@ -78,7 +78,7 @@ public sealed class BackupRestoreService
     }
 
     public async Task<RestoreRunResponse> RestoreAsync(
-        string unlockToken, string newPassword, bool preRestoreBackup, string actor, CancellationToken ct)
+        string unlockToken, string newPassword, bool preRestoreBackup, string? actor, CancellationToken ct)
     {
         if (!this.paths.RestoreAvailable)
         {
@@ -141,7 +141,7 @@ public sealed class BackupRestoreService
                 session.Header.BackupId, session.Header.CreatedAtUtc, session.Via);
             this.unlock.Remove(unlockToken);
             this.restarter.Restart("nüsxədən bərpa");
-            return new RestoreRunResponse(session.Header.BackupId, session.Header.CreatedAtUtc, RestartScheduled: true);
+            return new RestoreRunResponse(session.Header.BackupId, session.Header.CreatedAtUtc, Restarting: true);
         }
         finally
         {
@@ -258,7 +258,7 @@ public sealed class BackupRestoreService
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
             PgTools.Kill(process);
-            throw new BackupFailedException("pg_restore vaxtında bitmədi və dayandırıldı.");
+            throw BackupErrors.RestoreTimeout();
         }
         catch
         {
@@ -299,7 +299,7 @@ public sealed class BackupRestoreService
         await DbSeeder.SeedAsync(db, ct);
     }
 
-    private async Task AfterRestoreAsync(UnlockedBackup session, string actor, CancellationToken ct)
+    private async Task AfterRestoreAsync(UnlockedBackup session, string? actor, CancellationToken ct)
     {
         using var scope = this.scopes.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<NorvalixDbContext>();
