@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Norvalix.Core.CashRegisters;
 
 namespace Norvalix.Api.Contracts;
 

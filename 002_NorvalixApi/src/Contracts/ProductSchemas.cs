@@ -17,7 +17,7 @@ public sealed record ProductInput(
     decimal VatRate,
     [Range(0, 100000000)] decimal? MinStock,
     bool IsActive,
-    IReadOnlyList<string> Barcodes,
+    IReadOnlyList<string>? Barcodes,
     ProductOpeningStockInput? OpeningStock = null);
 
 /// <summary>

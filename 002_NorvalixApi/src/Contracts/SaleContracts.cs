@@ -2,18 +2,6 @@ using Norvalix.Core.Entities;
 
 namespace Norvalix.Api.Contracts;
 
-/// <summary>
-/// Una línea de venta tal como se envía al backend. El cliente llega en la venta (no por línea),
-/// exactamente igual que en Odoo: el cliente se asigna al pedido (account.move.partner_id), no a su línea.
-/// El IGV no ajustable no lo declara el cliente: lo aplica el backend según el catálogo (§5).
-/// </summary>
-public sealed record SaleLineRequest(
-    Guid ProductVariantId,
-    string Description,
-    decimal Quantity,
-    decimal UnitPrice,
-    decimal DiscountPercent = 0m);
-
 /// <summary>Una forma de pago de la venta. Suman la venta completa (§4.3; account.payment).</summary>
 public sealed record PaymentRequest(PaymentMethod Method, decimal Amount);
 
@@ -44,29 +32,6 @@ public sealed record CreateSaleRequest(
     string? OriginalSaleNumber = null,
     IReadOnlyList<LoyaltyLineRequest>? LoyaltyLines = null,
     string? CorrelationId = null);
-
-/// <summary>
-/// Una línea de una venta ya registrada. PaidAmount es el total pagado de la línea en el documento (precio completo —
-/// no es el anulable lógico— + IGV + total − descuento). Ampliación (v12.49.2): SKU / código de barras / mes de validez
-/// del producto, y las cantidades devueltas por línea (para el panel "líneas de la venta" en la pestaña Ventas).
-/// </summary>
-public sealed record SaleLineDto(
-    Guid Id,
-    Guid ProductId,
-    string Sku,
-    string Description,
-    decimal Quantity,
-    decimal UnitPrice,
-    decimal DiscountPercent,
-    decimal PaidAmount,
-    string? ShortCode,
-    string? Barcode,
-    int? ValidityMonths,
-    decimal? ReturnedQty = null,
-    decimal? CompReturnedQty = null);
-
-/// <summary>Un instrumento de cobro de una venta ya registrada.</summary>
-public sealed record PaymentDto(PaymentMethod Method, decimal Amount);
 
 /// <summary>
 /// Una venta completa con sus líneas y pagos.

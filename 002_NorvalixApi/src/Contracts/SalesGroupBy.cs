@@ -1,5 +1,3 @@
-using Norvalix.Core.Finance;
-
 namespace Norvalix.Api.Contracts;
 
 /// <summary>Satış hesabatının qruplaşma ölçüsü.</summary>

@@ -12,7 +12,7 @@ namespace Norvalix.Api.Contracts
     /// Quantity is range-checked from zero to one hundred million, so a negative value fails
     /// validation; Reason is capped at 500 characters.
     /// </summary>
-    public sealed record StockAdjustmentInput(Guid ProductId, Guid WarehouseId, [Range(0, 100_000_000)] decimal Quantity, [StringLength(500)] string Reason);
+    public sealed record StockAdjustmentInput(Guid ProductId, Guid WarehouseId, [Range(0, 100_000_000)] decimal Quantity, [StringLength(500)] string? Reason);
 
     public sealed record StockDocumentInput(
         StockDocumentType Type,
@@ -20,7 +20,7 @@ namespace Norvalix.Api.Contracts
         Guid WarehouseId,
         Guid? TargetWarehouseId,
         Guid? CounterpartyId,
-        [StringLength(1000)] string Note,
+        [StringLength(1000)] string? Note,
         decimal PaidAmount,
         Guid? PaymentAccountId,
         [Required] IReadOnlyList<StockDocumentLineInput> Lines,

@@ -215,8 +215,8 @@ public sealed class CatalogController : ControllerBase
         if (opening is { } o)
         {
             // The opening unit cost fills the purchase price only when the input left it empty;
-            // ApplyAsync has already set AverageCost from the purchase price, so a cost given only
-            // on the opening stock does not reach AverageCost.
+            // the opening balance blends its cost into AverageCost, and with no stock before it
+            // AverageCost becomes the opening unit cost.
             product.PurchasePrice ??= o.UnitCost;
             await stock.CreateOpeningBalanceAsync(
                 product, o.WarehouseId, o.Quantity, o.UnitCost,
@@ -565,7 +565,7 @@ public sealed class CatalogController : ControllerBase
 
     [HttpGet("products/lookup")]
     [Authorize(Policy = "any:catalog.lookup")]
-    public async Task<IReadOnlyList<ProductLookup>> Lookup(string q, Guid? warehouseId, CancellationToken ct)
+    public async Task<IReadOnlyList<ProductLookup>> Lookup(string? q, Guid? warehouseId, CancellationToken ct)
     {
         var term = (q ?? string.Empty).Trim();
         if (term.Length == 0)

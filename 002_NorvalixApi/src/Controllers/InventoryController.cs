@@ -270,7 +270,7 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
                 // costed or written.
                 if (identity.CatalogLocked && lines.Any(l => l.NewSalePrice.HasValue && products[l.ProductId].ManagedByHeadOffice))
                 {
-                    throw BranchErrors.ProductManaged("salePrice");
+                    throw BranchErrors.ProductManaged(["salePrice"]);
                 }
 
                 // Receipts always allow negative stock, regardless of company settings, and carry
@@ -475,7 +475,7 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
             if (priced.Count > 0
                 && await db.Products.AnyAsync(p => priced.Contains(p.Id) && p.ManagedByHeadOffice, ct))
             {
-                throw BranchErrors.ProductManaged("salePrice");
+                throw BranchErrors.ProductManaged(["salePrice"]);
             }
         }
 

@@ -411,7 +411,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
 
         await stock.ApplyAsync(
             [.. refund.Lines.Select(l => new StockMove(
-                l.ProductId, terminal.WarehouseId, l.Quantity, l.UnitCost, Reverse: true))],
+                l.ProductId, terminal.WarehouseId, l.Quantity, l.UnitCost))],
             products, MovementSource.SaleReturn, refund.Id, refund.Number, now, true, ct);
         // A sign of -1 reverses each payment. Cash and card are paid out of the accounts, and debt
         // reduces the customer's balance.

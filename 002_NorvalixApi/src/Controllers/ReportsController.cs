@@ -177,7 +177,7 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
     }
 
     /// <summary>
-    /// Valoración del inventario — reusa el agregado de <c>/inventory/stock</c>
+    /// Valoración del inventario — reusa el agregado de <c>/api/stock</c>
     /// y suma el valor a coste, el valor a precio de venta y las filas bajo
     /// mínimo.
     /// </summary>
@@ -185,7 +185,7 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
     [Authorize(Policy = "any:stock-report.read")]
     public async Task<StockReport> Stock(Guid? warehouseId, CancellationToken ct)
     {
-        // El mismo agregado que devuelve /inventory/stock, sin filtro de
+        // El mismo agregado que devuelve /api/stock, sin filtro de
         // familia.
         var lines = await InventoryController.StockRowsAsync(db, warehouseId, null, ct);
         // Rows without a value count as 0 toward the cost value. The sale-price value is rounded
