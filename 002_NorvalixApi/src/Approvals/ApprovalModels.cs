@@ -9,7 +9,7 @@ namespace Norvalix.Api.Approvals;
 public sealed record CreateApprovalRequest(
     [Required] ApprovalKind? Kind,
     Guid? TerminalId,
-    ApprovalDetails Details);
+    ApprovalDetails? Details);
 
 public sealed record ApprovalDetails(
     string? ProductName = null,
@@ -24,7 +24,7 @@ public sealed record ApprovalDetails(
     /// <summary>
     /// All fields are null, which is also what Normalize returns for empty input.
     /// </summary>
-    public static readonly ApprovalDetails None = new(null);
+    public static readonly ApprovalDetails None = new(ProductName: null);
 
     private const decimal Max = 1_000_000_000m;
 

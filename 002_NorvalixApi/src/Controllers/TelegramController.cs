@@ -233,7 +233,7 @@ public sealed partial class TelegramController : ControllerBase
             using var timeout = new CancellationTokenSource(SendTimeout);
             // Callers pass the stored token; Test checks Configured first, while RemoveChat does
             // not.
-            await _client.SendMessageAsync(token!, chatId, html, cancellationToken: timeout.Token);
+            await _client.SendMessageAsync(token!, chatId, html, null, timeout.Token);
             return true;
         }
         catch (Exception e) when (TelegramClient.IsTelegramError(e) || e is OperationCanceledException)

@@ -5,7 +5,7 @@ namespace Norvalix.Api.Telegram;
 /// the UTC instant the change was committed, and the channel that identifies its kind
 /// (<see cref="Notification"/>, e.g. <c>products</c>).
 /// </summary>
-public abstract record TelegramEvent(string Notification, DateTimeOffset AtUtc, string Actor);
+public abstract record TelegramEvent(string Notification, DateTimeOffset AtUtc, string? Actor);
 
 /// <summary>A cash shift was opened.</summary>
 /// <param name="ShiftId">The opened shift's identifier.</param>
@@ -40,7 +40,7 @@ public sealed record StockDocumentEvent(Guid DocumentId, bool Cancelled, DateTim
 public sealed record ProductRemovedEvent(
     Guid ProductId,
     string Name,
-    string Sku,
+    string? Sku,
     decimal SalePrice,
     bool Deleted,
     DateTimeOffset AtUtc,

@@ -221,7 +221,7 @@ public sealed class TelegramEventInterceptor : ISaveChangesInterceptor, IDbTrans
                     Add(ref events, new ProductRemovedEvent(product.Id,
                         Original<string>(entry, nameof(Product.Name)) ?? product.Name,
                         Original<string?>(entry, nameof(Product.Sku)),
-                        Original<decimal>(entry, nameof(Product.SalePrice)), Hard: true, now, actor.Value));
+                        Original<decimal>(entry, nameof(Product.SalePrice)), Deleted: true, now, actor.Value));
                 else if (entry.State == EntityState.Modified)
                 {
                     bool activeBefore = Original<bool>(entry, nameof(Product.IsActive));
@@ -229,7 +229,7 @@ public sealed class TelegramEventInterceptor : ISaveChangesInterceptor, IDbTrans
                     // the product is saved again while already inactive.
                     if (activeBefore && !product.IsActive)
                         Add(ref events, new ProductRemovedEvent(product.Id, product.Name,
-                            product.Sku, product.SalePrice, Hard: false, now, actor.Value));
+                            product.Sku, product.SalePrice, Deleted: false, now, actor.Value));
                     decimal priceBefore = Original<decimal>(entry, nameof(Product.SalePrice));
                     // This check runs independently of the activity check, so deactivating a
                     // product and repricing it in the same save sends two events.

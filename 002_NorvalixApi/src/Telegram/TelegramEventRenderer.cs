@@ -184,12 +184,12 @@ public sealed class TelegramEventRenderer(NorvalixDbContext db, TelegramMessages
         // Only the line count is needed, so the lines themselves are not loaded.
         var lineCount = await db.StockDocumentLines.CountAsync(l => l.DocumentId == doc.Id, ct);
         // A cancelled document always gets the cancel icon whatever its type. Any type not listed,
-        // including returns, gets the return arrow.
+        // that is a supplier return, gets the return arrow.
         var icon = e.Cancelled ? "❌" : doc.Type switch
         {
-            StockDocumentType.Receipt => "📦",
+            StockDocumentType.Receipt or StockDocumentType.OpeningBalance => "📦",
             StockDocumentType.WriteOff => "🗑",
-            StockDocumentType.Transfer => "🔁",
+            StockDocumentType.Transfer or StockDocumentType.BranchTransferOut or StockDocumentType.BranchTransferIn => "🔁",
             StockDocumentType.Inventory => "📋",
             _ => "↩️",
         };

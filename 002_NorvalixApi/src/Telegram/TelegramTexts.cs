@@ -19,7 +19,7 @@ public sealed class TelegramTexts
     /// entirely. The result contains &lt;b&gt; tags, so it is meant to be sent with HTML
     /// formatting.
     /// </summary>
-    public required Func<string, string> Linked { get; init; }
+    public required Func<string?, string> Linked { get; init; }
     public required string AlreadyLinked { get; init; }
     public required string LinkCodeInvalid { get; init; }
     public required string StartHelp { get; init; }
@@ -236,6 +236,9 @@ public sealed class TelegramTexts
             StockDocumentType.WriteOff => "Silinmə təsdiqləndi",
             StockDocumentType.Transfer => "Transfer təsdiqləndi",
             StockDocumentType.Inventory => "Sayım təsdiqləndi",
+            StockDocumentType.OpeningBalance => "İlkin qalıq təsdiqləndi",
+            StockDocumentType.BranchTransferOut => "Filiala transfer təsdiqləndi",
+            StockDocumentType.BranchTransferIn => "Filialdan transfer təsdiqləndi",
             _ => "Təchizatçıya qaytarma təsdiqləndi"
         },
         DocumentCancelled = type => type switch
@@ -244,6 +247,9 @@ public sealed class TelegramTexts
             StockDocumentType.WriteOff => "Silinmə ləğv edildi",
             StockDocumentType.Transfer => "Transfer ləğv edildi",
             StockDocumentType.Inventory => "Sayım ləğv edildi",
+            StockDocumentType.OpeningBalance => "İlkin qalıq ləğv edildi",
+            StockDocumentType.BranchTransferOut => "Filiala transfer ləğv edildi",
+            StockDocumentType.BranchTransferIn => "Filialdan transfer ləğv edildi",
             _ => "Təchizatçıya qaytarma ləğv edildi"
         },
 
@@ -345,6 +351,9 @@ public sealed class TelegramTexts
             StockDocumentType.WriteOff => "Списание проведено",
             StockDocumentType.Transfer => "Перемещение проведено",
             StockDocumentType.Inventory => "Инвентаризация проведена",
+            StockDocumentType.OpeningBalance => "Начальные остатки проведены",
+            StockDocumentType.BranchTransferOut => "Перемещение в филиал проведено",
+            StockDocumentType.BranchTransferIn => "Перемещение из филиала проведено",
             _ => "Возврат поставщику проведён"
         },
         DocumentCancelled = type => type switch
@@ -353,6 +362,9 @@ public sealed class TelegramTexts
             StockDocumentType.WriteOff => "Списание отменено",
             StockDocumentType.Transfer => "Перемещение отменено",
             StockDocumentType.Inventory => "Инвентаризация отменена",
+            StockDocumentType.OpeningBalance => "Начальные остатки отменены",
+            StockDocumentType.BranchTransferOut => "Перемещение в филиал отменено",
+            StockDocumentType.BranchTransferIn => "Перемещение из филиала отменено",
             _ => "Возврат поставщику отменён"
         },
 
@@ -453,6 +465,9 @@ public sealed class TelegramTexts
             StockDocumentType.WriteOff => "Fire kaydı onaylandı",
             StockDocumentType.Transfer => "Transfer onaylandı",
             StockDocumentType.Inventory => "Sayım onaylandı",
+            StockDocumentType.OpeningBalance => "Açılış stoku onaylandı",
+            StockDocumentType.BranchTransferOut => "Şubeye transfer onaylandı",
+            StockDocumentType.BranchTransferIn => "Şubeden transfer onaylandı",
             _ => "Tedarikçiye iade onaylandı"
         },
         DocumentCancelled = type => type switch
@@ -461,6 +476,9 @@ public sealed class TelegramTexts
             StockDocumentType.WriteOff => "Fire kaydı iptal edildi",
             StockDocumentType.Transfer => "Transfer iptal edildi",
             StockDocumentType.Inventory => "Sayım iptal edildi",
+            StockDocumentType.OpeningBalance => "Açılış stoku iptal edildi",
+            StockDocumentType.BranchTransferOut => "Şubeye transfer iptal edildi",
+            StockDocumentType.BranchTransferIn => "Şubeden transfer iptal edildi",
             _ => "Tedarikçiye iade iptal edildi"
         },
 
@@ -561,6 +579,9 @@ public sealed class TelegramTexts
             StockDocumentType.WriteOff => "Write-off posted",
             StockDocumentType.Transfer => "Transfer posted",
             StockDocumentType.Inventory => "Stocktaking posted",
+            StockDocumentType.OpeningBalance => "Opening balance posted",
+            StockDocumentType.BranchTransferOut => "Transfer to branch posted",
+            StockDocumentType.BranchTransferIn => "Transfer from branch posted",
             _ => "Return to supplier posted"
         },
         DocumentCancelled = type => type switch
@@ -569,6 +590,9 @@ public sealed class TelegramTexts
             StockDocumentType.WriteOff => "Write-off cancelled",
             StockDocumentType.Transfer => "Transfer cancelled",
             StockDocumentType.Inventory => "Stocktaking cancelled",
+            StockDocumentType.OpeningBalance => "Opening balance cancelled",
+            StockDocumentType.BranchTransferOut => "Transfer to branch cancelled",
+            StockDocumentType.BranchTransferIn => "Transfer from branch cancelled",
             _ => "Return to supplier cancelled"
         },
 
@@ -670,6 +694,9 @@ public sealed class TelegramTexts
             StockDocumentType.WriteOff => "Hisobdan chiqarish tasdiqlandi",
             StockDocumentType.Transfer => "Koʻchirish tasdiqlandi",
             StockDocumentType.Inventory => "Inventarizatsiya tasdiqlandi",
+            StockDocumentType.OpeningBalance => "Boshlangʻich qoldiq tasdiqlandi",
+            StockDocumentType.BranchTransferOut => "Filialga koʻchirish tasdiqlandi",
+            StockDocumentType.BranchTransferIn => "Filialdan koʻchirish tasdiqlandi",
             _ => "Yetkazib beruvchiga qaytarish tasdiqlandi"
         },
         DocumentCancelled = type => type switch
@@ -678,6 +705,9 @@ public sealed class TelegramTexts
             StockDocumentType.WriteOff => "Hisobdan chiqarish bekor qilindi",
             StockDocumentType.Transfer => "Koʻchirish bekor qilindi",
             StockDocumentType.Inventory => "Inventarizatsiya bekor qilindi",
+            StockDocumentType.OpeningBalance => "Boshlangʻich qoldiq bekor qilindi",
+            StockDocumentType.BranchTransferOut => "Filialga koʻchirish bekor qilindi",
+            StockDocumentType.BranchTransferIn => "Filialdan koʻchirish bekor qilindi",
             _ => "Yetkazib beruvchiga qaytarish bekor qilindi"
         },
 
