@@ -78,8 +78,7 @@ public class NorvalixApp(string database) : WebApplicationFactory<Program>
     /// <summary>Starts a stand-in from stubs/ on 127.0.0.1; dispose the process to stop it.</summary>
     public static Process StartStub(string script, int port, params string[] args)
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Norvalix.slnx"))) root = Path.GetDirectoryName(root)!;
+        var root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile())!, "..", ".."));
         var process = Process.Start(new ProcessStartInfo("python3",
             [Path.Combine(root, "stubs", script), "--port", port.ToString(), .. args]) { RedirectStandardOutput = true })!;
         for (var i = 0; i < 50; i++)
@@ -89,4 +88,6 @@ public class NorvalixApp(string database) : WebApplicationFactory<Program>
         }
         throw new InvalidOperationException($"{script} did not start");
     }
+
+    static string SourceFile([System.Runtime.CompilerServices.CallerFilePath] string path = "") => path;
 }
