@@ -52,13 +52,15 @@ public sealed class AuthSessionService(NorvalixDbContext db, TokenService tokens
 
     /// <summary>
     /// Bulk update that runs straight against the database, skipping the change tracker; tokens
-    /// already revoked keep their original revocation time.
+    /// already revoked keep their original revocation time. Every live token also expires now, so
+    /// Refresh's 30-second rotation grace cannot bring one of them back.
     /// </summary>
     public async Task RevokeAllAsync(Guid userId, CancellationToken ct)
     {
         var now = time.GetUtcNow();
-        await db.RefreshTokens.Where(t => t.UserId == userId && t.RevokedAtUtc == null)
-            .ExecuteUpdateAsync(s => s.SetProperty(t => t.RevokedAtUtc, now), ct);
+        await db.RefreshTokens.Where(t => t.UserId == userId && t.ExpiresAtUtc > now)
+            .ExecuteUpdateAsync(s => s.SetProperty(t => t.RevokedAtUtc, t => t.RevokedAtUtc ?? now)
+                .SetProperty(t => t.ExpiresAtUtc, now), ct);
     }
 
     /// <summary>

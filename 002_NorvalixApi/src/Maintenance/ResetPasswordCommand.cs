@@ -83,10 +83,13 @@ public static class ResetPasswordCommand
         await db.SaveChangesAsync();
 
         // The bulk update and delete run straight against the database, after the save, so old
-        // sessions and devices end only once the new hash is stored.
+        // sessions and devices end only once the new hash is stored. Live tokens also expire now,
+        // so the refresh grace for rotated tokens cannot bring one back.
+        var now = time.GetUtcNow();
         await db.RefreshTokens
-            .Where(t => t.UserId == user.Id && t.RevokedAtUtc == null)
-            .ExecuteUpdateAsync(s => s.SetProperty(t => t.RevokedAtUtc, time.GetUtcNow()));
+            .Where(t => t.UserId == user.Id && t.ExpiresAtUtc > now)
+            .ExecuteUpdateAsync(s => s.SetProperty(t => t.RevokedAtUtc, t => t.RevokedAtUtc ?? now)
+                .SetProperty(t => t.ExpiresAtUtc, now));
         await db.TrustedDevices.Where(d => d.UserId == user.Id).ExecuteDeleteAsync();
 
         Console.WriteLine("İstifadəçi: " + user.UserName);
