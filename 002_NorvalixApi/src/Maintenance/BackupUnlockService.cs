@@ -9,7 +9,7 @@ namespace Norvalix.Api.Maintenance;
 /// <summary>
 /// Nüsxəni parolla açır və açılmış nüsxəni bərpa üçün qısa ömürlü token altında yaddaşda saxlayır.
 /// Səhv parollar açar (KeyId) üzrə sayılır: hər 5 səhvdən sonra 15 dəqiqəlik kilid, 15 səhvdən sonra
-/// parolla açmaq bağlanır və yalnız DaldaBex vasitəsilə bərpa qalır.
+/// parolla açmaq bağlanır və yalnız satıcı vasitəsilə bərpa qalır.
 /// </summary>
 public sealed class BackupUnlockService(SettingsJson settings, TimeProvider time)
 {
@@ -36,7 +36,7 @@ public sealed class BackupUnlockService(SettingsJson settings, TimeProvider time
             var now = time.GetUtcNow();
             if (state?.Blocked == true)
                 throw new BusinessException(403, "backup_unlock_blocked",
-                    "Çox səhv parol daxil edilib: nüsxəni yalnız DaldaBex vasitəsilə açmaq olar");
+                    "Çox səhv parol daxil edilib: nüsxəni yalnız satıcı vasitəsilə açmaq olar");
             if (state?.LockedUntilUtc is { } until && until > now)
                 throw new BusinessException(429, "backup_unlock_locked", "Çox səhv parol: bir az sonra yenidən cəhd edin",
                     new Dictionary<string, object> { ["lockedUntilUtc"] = until });
