@@ -223,8 +223,8 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
         if (string.IsNullOrWhiteSpace(request.Email)) return ContactUpdater.Problem("email_required");
 
-        // ApplyAsync changes the tracked user; the change is saved before the resend, so a refused
-        // resend does not drop it, and a duplicate address is caught around both.
+        // ApplyAsync changes the tracked user; nothing is written until the resend saves, which is
+        // why the duplicate-address conflict is caught around the resend.
         var invalid = await contacts.ApplyAsync(user, request.Email, user.Phone, ContactRules.IsAdmin(user), true, ct);
         if (invalid is not null) return invalid;
 
@@ -235,7 +235,6 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
         try
         {
-            await db.SaveChangesAsync(ct);
             var started = await otp.ResendAsync(challenge, user, Languages.Resolve(user.PreferredLanguage, request.Language, challenge.Language), ct, true);
             return OtpResults.From(started);
         }

@@ -25,13 +25,6 @@ public sealed class BranchesController(
     [HttpPost("join")]
     public Task<BranchStatusDto> Join(CancellationToken ct) => branches.JoinAsync(ct);
 
-    [HttpPost("join/check")]
-    public async Task<BranchStatusDto> CheckJoin(CancellationToken ct)
-    {
-        await branches.CheckJoinAsync(ct);
-        return await branches.GetStatusAsync(false, ct);
-    }
-
     [HttpGet("join-requests")]
     public Task<IReadOnlyList<BranchJoinRequestDto>> JoinRequests(CancellationToken ct) => branches.ListJoinRequestsAsync(ct);
 

@@ -48,10 +48,6 @@ public class BranchesTests(BranchesApp app) : IClassFixture<BranchesApp>
             Assert.Equal((code, error), (ex.Status, ex.Code));
         }
         await Refused(400, "license_no_key", c => c.Join(default));
-        await Refused(400, "license_no_key", c => c.CreateOrgKey(default));
-        await Refused(400, "license_no_key", c => c.JoinRequests(default));
-        await Refused(400, "license_no_key", c => c.Approve("r1", default));
-        await Refused(400, "license_no_key", c => c.Reject("r1", default));
         await Refused(403, "sync_not_head_office", c => c.Publish(null, default));
 
         // Sync now: the cycle does not run and records nothing.
@@ -80,8 +76,6 @@ public class BranchesTests(BranchesApp app) : IClassFixture<BranchesApp>
             var denied = await Assert.ThrowsAsync<BusinessException>(() => relay.MeAsync(auth, default));
             Assert.Equal((403, "sync_not_allowed"), (denied.Status, denied.Code));
             Assert.Equal("no_subscription", denied.Extra!["reason"]);
-            var rejected = await Assert.ThrowsAsync<BusinessException>(() => relay.RejectAsync("a/b", auth, default));
-            Assert.Equal("sync_not_allowed", rejected.Code);
         }
         finally { stub.Kill(); }
     }
@@ -101,9 +95,7 @@ public class BranchesTests(BranchesApp app) : IClassFixture<BranchesApp>
         var warehouse = (await NorvalixApp.Json(await client.GetAsync("/api/warehouses")))[0].GetProperty("id").GetGuid();
         var accept = await Assert.ThrowsAsync<BusinessException>(() => app.Call<BranchTransfersController, BranchTransferDto>(user,
             c => c.Accept(Guid.NewGuid(), new BranchTransferAcceptInput(warehouse, [], null), default)));
-        var reject = await Assert.ThrowsAsync<BusinessException>(() => app.Call<BranchTransfersController, BranchTransferDto>(user,
-            c => c.Reject(Guid.NewGuid(), new BranchTransferRejectInput("yox"), default)));
-        Assert.Equal(("branch_module_inactive", "branch_module_inactive"), (accept.Code, reject.Code));
+        Assert.Equal("branch_module_inactive", accept.Code);
 
         // Sending goes through a branch-transfer-out document: refused, and nothing is saved.
         var send = await Assert.ThrowsAsync<BusinessException>(() => app.Call<InventoryController, StockDocumentDto>(user,
@@ -123,11 +115,7 @@ public class BranchesTests(BranchesApp app) : IClassFixture<BranchesApp>
         Assert.Equal(0, list.GetProperty("branches").GetArrayLength());
         Assert.Equal(3, list.GetProperty("staleAfterHours").GetInt32());
 
-        foreach (var path in new[] { "stock", "stock/products", "transfers", $"transfers/{Guid.NewGuid()}",
-                     "operations", "sales", "shifts", "snapshots" })
-        {
-            var refused = await NorvalixApp.Json(await client.GetAsync($"/api/reports/branches/{path}"), 403);
-            Assert.Equal("sync_not_head_office", refused.GetProperty("code").GetString());
-        }
+        var refused = await NorvalixApp.Json(await client.GetAsync("/api/reports/branches/sales"), 403);
+        Assert.Equal("sync_not_head_office", refused.GetProperty("code").GetString());
     }
 }

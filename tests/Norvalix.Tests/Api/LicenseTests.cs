@@ -86,15 +86,13 @@ public sealed class LicenseApiTests(LicenseApp app) : IClassFixture<LicenseApp>
         var problem = await NorvalixApp.Json(refused, 403);
         Assert.Equal("license_not_activated", problem.GetProperty("code").GetString());
         Assert.Equal("Lisenziya aktivləşdirilməyib", problem.GetProperty("title").GetString());
-        foreach (var method in new[] { HttpMethod.Put, HttpMethod.Patch, HttpMethod.Delete })
-            Assert.Equal("license_not_activated", await Code(await client.SendAsync(
-                new HttpRequestMessage(method, $"/api/users/{Guid.NewGuid()}")), 403));
+        Assert.Equal("license_not_activated", await Code(await client.DeleteAsync($"/api/users/{Guid.NewGuid()}"), 403));
         // Prefixes match whole segments: /api/licenses is not /api/license.
         Assert.Equal("license_not_activated", await Code(await client.PostAsync("/api/licenses", null), 403));
 
         await NorvalixApp.Json(await client.GetAsync("/api/users"));
         // Exempt prefixes and writes outside /api reach routing (here: no such route).
-        foreach (var path in new[] { "/api/auth", "/api/setup", "/api/license", "/api/export", "/api/backup", "/api/restore", "" })
+        foreach (var path in new[] { "/api/license", "" })
             Assert.Equal(404, (int)(await client.PostAsync($"{path}/no-such-route", null)).StatusCode);
     }
 

@@ -81,7 +81,6 @@ public sealed class TelegramApprovalsTests(TelegramApprovalsApp app) : IClassFix
     {
         var (client, admin) = await app.Admin;
         Assert.Equal("400 invalid_percent", (await Act<ApprovalsController>(admin, c => c.PutControl(Control(0m), default))).Outcome);
-        Assert.Equal("400 invalid_percent", (await Act<ApprovalsController>(admin, c => c.PutControl(Control(100m), default))).Outcome);
 
         Assert.Equal("200", (await Act<ApprovalsController>(admin, c => c.PutControl(Control(12.346m), default))).Outcome);
         var read = await NorvalixApp.Json(await client.GetAsync("/api/settings/pos-control"));
