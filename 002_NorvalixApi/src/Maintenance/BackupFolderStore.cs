@@ -62,12 +62,13 @@ public sealed class BackupFolderStore(SettingsJson settings, BackupPaths paths, 
         }, ct);
     }
 
-    private static string Normalize(string path)
+    /// <summary>The full form of a local, absolute folder path; anything else is refused with the given code.</summary>
+    internal static string Normalize(string path, string code = "backup_folder_invalid")
     {
         if (string.IsNullOrWhiteSpace(path) || !Path.IsPathFullyQualified(path.Trim()))
-            throw BusinessException.BadRequest("backup_folder_invalid", "Qovluğun tam yolunu daxil edin");
+            throw BusinessException.BadRequest(code, "Qovluğun tam yolunu daxil edin");
         var full = BackupPaths.Full(path);
-        if (BackupPaths.IsNetworkPath(full)) throw BackupErrors.NetworkPathNotAllowed("backup_folder_invalid");
+        if (BackupPaths.IsNetworkPath(full)) throw BackupErrors.NetworkPathNotAllowed(code);
         return full;
     }
 

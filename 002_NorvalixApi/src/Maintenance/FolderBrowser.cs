@@ -27,10 +27,7 @@ public static class FolderBrowser
             return new BrowseResponse(null, null, Drives(), shortcuts);
         }
 
-        if (!System.IO.Path.IsPathFullyQualified(path.Trim()))
-            throw BusinessException.BadRequest("folder_invalid", "Qovluğun tam yolunu daxil edin");
-        var full = BackupPaths.Full(path);
-        if (BackupPaths.IsNetworkPath(full)) throw BackupErrors.NetworkPathNotAllowed("folder_invalid");
+        var full = BackupFolderStore.Normalize(path, "folder_invalid");
         if (!Directory.Exists(full)) throw BusinessException.NotFound("folder_not_found", "Qovluq tapılmadı");
 
         List<BrowseEntryDto> entries;
