@@ -564,24 +564,12 @@ public sealed partial class BranchReportsController(
     }
 
     /// <summary>Every branch's latest complete snapshot time.</summary>
-    private async Task<IReadOnlyList<BranchSnapshotInfo>> SnapshotInfosAsync(
+    // BranchInfoAsync already holds each branch's newest complete snapshot (self: now, read live).
+    private static Task<IReadOnlyList<BranchSnapshotInfo>> SnapshotInfosAsync(
         IReadOnlyList<BranchSyncInfoDto> branches,
-        CancellationToken ct)
-    {
-        // Only complete snapshots count, so a snapshot still being written never sets a branch's
-        // freshness time.
-        var snapshots = await db.BranchStockSnapshots.AsNoTracking()
-            .Where(s => s.Complete)
-            .GroupBy(s => s.BranchId)
-            .Select(g => new { g.Key, TakenAt = g.Max(s => s.TakenAtUtc) })
-            .ToListAsync(ct);
-
-        // Self always reports now, since its stock is read live; a branch with no complete
-        // snapshot gets a null timestamp.
-        return branches.Select(b => new BranchSnapshotInfo(b.BranchId,
-                b.IsSelf ? time.GetUtcNow() : snapshots.FirstOrDefault(s => s.Key == b.BranchId)?.TakenAt))
-            .ToList();
-    }
+        CancellationToken ct) =>
+        Task.FromResult<IReadOnlyList<BranchSnapshotInfo>>(
+            branches.Select(b => new BranchSnapshotInfo(b.BranchId, b.LastSnapshotAtUtc)).ToList());
 
     /// <summary>Existencia por sucursal: en vivo para la sucursal propia y desde cortes completos para las demás. Sin branchId trae todas.</summary>
     private async Task<(List<BranchStockRowDto> Rows, IReadOnlyList<BranchSyncInfoDto> Branches)> StockRowsAsync(SyncActive self, string? branchId, string? search, CancellationToken ct)
