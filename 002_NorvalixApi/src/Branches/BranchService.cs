@@ -376,7 +376,7 @@ public sealed class BranchService(
             snapshot?.FetchedAtUtc,
             refreshError,
             orgKeyDto,
-            KeyMissing: me != null && !me.IsHeadOffice && me.Joined && !sameKey,
+            KeyMissing: me != null && me.IsHeadOffice && !sameKey,
             join == null ? null : new BranchJoinDto(join.Status, join.Code, join.Fingerprint, join.RequestedAtUtc, join.DecidedAtUtc),
             new BranchSyncDto(
                 syncState?.LastPushAtUtc, syncState?.LastPullAtUtc, syncState?.LastSnapshotAtUtc,

@@ -249,7 +249,7 @@ internal sealed class CatalogApplier(NorvalixDbContext db, SyncActive active, Au
             changed = true;
         }
 
-        string? sku = string.IsNullOrWhiteSpace(item.Sku) ? null : item.Sku.Trim();
+        string? sku = string.IsNullOrWhiteSpace(item.Sku) ? null : Clip(item.Sku.Trim(), 64);
         if (sku is not null)
         {
             foreach (Product other in await db.Products.Where(p => p.Id != product.Id && p.Sku == sku).ToListAsync(ct))

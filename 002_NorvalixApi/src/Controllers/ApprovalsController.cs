@@ -52,13 +52,13 @@ public sealed class ApprovalsController : ControllerBase
     [Authorize(Policy = Permissions.SettingsManage)]
     public async Task<IActionResult> PutControl(PosControlSettings input, CancellationToken ct)
     {
-        // Zero, 100 and anything outside that range are rejected; the check runs before rounding,
-        // so 99.999 passes here and is stored as 100.00.
-        if (input.DiscountPercent is <= 0 or >= 100)
+        // Zero, 100 and anything outside that range are rejected; the check runs after rounding,
+        // so 99.999, stored as 100.00, is rejected too.
+        var settings = input with { DiscountPercent = decimal.Round(input.DiscountPercent, 2) };
+        if (settings.DiscountPercent is <= 0 or >= 100)
             return ApiProblem.Create(StatusCodes.Status400BadRequest,
                 "Endirim faizi 0 ilə 100 arasında olmalıdır", code: "invalid_percent");
 
-        var settings = input with { DiscountPercent = decimal.Round(input.DiscountPercent, 2) };
         await _control.SaveAsync(settings, ct);
         // The audit entry is saved by the SaveChangesAsync call below, after the settings are
         // stored.
@@ -152,9 +152,10 @@ public sealed class ApprovalsController : ControllerBase
                 entityId: id.ToString(),
                 details: new { reason = "wrong_password", Kind = entry.Kind.ToString() });
             await _db.SaveChangesAsync(ct);
+            // No attempt count either, so the answer matches the unknown-name one above.
             return lockedNow
                 ? LockedOut(user.LockoutEndUtc!.Value, now)
-                : InvalidCredentials(_lockout.MaxFailedAttempts - user.FailedLoginCount);
+                : InvalidCredentials(null);
         }
 
         // The password alone is not enough: an inactive user, or one without the

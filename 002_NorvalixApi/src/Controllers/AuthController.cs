@@ -681,8 +681,11 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
             if (stored is not null)
             {
                 // Logout marks only this session's token revoked; other devices stay signed in.
+                // The token also expires now, so Refresh's rotation grace cannot bring it back.
                 // The cookie is deleted even if the token is unknown.
-                stored.RevokedAtUtc ??= time.GetUtcNow();
+                var now = time.GetUtcNow();
+                stored.RevokedAtUtc ??= now;
+                stored.ExpiresAtUtc = now;
                 audit.Add("auth.logout", stored.UserId);
                 await db.SaveChangesAsync(ct);
             }

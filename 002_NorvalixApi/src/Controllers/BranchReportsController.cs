@@ -619,7 +619,8 @@ public sealed partial class BranchReportsController(
         // The own branch never reads snapshots when it is requested explicitly.
         if (branchId != self.BranchId)
         {
-            var all = await snapshotRows.ToListAsync(ct);
+            // The own branch is already listed live above, so its snapshot rows are left out.
+            var all = await snapshotRows.Where(r => r.BranchId != self.BranchId).ToListAsync(ct);
             var globalIds = all.Where(r => r.ProductGlobalId.HasValue).Select(r => r.ProductGlobalId!.Value).Distinct().ToList();
             var catalog = await db.Products.AsNoTracking()
                 .Where(pr => pr.GlobalId != null && globalIds.Contains(pr.GlobalId!.Value))

@@ -317,6 +317,9 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
         // əks etdirən anlıq görüntüni korlayır — bir tranzaksiya.
         await using var tx = await db.Database.BeginTransactionAsync(ct);
 
+        // The original receipt's row is locked first, so a concurrent return of the same receipt
+        // waits here and then reads the lines' ReturnedQuantity as the other one committed it.
+        await db.Database.ExecuteSqlAsync($"SELECT 1 FROM sales WHERE id = {request.OriginalSaleId} FOR UPDATE", ct);
         // The original receipt is loaded with tracking inside the transaction, because its lines'
         // ReturnedQuantity is changed below.
         var original = await db.Sales.Include(s => s.Lines)
@@ -416,8 +419,20 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
         // A sign of -1 reverses each payment. Cash and card are paid out of the accounts, and debt
         // reduces the customer's balance.
         await PostPaymentsAsync(refund, terminal, settings, actor, sign: -1, ct);
-        await db.SaveChangesAsync(ct);
-        await tx.CommitAsync(ct);
+        try
+        {
+            await db.SaveChangesAsync(ct);
+            await tx.CommitAsync(ct);
+        }
+        catch (DbUpdateException)
+        {
+            // As for a sale: a parallel retry that already stored this Id gets that refund back.
+            await tx.RollbackAsync(ct);
+            if (!await SaleExistsAsync(request.Id))
+            {
+                throw;
+            }
+        }
         return await SaleDtoAsync(refund.Id, ct);
     }
 
@@ -449,8 +464,8 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
         if (!string.IsNullOrWhiteSpace(search))
         {
             // Receipt numbers are matched in upper case, so the search term is uppercased to match
-            // them.
-            var term = search.Trim().ToUpper();
+            // them, with the invariant culture as in the lookup by number.
+            var term = search.Trim().ToUpperInvariant();
             query = query.Where(s => s.Number.Contains(term));
         }
 

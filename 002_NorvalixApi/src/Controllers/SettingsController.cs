@@ -160,9 +160,10 @@ public sealed class SettingsController : ControllerBase
         await EnsureUniqueAsync(db.MoneyAccounts.Where(a => a.Id != id && a.Name.ToLower() == name.ToLower()), ct);
         account.Name = name; account.Type = input.Type; account.IsActive = input.IsActive;
         await SaveUniqueAsync(ct);
-        // The returned balance is the plain sum of this account's transactions, and it is sent
-        // whatever the caller's permissions are.
-        var balance = await db.MoneyTransactions.Where(t => t.AccountId == id).SumAsync(t => t.Amount, ct);
+        // The returned balance is the plain sum of this account's transactions; as in the list, it
+        // is sent only with the accounting view permission, and null otherwise.
+        decimal? balance = User.HasClaim("perm", "accounting.view")
+            ? await db.MoneyTransactions.Where(t => t.AccountId == id).SumAsync(t => t.Amount, ct) : null;
         return new MoneyAccountDto(account.Id, account.Name, account.Type, account.IsActive, balance);
     }
 

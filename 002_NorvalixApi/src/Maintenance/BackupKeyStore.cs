@@ -284,7 +284,7 @@ public sealed class BackupKeyStore(
         lock (_lock)
         {
             // Only the check is under the lock; a synchronous settings read happens outside it,
-            // and two threads racing may both read and set the same value.
+            // and a record cached meanwhile by another thread wins over the one read here.
             if (_loaded)
             {
                 return _cached;
@@ -294,8 +294,11 @@ public sealed class BackupKeyStore(
         try
         {
             var record = settings.Get<BackupKeyRecord>(SettingKey);
-            SetCache(record);
-            return record;
+            lock (_lock)
+            {
+                if (!_loaded) SetCache(record);
+                return _cached;
+            }
         }
         catch (Exception ex) when (ex is InvalidOperationException or NpgsqlException)
         {

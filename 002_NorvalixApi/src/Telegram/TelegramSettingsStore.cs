@@ -46,10 +46,11 @@ public sealed class TelegramSettingsStore
 
     /// <summary>
     /// Served from the cache after the first load without taking the lock, so two early callers may
-    /// both load; the last assignment wins.
+    /// both load; a load stores itself only while the cache is still empty, so a config set by an
+    /// update or remove-all in between wins.
     /// </summary>
     public async Task<TelegramConfig> GetAsync(CancellationToken ct) =>
-        _cache ?? (_cache = await LoadAsync(ct));
+        _cache ?? Interlocked.CompareExchange(ref _cache, await LoadAsync(ct), null) ?? _cache!;
 
     /// <summary>Applies a change under lock and writes the whole configuration back.</summary>
     public async Task<TelegramConfig> UpdateAsync(Func<TelegramConfig, TelegramConfig> change, CancellationToken ct)

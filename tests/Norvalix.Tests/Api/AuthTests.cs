@@ -225,9 +225,11 @@ public class AuthTests(AuthApp app) : IClassFixture<AuthApp>
         await Json(await account.PostAsJsonAsync("/api/auth/change-password", new { currentPassword = Password, newPassword = "Yeni-Parol-7" }));
 
         await Json(await other.PostAsync("/api/auth/refresh", null), 401);
-        await Json(await account.PostAsync("/api/auth/refresh", null));
+        var cookie = RefreshCookie(await account.PostAsync("/api/auth/refresh", null));
         await Json(await account.PostAsync("/api/auth/logout", null), 204);
         await Json(await account.PostAsync("/api/auth/refresh", null), 401);
+        // The logged-out cookie is not taken back inside the rotation grace either.
+        await Json(await Replay(cookie), 401);
         await Json(await Login(other, "parol"), 401);
     }
 

@@ -65,6 +65,11 @@ public sealed class BusinessRuleTests(BusinessRulesApp app) : IClassFixture<Busi
         Assert.Equal("return_quantity_exceeded", await Shop.Refused(() => shop.Return(shift, sale, 2, PaymentMethod.Credit)));
         Assert.Equal((3m, 4m), (await shop.Balance(customer.Id), await shop.Stock(juice.Id)));
 
+        // Tills returning the same sold piece at once: only one of them gets it back.
+        var paid = await shop.Sell(shift, juice.Id, 1, [new(PaymentMethod.Cash, 3)]);
+        var tries = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Record.ExceptionAsync(() => shop.Return(shift, paid, 1, PaymentMethod.Cash))));
+        Assert.Single(tries, e => e is null);
+
         await shop.Do<AccountingController, MoneyTransactionDto>(c => c.Create(new MoneyTransactionInput(ManualTransactionKind.CustomerPayment,
             DateOnly.FromDateTime(DateTime.Now), shop.Cash, null, 3, customer.Id, null, null), default));
         var ledger = await shop.Get($"/api/counterparties/{customer.Id}/ledger");

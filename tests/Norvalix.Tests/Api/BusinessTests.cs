@@ -245,6 +245,10 @@ public sealed class BusinessTests(BusinessApp app) : IClassFixture<BusinessApp>
 
         var card = await shop.Do<SettingsController, MoneyAccountDto>(c => c.CreateAccount(new MoneyAccountInput("Kart", MoneyAccountType.Bank, true), default));
         Assert.Equal(0m, (await shop.Get("/api/accounts")).EnumerateArray().Single(a => a.GetProperty("id").GetGuid() == card.Id).GetProperty("balance").GetDecimal());
+        // Saving an account shows its balance only to a user who may see the accounts' balances.
+        var noBalances = new ClaimsPrincipal(new ClaimsIdentity(shop.User.Claims.Where(c => c.Value != "accounting.view"), "Bearer"));
+        Assert.Null((await app.Call<SettingsController, MoneyAccountDto>(noBalances, c =>
+            c.UpdateAccount(card.Id, new MoneyAccountInput("Kart", MoneyAccountType.Bank, true), default))).Balance);
         var ads = await shop.Do<SettingsController, ExpenseCategoryDto>(c => c.CreateExpenseCategory(new ExpenseCategoryInput("Reklam", true), default));
         await shop.Do<SettingsController, ExpenseCategoryDto>(c => c.UpdateExpenseCategory(ads.Id, new ExpenseCategoryInput("Reklam və marketinq", false), default));
         Assert.Contains((await shop.Get("/api/expense-categories")).EnumerateArray(), c => c.GetProperty("name").GetString() == "Reklam və marketinq");

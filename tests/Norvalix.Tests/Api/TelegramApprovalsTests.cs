@@ -99,7 +99,9 @@ public sealed class TelegramApprovalsTests(TelegramApprovalsApp app) : IClassFix
 
         var wrong = await Act<ApprovalsController>(cashier, c => c.ApproveWithPassword(id, new("admin", "yanlış-parol"), default));
         Assert.Equal("400 invalid_credentials", wrong.Outcome);
-        Assert.True(((ProblemDetails)wrong.Value!).Extensions.ContainsKey("attemptsLeft"));
+        // A wrong password answers as an unknown name does, so the names can't be told apart.
+        var unknown = await Act<ApprovalsController>(cashier, c => c.ApproveWithPassword(id, new("yoxdur", "yanlış-parol"), default));
+        Assert.Equal(((ProblemDetails)unknown.Value!).Extensions.Keys, ((ProblemDetails)wrong.Value!).Extensions.Keys);
         var approved = await Act<ApprovalsController>(cashier, c => c.ApproveWithPassword(id, new("admin", NorvalixApp.AdminPassword), default));
         Assert.Equal("200", approved.Outcome);
         var dto = (ApprovalDto)approved.Value!;
