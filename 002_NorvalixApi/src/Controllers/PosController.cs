@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using Norvalix.Api.Business;
 using Norvalix.Api.Contracts;
 using Norvalix.Api.Data;
@@ -277,23 +278,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
                 l.ProductId, terminal.WarehouseId, -l.Quantity, l.UnitCost))],
             products, MovementSource.Sale, sale.Id, sale.Number, now, allowNegative: settings.AllowNegativeStock, ct);
         await PostPaymentsAsync(sale, terminal, settings, actor, sign: 1, ct);
-        try
-        {
-            await db.SaveChangesAsync(ct);
-            await tx.CommitAsync(ct);
-        }
-        catch (DbUpdateException)
-        {
-            // Eyni Id ilə paralel retry çeki artıq yaratmışsa, onu qaytar.
-            await tx.RollbackAsync(ct);
-            // The change tracker is cleared before the existence check, so the failed entities are
-            // not sent again. If another request has already committed a receipt with this Id,
-            // that receipt is returned. Otherwise the original error is rethrown.
-            if (!await SaleExistsAsync(request.Id))
-            {
-                throw;
-            }
-        }
+        await SaveReceiptAsync(tx, request.Id, ct);
         // This reloads by sale.Id, which equals request.Id. After a duplicate conflict it
         // therefore returns the receipt that the other request stored.
         return await SaleDtoAsync(sale.Id, ct);
@@ -419,20 +404,8 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
         // A sign of -1 reverses each payment. Cash and card are paid out of the accounts, and debt
         // reduces the customer's balance.
         await PostPaymentsAsync(refund, terminal, settings, actor, sign: -1, ct);
-        try
-        {
-            await db.SaveChangesAsync(ct);
-            await tx.CommitAsync(ct);
-        }
-        catch (DbUpdateException)
-        {
-            // As for a sale: a parallel retry that already stored this Id gets that refund back.
-            await tx.RollbackAsync(ct);
-            if (!await SaleExistsAsync(request.Id))
-            {
-                throw;
-            }
-        }
+        // As for a sale, a parallel retry that already stored this Id gets that refund back.
+        await SaveReceiptAsync(tx, request.Id, ct);
         return await SaleDtoAsync(refund.Id, ct);
     }
 
@@ -555,6 +528,28 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
         ?? await db.MoneyAccounts.Where(a => a.IsActive && a.Type == MoneyAccountType.Bank)
             .OrderBy(a => a.Name).Select(a => (Guid?)a.Id).FirstOrDefaultAsync(ct)
         ?? terminal.CashAccountId;
+
+    /// <summary>Saves and commits a sale or a refund with the given Id.</summary>
+    private async Task SaveReceiptAsync(IDbContextTransaction tx, Guid id, CancellationToken ct)
+    {
+        try
+        {
+            await db.SaveChangesAsync(ct);
+            await tx.CommitAsync(ct);
+        }
+        catch (DbUpdateException)
+        {
+            // Eyni Id ilə paralel retry çeki artıq yaratmışsa, onu qaytar.
+            await tx.RollbackAsync(ct);
+            // The change tracker is cleared before the existence check, so the failed entities are
+            // not sent again. If another request has already committed a receipt with this Id,
+            // the caller returns that receipt. Otherwise the original error is rethrown.
+            if (!await SaleExistsAsync(id))
+            {
+                throw;
+            }
+        }
+    }
 
     private async Task<bool> SaleExistsAsync(Guid id)
     {
