@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Norvalix.Api.Auth;
 using Norvalix.Api.Business;
 using Norvalix.Api.Data;
 using Norvalix.Api.Licensing;
@@ -83,14 +84,9 @@ public static class ResetPasswordCommand
         await db.SaveChangesAsync();
 
         // The bulk update and delete run straight against the database, after the save, so old
-        // sessions and devices end only once the new hash is stored. Live tokens also expire now,
-        // so the refresh grace for rotated tokens cannot bring one back.
-        var now = time.GetUtcNow();
-        await db.RefreshTokens
-            .Where(t => t.UserId == user.Id && t.ExpiresAtUtc > now)
-            .ExecuteUpdateAsync(s => s.SetProperty(t => t.RevokedAtUtc, t => t.RevokedAtUtc ?? now)
-                .SetProperty(t => t.ExpiresAtUtc, now));
-        await db.TrustedDevices.Where(d => d.UserId == user.Id).ExecuteDeleteAsync();
+        // sessions and devices end only once the new hash is stored.
+        await scope.ServiceProvider.GetRequiredService<AuthSessionService>().RevokeAllAsync(user.Id, CancellationToken.None);
+        await scope.ServiceProvider.GetRequiredService<TrustedDeviceService>().RevokeAllAsync(user.Id, CancellationToken.None);
 
         Console.WriteLine("İstifadəçi: " + user.UserName);
         // The password is printed only after the save succeeds, so a shown password is always the
