@@ -285,12 +285,7 @@ public sealed partial class BranchReportsController(
     /// <summary>
     /// Throws when there is no active sync setup or when this installation is not the head office.
     /// </summary>
-    private SyncActive RequireHeadOffice()
-    {
-        var self = identity.Active;
-        if (self is null || !self.IsHeadOffice) throw BranchErrors.NotHeadOffice();
-        return self;
-    }
+    private SyncActive RequireHeadOffice() => identity.ActiveHeadOffice ?? throw BranchErrors.NotHeadOffice();
 
     /// <summary>
     /// The org's branches from the cached identity, plus senders missing from it, with the last
@@ -498,37 +493,19 @@ public sealed partial class BranchReportsController(
                 .Where(s => s.ClosedAtUtc != null && s.ClosedAtUtc >= period.StartUtc && s.ClosedAtUtc < period.EndUtc)
                 .ToListAsync(ct);
 
-            // Sales and payments are loaded in two queries for all shift ids at once, then grouped
-            // in memory per shift, instead of one query per shift.
-            var shiftIds = localShifts.Select(s => s.Id).ToList();
-            var localSales = await db.Sales.AsNoTracking()
-                .Where(s => shiftIds.Contains(s.ShiftId))
-                .Select(s => new { s.ShiftId, s.Type, s.Total, s.DiscountTotal })
-                .ToListAsync(ct);
-            var localPayments = await db.SalePayments.AsNoTracking()
-                .Join(db.Sales.Where(s => shiftIds.Contains(s.ShiftId)), p => p.SaleId, s => s.Id, (p, s) => new { s.ShiftId, s.Type, p.Method, p.Amount })
-                .ToListAsync(ct);
-
+            // The totals are the POS shift summaries: two queries for all shifts at once, refunds
+            // subtracted, as in the shift totals a branch sends.
+            var summaries = await PosController.SummariesAsync(db, localShifts, ct);
             foreach (var shift in localShifts)
             {
-                var own = localSales.Where(s => s.ShiftId == shift.Id).ToList();
-                var ownPayments = localPayments.Where(p => p.ShiftId == shift.Id).ToList();
-                // Refunds are stored with positive totals and subtracted here, so net = sales -
-                // returns; e.g. sales 500 and returns 80 give a net of 420.
-                var sales = own.Where(s => s.Type == SaleType.Sale).Sum(s => s.Total);
-                var returns = own.Where(s => s.Type == SaleType.Return).Sum(s => s.Total);
-
+                var s = summaries[shift.Id];
                 // ClosedAtUtc is non-null here because the query kept only closed shifts.
                 localRows.Add(new BranchShiftRow(
                     headOffice.BranchId, shift.Id, shift.Number,
                     shift.Terminal?.Code, shift.Terminal?.Name, shift.OpenedAtUtc, shift.ClosedAtUtc!.Value, shift.ClosedByName,
-                    own.Count(s => s.Type == SaleType.Sale), own.Count(s => s.Type == SaleType.Return),
-                    sales, returns, own.Where(s => s.Type == SaleType.Sale).Sum(s => s.DiscountTotal),
-                    Sum(PaymentMethod.Cash), Sum(PaymentMethod.Card), Sum(PaymentMethod.Credit),
-                    sales - returns, shift.ExpectedCash, shift.ClosingCash, Difference(shift.ClosingCash, shift.ExpectedCash)));
-
-                // Refund payments count negatively, as in the shift totals a branch sends.
-                decimal Sum(PaymentMethod method) => ownPayments.Where(p => p.Method == method).Sum(p => Signed(p.Type, p.Amount));
+                    s.SalesCount, s.ReturnsCount, s.SalesTotal, s.ReturnsTotal, s.DiscountTotal,
+                    s.CashTotal, s.CardTotal, s.CreditTotal,
+                    s.NetTotal, shift.ExpectedCash, shift.ClosingCash, Difference(shift.ClosingCash, shift.ExpectedCash)));
             }
         }
 

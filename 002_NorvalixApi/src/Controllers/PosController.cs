@@ -97,7 +97,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
         // The expected cash is computed before the shift is stamped as closed and is stored on the
         // shift. Later summaries of this shift then compare against this frozen figure, even if
         // sales are added to the shift afterwards.
-        var summary = (await SummariesAsync([shift], ct))[shift.Id];
+        var summary = (await SummariesAsync(db, [shift], ct))[shift.Id];
         var actor = Actor.From(User);
         shift.ClosedAtUtc = time.GetUtcNow();
         shift.ClosedById = actor.Id;
@@ -128,7 +128,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
         var total = await query.CountAsync(ct);
         var shifts = await query.OrderByDescending(s => s.OpenedAtUtc).Skip((p - 1) * size)
             .Take(size).ToListAsync(ct);
-        var summaries = await SummariesAsync(shifts, ct);
+        var summaries = await SummariesAsync(db, shifts, ct);
         return new Paged<ShiftDto>([.. shifts.Select(s => ToShiftDto(s, summaries[s.Id]))], total, p, size);
     }
 
@@ -579,7 +579,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
 
     private async Task<ShiftDto> ShiftDtoAsync(Shift shift, CancellationToken ct)
     {
-        var summary = (await SummariesAsync([shift], ct))[shift.Id];
+        var summary = (await SummariesAsync(db, [shift], ct))[shift.Id];
         return ToShiftDto(shift, summary);
     }
 
@@ -593,8 +593,8 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
     /// Two queries cover every shift in the batch, and the data is grouped in memory. A shift with
     /// no sales gets zero totals and an expected cash equal to its opening cash.
     /// </summary>
-    internal async Task<Dictionary<Guid, ShiftSummary>> SummariesAsync(
-        IReadOnlyList<Shift> shifts, CancellationToken ct)
+    internal static async Task<Dictionary<Guid, ShiftSummary>> SummariesAsync(
+        NorvalixDbContext db, IReadOnlyList<Shift> shifts, CancellationToken ct)
     {
         var ids = shifts.Select(s => s.Id).ToList();
         var sales = await db.Sales.AsNoTracking().Where(s => ids.Contains(s.ShiftId))
