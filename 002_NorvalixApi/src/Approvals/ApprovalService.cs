@@ -66,21 +66,13 @@ public sealed class ApprovalService(
         Guid? decidedByUserId, string? decidedByUserName, CancellationToken ct, object? reason = null)
     {
         if (!_entries.TryGetValue(id, out var entry)) return new(DecisionOutcome.NotFound, null);
-        var now = time.GetUtcNow();
-        bool expired, decided = false;
-        lock (entry.Gate)
+        var decided = await ResolveAsync(entry, now =>
         {
-            expired = Expire(entry, now);
-            if (entry.Status == ApprovalStatus.Pending)
-            {
-                entry.Status = approved ? ApprovalStatus.Approved : ApprovalStatus.Rejected;
-                entry.DecidedBy = decidedByName;
-                entry.DecidedVia = via;
-                entry.DecidedAtUtc = now;
-                decided = true;
-            }
-        }
-        if (expired) await ExpiredAsync(entry, ct);
+            entry.Status = approved ? ApprovalStatus.Approved : ApprovalStatus.Rejected;
+            entry.DecidedBy = decidedByName;
+            entry.DecidedVia = via;
+            entry.DecidedAtUtc = now;
+        }, ct);
         if (!decided) return new(DecisionOutcome.NotPending, entry);
 
         // A Telegram decision has no signed-in user, so the name is marked as coming from Telegram.
@@ -94,19 +86,11 @@ public sealed class ApprovalService(
     public async Task<ApprovalEntry?> CancelAsync(Guid id, Actor actor, CancellationToken ct)
     {
         if (!_entries.TryGetValue(id, out var entry)) return null;
-        var now = time.GetUtcNow();
-        bool expired, cancelled = false;
-        lock (entry.Gate)
+        var cancelled = await ResolveAsync(entry, now =>
         {
-            expired = Expire(entry, now);
-            if (entry.Status == ApprovalStatus.Pending)
-            {
-                entry.Status = ApprovalStatus.Cancelled;
-                entry.DecidedAtUtc = now;
-                cancelled = true;
-            }
-        }
-        if (expired) await ExpiredAsync(entry, ct);
+            entry.Status = ApprovalStatus.Cancelled;
+            entry.DecidedAtUtc = now;
+        }, ct);
         if (cancelled)
         {
             await AuditAsync("approval.cancelled", actor.Id, actor.Name, entry, null, ct);
@@ -157,6 +141,27 @@ public sealed class ApprovalService(
             if (expired) await ExpiredAsync(entry, ct);
             else if (entry.ExpiresAtUtc + Retention <= now) _entries.TryRemove(entry.Id, out _);
         }
+    }
+
+    /// <summary>
+    /// Under the entry's gate, expires it when overdue and otherwise applies the change while it is
+    /// still pending. True when the change was applied.
+    /// </summary>
+    private async Task<bool> ResolveAsync(ApprovalEntry entry, Action<DateTimeOffset> change, CancellationToken ct)
+    {
+        var now = time.GetUtcNow();
+        bool expired, changed = false;
+        lock (entry.Gate)
+        {
+            expired = Expire(entry, now);
+            if (entry.Status == ApprovalStatus.Pending)
+            {
+                change(now);
+                changed = true;
+            }
+        }
+        if (expired) await ExpiredAsync(entry, ct);
+        return changed;
     }
 
     /// <summary>Caller holds the gate. True when this call moved the entry to Expired.</summary>

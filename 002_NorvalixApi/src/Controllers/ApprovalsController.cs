@@ -129,7 +129,7 @@ public sealed class ApprovalsController : ControllerBase
             await _db.SaveChangesAsync(ct);
             // The response is the same as for a wrong password, with no attempt count, so the
             // caller cannot tell whether the name exists.
-            return InvalidCredentials(null);
+            return InvalidCredentials();
         }
 
         // A locked account is refused before the password is checked, so a correct password cannot
@@ -155,7 +155,7 @@ public sealed class ApprovalsController : ControllerBase
             // No attempt count either, so the answer matches the unknown-name one above.
             return lockedNow
                 ? LockedOut(user.LockoutEndUtc!.Value, now)
-                : InvalidCredentials(null);
+                : InvalidCredentials();
         }
 
         // The password alone is not enough: an inactive user, or one without the
@@ -225,11 +225,10 @@ public sealed class ApprovalsController : ControllerBase
         code: "approval_not_pending",
         extra: new Dictionary<string, object?> { ["approval"] = entry.ToDto() });
 
-    private static ObjectResult InvalidCredentials(int? attemptsLeft) => ApiProblem.Create(
+    private static ObjectResult InvalidCredentials() => ApiProblem.Create(
         StatusCodes.Status400BadRequest,
         "İstifadəçi adı və ya parol yanlışdır",
-        code: "invalid_credentials",
-        extra: attemptsLeft is null ? null : new Dictionary<string, object?> { ["attemptsLeft"] = attemptsLeft.Value });
+        code: "invalid_credentials");
 
     private static ObjectResult LockedOut(DateTimeOffset lockoutEnd, DateTimeOffset now)
     {

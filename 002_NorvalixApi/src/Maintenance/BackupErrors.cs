@@ -6,7 +6,7 @@ namespace Norvalix.Api.Maintenance;
 public static class BackupErrors
 {
     public static BusinessException DisabledError() =>
-        new(409, "backup_disabled", "Ehtiyat nüsxə söndürülüb");
+        new(409, BackupService.DisabledCode, "Ehtiyat nüsxə söndürülüb");
 
     public static BusinessException Weak() =>
         BusinessException.BadRequest("backup_password_weak", "Nüsxə parolu çox zəifdir");
