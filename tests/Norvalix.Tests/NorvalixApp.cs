@@ -37,19 +37,27 @@ public class NorvalixApp(string database) : WebApplicationFactory<Program>
         builder.UseSetting("Norvalix:Backup:DataDirectory", Path.Combine(Path.GetTempPath(), "norvalix-tests", database));
     }
 
-    /// <summary>Creates the first admin through api/setup and signs in with the e-mailed code.</summary>
-    public async Task<(HttpClient Client, ClaimsPrincipal User)> AdminAsync()
+    private Task<(HttpClient Client, ClaimsPrincipal User)>? admin;
+
+    /// <summary>The first admin, made once for the app through api/setup and signed in with the e-mailed code.</summary>
+    public Task<(HttpClient Client, ClaimsPrincipal User)> AdminAsync() => admin ??= CreateAdminAsync();
+
+    private async Task<(HttpClient Client, ClaimsPrincipal User)> CreateAdminAsync()
     {
         var client = CreateClient();
         var started = await Json(await client.PostAsJsonAsync("/api/setup/admin",
             new { fullName = "Baş Admin", userName = "admin", password = AdminPassword, email = "admin@example.com", phone = "+994501234567" }));
         var login = await Json(await client.PostAsJsonAsync("/api/auth/otp/verify",
             new { challengeId = started.GetProperty("challengeId").GetGuid(), code = started.GetProperty("debugCode").GetString() }));
-        var token = login.GetProperty("accessToken").GetString()!;
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        var claims = new JsonWebTokenHandler().ReadJsonWebToken(token).Claims;
+        Bearer(client, login);
+        var claims = new JsonWebTokenHandler().ReadJsonWebToken(login.GetProperty("accessToken").GetString()!).Claims;
         return (client, new ClaimsPrincipal(new ClaimsIdentity(claims, "Bearer", "name", "role")));
     }
+
+    /// <summary>Puts the access token of a sign-in answer into the client's header.</summary>
+    public static void Bearer(HttpClient client, JsonElement login) =>
+        client.DefaultRequestHeaders.Authorization =
+            new AuthenticationHeaderValue("Bearer", login.GetProperty("accessToken").GetString());
 
     /// <summary>
     /// A controller from the program's container, for writes behind the licence gate: the action
@@ -75,18 +83,34 @@ public class NorvalixApp(string database) : WebApplicationFactory<Program>
         return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement.Clone();
     }
 
-    /// <summary>Starts a stand-in from stubs/ on 127.0.0.1; dispose the process to stop it.</summary>
-    public static Process StartStub(string script, int port, params string[] args)
+    /// <summary>The code of a problem response after checking its status.</summary>
+    public static async Task<string?> Code(HttpResponseMessage response, int status) =>
+        (await Json(response, status)).GetProperty("code").GetString();
+
+    /// <summary>Starts a stand-in from stubs/ on 127.0.0.1; dispose it to stop it.</summary>
+    public static Stub StartStub(string script, int port, params string[] args)
     {
         var root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile())!, "..", ".."));
         var process = Process.Start(new ProcessStartInfo("python3",
             [Path.Combine(root, "stubs", script), "--port", port.ToString(), .. args]) { RedirectStandardOutput = true })!;
+        process.BeginOutputReadLine();
         for (var i = 0; i < 50; i++)
         {
-            try { using var tcp = new System.Net.Sockets.TcpClient("127.0.0.1", port); return process; }
+            try { using var tcp = new System.Net.Sockets.TcpClient("127.0.0.1", port); return new Stub(process); }
             catch (System.Net.Sockets.SocketException) { Thread.Sleep(100); }
         }
         throw new InvalidOperationException($"{script} did not start");
+    }
+
+    /// <summary>A running stand-in; disposing it stops the process and waits until its port is free.</summary>
+    public sealed class Stub(Process process) : IDisposable
+    {
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+            process.Dispose();
+        }
     }
 
     static string SourceFile([System.Runtime.CompilerServices.CallerFilePath] string path = "") => path;

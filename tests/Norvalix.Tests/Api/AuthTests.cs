@@ -1,6 +1,4 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
@@ -22,14 +20,10 @@ namespace Norvalix.Tests.Api;
 public abstract class AuthCoreApp(string database) : NorvalixApp(database)
 {
     public const string Password = "Kassa-Parol-1";
-    private Task<(HttpClient Client, ClaimsPrincipal User)>? admin;
-
-    public Task<(HttpClient Client, ClaimsPrincipal User)> Admin => admin ??= AdminAsync();
-
     /// <summary>An active user made by the admin through api/users.</summary>
     public async Task<Guid> UserAsync(string userName, string role = "cashier", string? email = null)
     {
-        var (_, user) = await Admin;
+        var (_, user) = await AdminAsync();
         return Body(await Call<UsersController, IActionResult>(user, c => c.Create(
             new CreateUserRequest("Test " + userName, userName, Password, [role], email, "+994501112233"), default)), 201)
             .GetProperty("id").GetGuid();
@@ -37,7 +31,7 @@ public abstract class AuthCoreApp(string database) : NorvalixApp(database)
 
     /// <summary>A users/roles action run by the admin (writes there sit behind the licence gate).</summary>
     public async Task<IActionResult> Users(Func<UsersController, Task<IActionResult>> action) =>
-        await Call<UsersController, IActionResult>((await Admin).User, action);
+        await Call<UsersController, IActionResult>((await AdminAsync()).User, action);
 
     public static Task<HttpResponseMessage> Login(HttpClient client, string userName, string password = Password) =>
         client.PostAsJsonAsync("/api/auth/login", new { userName, password });
@@ -49,10 +43,6 @@ public abstract class AuthCoreApp(string database) : NorvalixApp(database)
         Bearer(client, await Json(await Login(client, userName, password)));
         return client;
     }
-
-    public static void Bearer(HttpClient client, JsonElement login) =>
-        client.DefaultRequestHeaders.Authorization =
-            new AuthenticationHeaderValue("Bearer", login.GetProperty("accessToken").GetString());
 
     /// <summary>A controller result as the JSON the client would read, after checking its status.</summary>
     public static JsonElement Body(IActionResult result, int status = 200)
@@ -82,7 +72,7 @@ public class AuthTests(AuthApp app) : IClassFixture<AuthApp>
         Assert.Equal("locked_out", Code(await Json(await Login(client, "kilid", "Sehv-parol"), 423)));
         Assert.Equal("locked_out", Code(await Json(await Login(client, "kilid"), 423)));
 
-        var (adminClient, _) = await app.Admin;
+        var (adminClient, _) = await app.AdminAsync();
         var listed = (await Json(await adminClient.GetAsync("/api/users"))).EnumerateArray().Single(u => u.GetProperty("id").GetGuid() == id);
         Assert.True(listed.GetProperty("isLockedOut").GetBoolean());
         var reset = Body(await app.Users(c => c.ResetPassword(id, new ResetPasswordRequest("Muveqqeti-1"), default)));
@@ -103,7 +93,7 @@ public class AuthTests(AuthApp app) : IClassFixture<AuthApp>
     [Fact]
     public async Task Admin_on_a_new_browser_confirms_an_emailed_code_and_the_browser_is_then_trusted()
     {
-        await app.Admin;
+        await app.AdminAsync();
         var browser = app.CreateClient();
         var challenge = await Json(await Login(browser, "admin", AdminPassword));
         Assert.Equal(("otp", "newDevice"), (challenge.GetProperty("status").GetString(), challenge.GetProperty("purpose").GetString()));
@@ -250,7 +240,7 @@ public class UsersTests(UsersApp app) : IClassFixture<UsersApp>
     [Fact]
     public async Task Registration_waits_for_approval_and_a_rejected_one_is_gone()
     {
-        var (adminClient, _) = await app.Admin;
+        var (adminClient, _) = await app.AdminAsync();
         var anonymous = app.CreateClient();
         Assert.Equal("pending", (await Json(await anonymous.PostAsJsonAsync("/api/auth/register",
             new { fullName = "Yeni İşçi", userName = "yeni", password = Password, phone = "+994551234567" }), 201)).GetProperty("status").GetString());
@@ -275,7 +265,7 @@ public class UsersTests(UsersApp app) : IClassFixture<UsersApp>
     [Fact]
     public async Task Admin_edits_users_but_cannot_drop_themselves_or_the_last_admin()
     {
-        var (_, admin) = await app.Admin;
+        var (_, admin) = await app.AdminAsync();
         var adminId = admin.FindFirst("sub")!.Value;
         var id = await app.UserAsync("isci");
         var session = app.CreateClient();
@@ -300,7 +290,7 @@ public class UsersTests(UsersApp app) : IClassFixture<UsersApp>
     [Fact]
     public async Task Forgot_password_request_shows_to_the_admin_until_dismissed()
     {
-        var (adminClient, _) = await app.Admin;
+        var (adminClient, _) = await app.AdminAsync();
         var id = await app.UserAsync("xahis");
         await Json(await app.CreateClient().PostAsJsonAsync("/api/auth/forgot-password", new { userName = "xahis" }), 202);
         await Json(await app.CreateClient().PostAsJsonAsync("/api/auth/forgot-password", new { userName = "hec-kim" }), 202);
@@ -314,7 +304,7 @@ public class UsersTests(UsersApp app) : IClassFixture<UsersApp>
     [Fact]
     public async Task Role_permissions_are_replaced_except_the_admin_role_and_reach_the_next_sign_in()
     {
-        var (adminClient, _) = await app.Admin;
+        var (adminClient, _) = await app.AdminAsync();
         var roles = (await Json(await adminClient.GetAsync("/api/roles"))).EnumerateArray()
             .ToDictionary(r => r.GetProperty("code").GetString()!, r => r.GetProperty("permissions").GetArrayLength());
         Assert.Equal(Norvalix.Core.Security.Permissions.All.Count, roles["admin"]);

@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
@@ -38,14 +37,9 @@ public class BackupApp(string database) : NorvalixApp(database)
         var (client, _) = await AdminAsync();
         Assert.Equal("backup_password_required", await Code(await client.GetAsync("/api/backup"), 403));
         await Json(await client.PostAsJsonAsync("/api/backup/password", new { newPassword = BackupPassword }));
-        var refreshed = await Json(await client.PostAsync("/api/auth/refresh", null));
-        client.DefaultRequestHeaders.Authorization =
-            new AuthenticationHeaderValue("Bearer", refreshed.GetProperty("accessToken").GetString());
+        Bearer(client, await Json(await client.PostAsync("/api/auth/refresh", null)));
         return client;
     }
-
-    public static async Task<string?> Code(HttpResponseMessage response, int status) =>
-        (await Json(response, status)).GetProperty("code").GetString();
 
     /// <summary>A fresh encrypted backup made through api/backup/run; returns its file.</summary>
     public static async Task<string> RunBackupAsync(HttpClient admin)
@@ -118,16 +112,9 @@ public class BackupTests(BackupFlowApp app) : IClassFixture<BackupFlowApp>
 
         using var server = NorvalixApp.StartStub("license_server.py", NorvalixApp.LicenseServerPort,
             "--mailbox", Path.Combine(app.Root, "mail"));
-        try
-        {
-            Assert.Equal("backup_recovery_unavailable", await BackupApp.Code(await Recovery(), 503));
-            Assert.Equal("none", (await NorvalixApp.Json(await admin.PostAsJsonAsync("/api/restore/recovery/state", new { path })))
-                .GetProperty("status").GetString());
-        }
-        finally
-        {
-            server.Kill();
-        }
+        Assert.Equal("backup_recovery_unavailable", await BackupApp.Code(await Recovery(), 503));
+        Assert.Equal("none", (await NorvalixApp.Json(await admin.PostAsJsonAsync("/api/restore/recovery/state", new { path })))
+            .GetProperty("status").GetString());
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Norvalix.Api.Branches;
 using Norvalix.Api.Business;
@@ -10,13 +9,7 @@ using Xunit;
 
 namespace Norvalix.Tests.Api;
 
-public sealed class BranchesApp() : NorvalixApp("norvalix_test_branches")
-{
-    private Task<(HttpClient, System.Security.Claims.ClaimsPrincipal)>? _admin;
-
-    /// <summary>The one admin of this app, made on first use.</summary>
-    public Task<(HttpClient Client, System.Security.Claims.ClaimsPrincipal User)> Admin() => _admin ??= AdminAsync();
-}
+public sealed class BranchesApp() : NorvalixApp("norvalix_test_branches");
 
 /// <summary>
 /// Branches without a licence: no licence key, so no sync identity; the relay (the licence-server
@@ -27,7 +20,7 @@ public class BranchesTests(BranchesApp app) : IClassFixture<BranchesApp>
     [Fact]
     public async Task Branch_admin_without_a_licence_shows_noKey_and_refuses_with_the_mapped_codes()
     {
-        var (client, user) = await app.Admin();
+        var (client, user) = await app.AdminAsync();
 
         // Status names the reason; a refresh makes no relay call, so it carries no refresh error.
         var status = await NorvalixApp.Json(await client.GetAsync("/api/branches/status?refresh=true"));
@@ -70,20 +63,16 @@ public class BranchesTests(BranchesApp app) : IClassFixture<BranchesApp>
 
         var dir = Directory.CreateTempSubdirectory("norvalix-branches").FullName;
         using var stub = NorvalixApp.StartStub("license_server.py", NorvalixApp.LicenseServerPort, "--mailbox", dir);
-        try
-        {
-            // The stand-in's refusal passes through with its status and reason.
-            var denied = await Assert.ThrowsAsync<BusinessException>(() => relay.MeAsync(auth, default));
-            Assert.Equal((403, "sync_not_allowed"), (denied.Status, denied.Code));
-            Assert.Equal("no_subscription", denied.Extra!["reason"]);
-        }
-        finally { stub.Kill(); }
+        // The stand-in's refusal passes through with its status and reason.
+        var denied = await Assert.ThrowsAsync<BusinessException>(() => relay.MeAsync(auth, default));
+        Assert.Equal((403, "sync_not_allowed"), (denied.Status, denied.Code));
+        Assert.Equal("no_subscription", denied.Extra!["reason"]);
     }
 
     [Fact]
     public async Task Branch_transfers_without_a_joined_branch_are_empty_and_refused()
     {
-        var (client, user) = await app.Admin();
+        var (client, user) = await app.AdminAsync();
 
         Assert.Equal(0, (await NorvalixApp.Json(await client.GetAsync("/api/branch-transfers/targets"))).GetArrayLength());
         var list = await NorvalixApp.Json(await client.GetAsync("/api/branch-transfers?page=2&pageSize=10"));
@@ -109,7 +98,7 @@ public class BranchesTests(BranchesApp app) : IClassFixture<BranchesApp>
     [Fact]
     public async Task Branch_reports_list_no_branches_and_refuse_the_rest_outside_a_head_office()
     {
-        var (client, _) = await app.Admin();
+        var (client, _) = await app.AdminAsync();
 
         var list = await NorvalixApp.Json(await client.GetAsync("/api/reports/branches"));
         Assert.Equal(0, list.GetProperty("branches").GetArrayLength());

@@ -1,8 +1,6 @@
 using System.Net;
-using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Mvc;
 using Norvalix.Api.Business;
 using Norvalix.Api.Contracts;
@@ -36,11 +34,6 @@ public sealed class BusinessApp() : BusinessAppBase("norvalix_test_business") { 
 /// <summary>The admin with the seeded warehouse, terminal K01 and the two money accounts; writes go through Call.</summary>
 public sealed record Shop(BusinessAppBase App, HttpClient Client, ClaimsPrincipal User, Guid Warehouse, Guid Terminal, Guid Cash, Guid Bank)
 {
-    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web)
-    {
-        Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
-    };
-
     public Task<T> Do<TController, T>(Func<TController, Task<T>> action) where TController : ControllerBase =>
         App.Call(User, action);
 
@@ -97,8 +90,8 @@ public sealed record Shop(BusinessAppBase App, HttpClient Client, ClaimsPrincipa
 
     public async Task SetNegativeStock(bool allowed)
     {
-        var company = (await Client.GetFromJsonAsync<CompanySettingsDto>("/api/settings/company", Web))!;
-        await Do<SettingsController, CompanySettingsDto>(c => c.PutCompany(company with { AllowNegativeStock = allowed }, default));
+        await Do<SettingsController, CompanySettingsDto>(async c =>
+            await c.PutCompany((await c.GetCompany(default)) with { AllowNegativeStock = allowed }, default));
     }
 }
 

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Norvalix.Api.Licensing;
 using Xunit;
+using static Norvalix.Tests.NorvalixApp;
 
 namespace Norvalix.Tests.Api;
 
@@ -14,18 +15,12 @@ namespace Norvalix.Tests.Api;
 public sealed class LicenseApp() : NorvalixApp("norvalix_test_license")
 {
     public const int ServerPort = 5191;
-    Task<HttpClient>? _admin;
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         base.ConfigureWebHost(builder);
         builder.UseSetting("Norvalix:LicenseServerUrl", $"http://127.0.0.1:{ServerPort}");
     }
-
-    /// <summary>The first admin's client, made once for the class.</summary>
-    public Task<HttpClient> Admin() => _admin ??= AdminClientAsync();
-
-    async Task<HttpClient> AdminClientAsync() => (await AdminAsync()).Client;
 }
 
 public sealed class LicenseApiTests(LicenseApp app) : IClassFixture<LicenseApp>
@@ -33,7 +28,7 @@ public sealed class LicenseApiTests(LicenseApp app) : IClassFixture<LicenseApp>
     [Fact]
     public async Task Status_trial_activate_and_check_pass_on_the_servers_refusals_and_store_nothing()
     {
-        var client = await app.Admin();
+        var (client, _) = await app.AdminAsync();
         var status = await NorvalixApp.Json(await client.GetAsync("/api/license/status"));
         Assert.Equal("unlicensed", status.GetProperty("status").GetString());
         Assert.False(status.GetProperty("isWriteAllowed").GetBoolean());
@@ -44,21 +39,14 @@ public sealed class LicenseApiTests(LicenseApp app) : IClassFixture<LicenseApp>
         // Server down: the trial answers "unreachable", not a server error.
         Assert.Equal("license_server_unreachable", await Code(await client.PostAsync("/api/license/trial", null), 503));
 
-        var server = NorvalixApp.StartStub("license_server.py", LicenseApp.ServerPort,
-            "--mailbox", Path.Combine(Path.GetTempPath(), "norvalix-tests", "license-mail"));
-        try
+        using (NorvalixApp.StartStub("license_server.py", LicenseApp.ServerPort,
+            "--mailbox", Path.Combine(Path.GetTempPath(), "norvalix-tests", "license-mail")))
         {
             Assert.Equal("trial_used", await Code(await client.PostAsync("/api/license/trial", null), 409));
             // A key typed in lower case with spaces still goes online as a key.
             Assert.Equal("license_key_not_found", await Code(await client.PostAsJsonAsync("/api/license/activate",
                 new { licenseText = "wp-481d 7k2m-9qxz" }), 404));
             Assert.Equal("license_no_key", await Code(await client.PostAsync("/api/license/check", null), 400));
-        }
-        finally
-        {
-            server.Kill();
-            server.WaitForExit();
-            server.Dispose();
         }
 
         var after = await NorvalixApp.Json(await client.GetAsync("/api/license/status"));
@@ -71,7 +59,7 @@ public sealed class LicenseApiTests(LicenseApp app) : IClassFixture<LicenseApp>
     public async Task Activate_refuses_short_non_keys_and_unsigned_licence_texts_without_asking_the_server()
     {
         // The server is down here: any of these sent online would answer 503.
-        var client = await app.Admin();
+        var (client, _) = await app.AdminAsync();
         Assert.Equal("license_key_invalid", await Activate(client, "WP-1234", 400));
         Assert.Equal("license_invalid", await Activate(client, "wpl1.abc", 400));
         Assert.Equal("license_invalid", await Activate(client, new string('A', 33), 400));
@@ -80,7 +68,7 @@ public sealed class LicenseApiTests(LicenseApp app) : IClassFixture<LicenseApp>
     [Fact]
     public async Task Without_a_licence_writes_outside_the_exempt_prefixes_get_403_and_the_rest_pass()
     {
-        var client = await app.Admin();
+        var (client, _) = await app.AdminAsync();
         var refused = await client.PostAsJsonAsync("/api/users", new { });
         Assert.Equal("application/problem+json", refused.Content.Headers.ContentType?.MediaType);
         var problem = await NorvalixApp.Json(refused, 403);
@@ -99,16 +87,13 @@ public sealed class LicenseApiTests(LicenseApp app) : IClassFixture<LicenseApp>
     [Fact]
     public async Task Check_worker_runs_from_the_start_and_without_a_key_waits_six_hours_and_records_no_check()
     {
-        var client = await app.Admin();
+        var (client, _) = await app.AdminAsync();
         var worker = app.Services.GetRequiredService<LicenseCheckWorker>();
         Assert.False(worker.ExecuteTask!.IsCompleted);
         // No key is stored: the worker keeps the six-hour schedule, not the 2-minute or 30-minute one.
         Assert.Equal(LicenseCheckWorker.Interval, await worker.RunOnceAsync(CancellationToken.None));
         Assert.True(Absent(await NorvalixApp.Json(await client.GetAsync("/api/license/status")), "lastCheckAtUtc"));
     }
-
-    static async Task<string?> Code(HttpResponseMessage response, int status) =>
-        (await NorvalixApp.Json(response, status)).GetProperty("code").GetString();
 
     static async Task<string?> Activate(HttpClient client, string text, int status) =>
         await Code(await client.PostAsJsonAsync("/api/license/activate", new { licenseText = text }), status);

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Text.Json;
@@ -29,12 +28,8 @@ namespace Norvalix.Tests.Api;
 public sealed class TelegramApprovalsApp() : NorvalixApp("norvalix_test_telegram")
 {
     public MovableClock Clock { get; } = new();
-    private readonly Process _stub = Started();
+    private readonly Stub _stub = StartStub("telegram_api.py", TelegramPort);
     private bool _stopped;
-    private Task<(HttpClient Client, ClaimsPrincipal User)>? _admin;
-
-    /// <summary>The first admin, made once for the whole class.</summary>
-    public Task<(HttpClient Client, ClaimsPrincipal User)> Admin => _admin ??= AdminAsync();
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
@@ -44,20 +39,12 @@ public sealed class TelegramApprovalsApp() : NorvalixApp("norvalix_test_telegram
         builder.ConfigureTestServices(s => s.AddSingleton<TimeProvider>(Clock));
     }
 
-    private static Process Started()
-    {
-        var stub = StartStub("telegram_api.py", TelegramPort);
-        stub.BeginOutputReadLine();
-        return stub;
-    }
-
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
         // The factory can call this twice (DisposeAsync, then Dispose).
         if (!disposing || _stopped) return;
         _stopped = true;
-        _stub.Kill();
         _stub.Dispose();
     }
 }
@@ -79,7 +66,7 @@ public sealed class TelegramApprovalsTests(TelegramApprovalsApp app) : IClassFix
     [Fact]
     public async Task Pos_control_switches_are_saved_read_back_and_the_percent_is_checked()
     {
-        var (client, admin) = await app.Admin;
+        var (client, admin) = await app.AdminAsync();
         Assert.Equal("400 invalid_percent", (await Act<ApprovalsController>(admin, c => c.PutControl(Control(0m), default))).Outcome);
 
         Assert.Equal("200", (await Act<ApprovalsController>(admin, c => c.PutControl(Control(12.346m), default))).Outcome);
@@ -92,7 +79,7 @@ public sealed class TelegramApprovalsTests(TelegramApprovalsApp app) : IClassFix
     [Fact]
     public async Task Approval_is_requested_approved_with_a_managers_password_and_cancelled()
     {
-        var (client, admin) = await app.Admin;
+        var (client, admin) = await app.AdminAsync();
         var cashier = WithoutApprove(admin);
         var id = await RequestAsync(cashier, ApprovalKind.Return);
         Assert.Equal("pending", (await NorvalixApp.Json(await client.GetAsync($"/api/approvals/{id}"))).GetProperty("status").GetString());
@@ -121,7 +108,7 @@ public sealed class TelegramApprovalsTests(TelegramApprovalsApp app) : IClassFix
     [Fact]
     public async Task Sweeper_expires_an_unanswered_approval_and_edits_its_telegram_message()
     {
-        var (client, admin) = await app.Admin;
+        var (client, admin) = await app.AdminAsync();
         await LinkChatAsync(admin, 4001, "az", canApprove: true);
         var id = await RequestAsync(WithoutApprove(admin), ApprovalKind.DeleteHeld);
         var message = await WaitSentAsync(s => Buttons(s, 4001, id));
@@ -141,7 +128,7 @@ public sealed class TelegramApprovalsTests(TelegramApprovalsApp app) : IClassFix
     [Fact]
     public async Task Approval_filter_lets_a_large_discount_or_a_return_through_only_with_a_one_use_grant()
     {
-        var (_, admin) = await app.Admin;
+        var (_, admin) = await app.AdminAsync();
         await Act<ApprovalsController>(admin, c => c.PutControl(Control(10m), default));
         var product = await ProductAsync(admin, "Filtr məhsulu", 10m);
         Guid terminal;
@@ -168,7 +155,7 @@ public sealed class TelegramApprovalsTests(TelegramApprovalsApp app) : IClassFix
     [Fact]
     public async Task Bot_is_set_a_chat_links_with_its_start_code_and_is_set_tested_and_unlinked()
     {
-        var (client, admin) = await app.Admin;
+        var (client, admin) = await app.AdminAsync();
         await LinkChatAsync(admin, 6001, null, false);
         var status = await NorvalixApp.Json(await client.GetAsync("/api/settings/telegram"));
         Assert.Equal("test_bot", status.GetProperty("botUserName").GetString());
@@ -190,7 +177,7 @@ public sealed class TelegramApprovalsTests(TelegramApprovalsApp app) : IClassFix
     [Fact]
     public async Task Telegram_buttons_decide_approvals_only_from_approving_chats_and_the_messages_lose_their_buttons()
     {
-        var (client, admin) = await app.Admin;
+        var (client, admin) = await app.AdminAsync();
         var cashier = WithoutApprove(admin);
         await LinkChatAsync(admin, 5001, "az", canApprove: true);
         await LinkChatAsync(admin, 5002, "az", canApprove: false);
@@ -219,7 +206,7 @@ public sealed class TelegramApprovalsTests(TelegramApprovalsApp app) : IClassFix
     [Fact]
     public async Task Store_events_reach_only_the_chats_subscribed_to_them_in_their_language()
     {
-        var (_, admin) = await app.Admin;
+        var (_, admin) = await app.AdminAsync();
         await LinkChatAsync(admin, 7001, "en", false, "products");
         await LinkChatAsync(admin, 7002, "az", false, "shiftOpened", "money");
         var name = "Qiyməti dəyişən " + Guid.NewGuid().ToString("N")[..6];
@@ -235,7 +222,7 @@ public sealed class TelegramApprovalsTests(TelegramApprovalsApp app) : IClassFix
     [Fact]
     public async Task Bot_settings_refuse_bad_tokens_codes_chats_and_values()
     {
-        var (_, admin) = await app.Admin;
+        var (_, admin) = await app.AdminAsync();
         Assert.Equal("204", (await Act<TelegramController>(admin, c => c.Remove(default))).Outcome);
         Assert.Equal("400 telegram_not_configured", (await Act<TelegramController>(admin, c => c.CreateLink(default))).Outcome);
         Assert.Equal("400 telegram_token_invalid", (await Act<TelegramController>(admin, c => c.SaveToken(new("123:short"), default))).Outcome);
