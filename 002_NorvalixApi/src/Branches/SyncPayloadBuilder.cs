@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Norvalix.Api.Controllers;
 using Norvalix.Api.Data;
 using Norvalix.Core.Entities;
 
@@ -48,24 +49,16 @@ internal sealed class SyncPayloadBuilder
             ? new { term.Code, term.Name }
             : await _db.PosTerminals.AsNoTracking().Where(t => t.Id == shift.TerminalId)
                 .Select(t => new { t.Code, t.Name }).FirstOrDefaultAsync(ct);
-        var sales = await _db.Sales.AsNoTracking().Where(s => s.ShiftId == shift.Id)
-            .Select(s => new { s.Type, s.Total, s.DiscountTotal }).ToListAsync(ct);
-        var payments = await _db.SalePayments.AsNoTracking()
-            .Join(_db.Sales.AsNoTracking().Where(s => s.ShiftId == shift.Id), p => p.SaleId, s => s.Id, (p, s) => new { p.Method, p.Amount, s.Type })
-            .ToListAsync(ct);
-        // Returns count negatively: a 100 cash sale and a 30 cash return give a cash total of 70.
-        decimal SignedSum(PaymentMethod m) => payments.Where(p => p.Method == m).Sum(p => p.Type == SaleType.Sale ? p.Amount : -p.Amount);
-        var terminalSales = sales.Where(s => s.Type == SaleType.Sale).Select(s => s.Total).Sum();
-        var returns = sales.Where(s => s.Type == SaleType.Return).Select(s => s.Total).Sum();
+        // The POS shift summary: returns count negatively, so a 100 cash sale and a 30 cash return
+        // give a cash total of 70.
+        var summary = (await PosController.SummariesAsync(_db, [shift], ct))[shift.Id];
         return new SyncShiftPayload(
             1, shift.Id, shift.Number,
             terminal?.Code, terminal?.Name,
             shift.OpenedAtUtc, shift.OpenedByName, shift.ClosedAtUtc!.Value, shift.ClosedByName,
             shift.OpeningCash, shift.ClosingCash, shift.ExpectedCash,
-            sales.Count(s => s.Type == SaleType.Sale), sales.Count(s => s.Type == SaleType.Return),
-            terminalSales, returns, sales.Where(s => s.Type == SaleType.Sale).Select(s => s.DiscountTotal).Sum(),
-            SignedSum(PaymentMethod.Cash), SignedSum(PaymentMethod.Card), SignedSum(PaymentMethod.Credit),
-            terminalSales - returns);
+            summary.SalesCount, summary.ReturnsCount, summary.SalesTotal, summary.ReturnsTotal, summary.DiscountTotal,
+            summary.CashTotal, summary.CardTotal, summary.CreditTotal, summary.NetTotal);
     }
 
     public async Task<byte[]> DocumentAsync(StockDocument doc, CancellationToken ct)
