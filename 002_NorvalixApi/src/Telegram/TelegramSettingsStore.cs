@@ -107,7 +107,18 @@ public sealed class TelegramSettingsStore
     /// <summary>
     /// Not under the lock, so it only touches the cursor row and never the config document.
     /// </summary>
-    public Task SetOffsetAsync(string value, CancellationToken ct) => WriteAsync(OffsetKey, value, ct);
+    public async Task SetOffsetAsync(string value, CancellationToken ct)
+    {
+        try
+        {
+            await WriteAsync(OffsetKey, value, ct);
+        }
+        catch (DbUpdateConcurrencyException)
+        {
+            // A remove-all deleted the row meanwhile: the cursor went with the bot, and the poller
+            // must not stop over it.
+        }
+    }
 
     private async Task<TelegramConfig> LoadAsync(CancellationToken ct)
     {
