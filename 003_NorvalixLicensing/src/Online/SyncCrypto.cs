@@ -17,7 +17,7 @@ public static class SyncCrypto
     const string AadPrefix = "daldabex-sync-v1";
 
     /// <summary>Yeni bir 256-bit orgKey (kriptografik tam rastgele).</summary>
-    public static byte[] NewOrgKey() => RandomNumberGenerator.GetBytes(32);
+    public static byte[] NewOrgKey() => RandomNumberGenerator.GetBytes(SyncProtocol.OrgKeyLength);
 
     /// <summary>OrgKeyId özeti: 16 hex karakter (8 bayt).</summary>
     public static string OrgKeyId(byte[] orgKey)
@@ -49,12 +49,12 @@ public static class SyncCrypto
     {
         ValidateKey(orgKey);
         // The same context label must be passed to UnwrapOrgKey, or unwrapping fails.
-        return BackupCrypto.WrapForPublicKey(orgKey, requesterPublicKeyPem, "daldabex-org-key-v1");
+        return BackupCrypto.WrapForPublicKey(orgKey, requesterPublicKeyPem, SyncProtocol.OrgKeyContext);
     }
 
     /// <summary>Cihazda orgKey'i açar.</summary>
     public static byte[] UnwrapOrgKey(KeyWrap wrap, string requesterPrivateKeyPem)
-        => BackupCrypto.UnwrapWithPrivateKey(wrap, requesterPrivateKeyPem, "daldabex-org-key-v1");
+        => BackupCrypto.UnwrapWithPrivateKey(wrap, requesterPrivateKeyPem, SyncProtocol.OrgKeyContext);
 
     // ------------------------------------------------------------------
     // Public parmak izi (UI'de karşılaştırma için)
@@ -115,7 +115,7 @@ public static class SyncCrypto
     static void ValidateKey(byte[] orgKey)
     {
         // A null key is reported as an ArgumentException, the same as a wrong length.
-        if (orgKey is null || orgKey.Length != 32)
+        if (orgKey is null || orgKey.Length != SyncProtocol.OrgKeyLength)
             throw new ArgumentException("OrgKey 32 bayt olmalıdır.", nameof(orgKey));
     }
 }

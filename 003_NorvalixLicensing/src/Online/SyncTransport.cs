@@ -18,7 +18,7 @@ public sealed record SyncOutgoingMessage(Guid Id, string To, string Type, DateTi
 public sealed record SyncPushResponse(int Accepted, int Duplicates);
 
 /// <summary>Pull query: deliver envelopes for <see cref="MachineId"/> after sequence <see cref="After"/>, up to <see cref="Limit"/>.</summary>
-public sealed record SyncPullRequest(string Key, string MachineId, long After = 0, int Limit = 500);
+public sealed record SyncPullRequest(string Key, string MachineId, long After = 0, int Limit = SyncProtocol.MaxPullLimit);
 
 /// <summary>A stored envelope as the recipient pulls it back, with its server ordering <see cref="Seq"/>.</summary>
 public sealed record SyncIncomingMessage(long Seq, Guid Id, string From, string To, string Type, DateTimeOffset CreatedAtUtc, byte[] Nonce, byte[] Data);
