@@ -3,6 +3,7 @@ using Norvalix.Api.Auditing;
 using Norvalix.Api.Business;
 using Norvalix.Api.Data;
 using Norvalix.Api.Telegram;
+using Norvalix.Core.Entities;
 
 namespace Norvalix.Api.Approvals;
 
@@ -52,9 +53,9 @@ public sealed class ApprovalService(
         }
         _entries[entry.Id] = entry;
 
-        await AuditAsync("approval.requested", actor.Id, actor.Name, entry, new { Kind = kind.ToString(), details }, ct);
+        await AuditAsync(AuditActions.ApprovalRequested, actor.Id, actor.Name, entry, new { Kind = kind.ToString(), details }, ct);
         if (canApproveLocally)
-            await AuditAsync("approval.approved", actor.Id, actor.Name, entry, new { self = true }, ct);
+            await AuditAsync(AuditActions.ApprovalApproved, actor.Id, actor.Name, entry, new { self = true }, ct);
         if (entry.TelegramTargets) notifier.Enqueue(new ApprovalWork(entry, false));
         return entry;
     }
@@ -76,7 +77,7 @@ public sealed class ApprovalService(
         if (!decided) return new(DecisionOutcome.NotPending, entry);
 
         // A Telegram decision has no signed-in user, so the name is marked as coming from Telegram.
-        await AuditAsync(approved ? "approval.approved" : "approval.rejected", decidedByUserId,
+        await AuditAsync(approved ? AuditActions.ApprovalApproved : AuditActions.ApprovalRejected, decidedByUserId,
             decidedByUserName ?? (via == ApprovalVia.Telegram ? "telegram:" + decidedByName : decidedByName), entry, reason, ct);
         Push(entry);
         return new(DecisionOutcome.Decided, entry);
@@ -93,7 +94,7 @@ public sealed class ApprovalService(
         }, ct);
         if (cancelled)
         {
-            await AuditAsync("approval.cancelled", actor.Id, actor.Name, entry, null, ct);
+            await AuditAsync(AuditActions.ApprovalCancelled, actor.Id, actor.Name, entry, null, ct);
             Push(entry);
         }
         return entry;
@@ -127,7 +128,7 @@ public sealed class ApprovalService(
 
     public Task UsedAsync(Guid id, Guid usedBy, CancellationToken ct) =>
         _entries.TryGetValue(id, out var entry)
-            ? AuditAsync("approval.used", null, null, entry, new { usedBy }, ct)
+            ? AuditAsync(AuditActions.ApprovalUsed, null, null, entry, new { usedBy }, ct)
             : Task.CompletedTask;
 
     /// <summary>Expires overdue pending requests and drops old ones.</summary>
@@ -174,7 +175,7 @@ public sealed class ApprovalService(
 
     private async Task ExpiredAsync(ApprovalEntry entry, CancellationToken ct)
     {
-        await AuditAsync("approval.expired", null, null, entry, null, ct);
+        await AuditAsync(AuditActions.ApprovalExpired, null, null, entry, null, ct);
         Push(entry);
     }
 

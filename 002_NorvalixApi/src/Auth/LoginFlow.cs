@@ -47,7 +47,7 @@ namespace Norvalix.Api.Auth;
         public async Task<LoginResponse> IssueAsync(HttpContext http, User user, CancellationToken ct)
         {
             lockout.RegisterSuccess(user, time.GetUtcNow());
-            audit.Add("auth.login_succeeded", user.Id, user.UserName);
+            audit.Add(AuditActions.LoginSucceeded, user.Id, user.UserName);
             var response = sessions.Issue(http, user);
             await db.SaveChangesAsync(ct);
             return response;

@@ -228,7 +228,7 @@ public sealed class OtpService
             if (user is not null)
             {
                 // Only a challenge with an account behind it records a send.
-                audit.Add("otp.sent", user.Id, user.UserName, "OtpChallenge",
+                audit.Add(AuditActions.OtpSent, user.Id, user.UserName, "OtpChallenge",
                     challenge.Id.ToString(), new
                     {
                         challenge.Purpose,
@@ -239,7 +239,7 @@ public sealed class OtpService
         else
         {
             // A challenge that reached nobody still leaves a trace behind.
-            audit.Add("otp.send_failed", user?.Id, user?.UserName, "OtpChallenge",
+            audit.Add(AuditActions.OtpSendFailed, user?.Id, user?.UserName, "OtpChallenge",
                 challenge.Id.ToString(), new { challenge.Purpose, error.Code });
         }
         // The save also ignores cancellation, so the send stamp and audit entry are stored once

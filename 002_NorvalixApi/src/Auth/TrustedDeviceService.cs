@@ -82,7 +82,7 @@ public sealed class TrustedDeviceService
                 UserAgent = ua.Length > MaxUserAgentLength ? ua[..MaxUserAgentLength] : ua
             });
             // Only a newly minted trust is audited; refreshing an existing one is not.
-            _audit.Add("device.trusted", user.Id, user.UserName, nameof(User), user.Id.ToString());
+            _audit.Add(AuditActions.DeviceTrusted, user.Id, user.UserName, nameof(User), user.Id.ToString());
         }
         else
         {

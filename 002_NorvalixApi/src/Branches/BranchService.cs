@@ -103,7 +103,7 @@ public sealed class BranchService(
         var info = await keys.SaveAsync(me.OrgId, orgKey, "created", ct);
         identity.SetKey(info);
 
-        await AuditAsync("branch.org_key_created", me.BranchId, new { info.KeyId, info.OrgId }, ct);
+        await AuditAsync(AuditActions.BranchOrgKeyCreated, me.BranchId, new { info.KeyId, info.OrgId }, ct);
         logger.LogInformation("Şirkətin açarı yaradıldı ({KeyId}).", info.KeyId);
         return await BuildStatusAsync(null, ct);
     }
@@ -142,7 +142,7 @@ public sealed class BranchService(
             new SyncApproveJoinRequest(licenses.Key ?? throw LicenseErrors.NoKey(), licenses.MachineId, wrapped),
             ct);
 
-        await AuditAsync("branch.join_request_approved", request.BranchId,
+        await AuditAsync(AuditActions.BranchJoinApproved, request.BranchId,
             new { requestId, request.Code, request.BranchCode, Fingerprint = Fingerprint(request.RequesterPublicKeyPem) }, ct);
 
         // Refresh failures after approval are only logged. The approval is already recorded on the
@@ -162,7 +162,7 @@ public sealed class BranchService(
     {
         await RequireHeadOfficeAsync(ct);
         await relay.RejectAsync(requestId, Auth(), ct);
-        await AuditAsync("branch.join_request_rejected", null, new { requestId }, ct);
+        await AuditAsync(AuditActions.BranchJoinRequestRejected, null, new { requestId }, ct);
     }
 
     /// <summary>
@@ -213,7 +213,7 @@ public sealed class BranchService(
             };
             await keys.SetJoinAsync(pending, ct);
 
-            await AuditAsync("branch.join_requested", me.BranchId, new { response.RequestId, response.Code }, ct);
+            await AuditAsync(AuditActions.BranchJoinRequested, me.BranchId, new { response.RequestId, response.Code }, ct);
             return await BuildStatusAsync(null, ct);
         }
         finally { _joinGate.Release(); }
@@ -262,7 +262,7 @@ public sealed class BranchService(
             case SyncJoinStatus.Rejected:
                 record = record with { Status = "rejected", DecidedAtUtc = now };
                 await keys.SetJoinAsync(record, ct);
-                await AuditAsync("branch.join_rejected", null, new { record.RequestId, record.Code }, ct);
+                await AuditAsync(AuditActions.BranchJoinRejected, null, new { record.RequestId, record.Code }, ct);
                 return record;
 
             case SyncJoinStatus.Approved:
@@ -295,7 +295,7 @@ public sealed class BranchService(
                 record = record with { Status = "approved", PrivateKeyPem = null, DecidedAtUtc = now };
                 await keys.SetJoinAsync(record, ct);
 
-                await AuditAsync("branch.joined", me.BranchId,
+                await AuditAsync(AuditActions.BranchJoined, me.BranchId,
                     new { record.RequestId, record.Code, info.KeyId }, ct);
                 logger.LogInformation("Filial şirkətə qoşuldu, şirkətin açarı alındı ({KeyId}).", info.KeyId);
                 return record;

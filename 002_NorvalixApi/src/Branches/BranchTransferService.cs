@@ -192,7 +192,7 @@ public sealed class BranchTransferService(
             db.SyncOutbox.Add(SyncOutbox.Create(active, recipient, "transferOut", payload, doc.Id, now));
         }
 
-        audit.Add("branch.transfer_sent", entityType: "BranchTransfer", entityId: doc.Id.ToString(),
+        audit.Add(AuditActions.BranchTransferSent, entityType: "BranchTransfer", entityId: doc.Id.ToString(),
             details: new { number = doc.Number, branchId = target.BranchId, lines = lines.Count, total = doc.Total });
     }
 
@@ -314,7 +314,7 @@ public sealed class BranchTransferService(
         transfer.InDocumentId = doc.Id;
         transfer.UpdatedAtUtc = now;
         AddStatusMessages(active, transfer, accepted, now);
-        audit.Add("branch.transfer_accepted", entityType: "BranchTransfer", entityId: transfer.Id.ToString(),
+        audit.Add(AuditActions.BranchTransferAccepted, entityType: "BranchTransfer", entityId: transfer.Id.ToString(),
             details: new { number = transfer.Number, fromBranchId = transfer.FromBranchId, documentNumber = doc.Number, transfer.HasDifference });
         // A save conflict is reported as "not pending" and the transaction is not committed.
         await SaveDecisionAsync(ct);
@@ -336,7 +336,7 @@ public sealed class BranchTransferService(
         transfer.DecidedByName = actor.Name;
         transfer.UpdatedAtUtc = now;
         AddStatusMessages(active, transfer, ReadLines(transfer.Lines), now);
-        audit.Add("branch.transfer_rejected", entityType: "BranchTransfer", entityId: transfer.Id.ToString(),
+        audit.Add(AuditActions.BranchTransferRejected, entityType: "BranchTransfer", entityId: transfer.Id.ToString(),
             details: new { number = transfer.Number, fromBranchId = transfer.FromBranchId, transfer.RejectReason });
         await SaveDecisionAsync(ct);
         await tx.CommitAsync(ct);
@@ -388,7 +388,7 @@ public sealed class BranchTransferService(
         });
         if (incoming)
         {
-            audit.Add("branch.transfer_received", entityType: "BranchTransfer", entityId: p.TransferId.ToString(),
+            audit.Add(AuditActions.BranchTransferReceived, entityType: "BranchTransfer", entityId: p.TransferId.ToString(),
                 details: new { number = p.Number, fromBranchId = p.FromBranchId, lines = p.Lines.Count });
         }
         return true;
@@ -480,7 +480,7 @@ public sealed class BranchTransferService(
         doc.Status = DocumentStatus.Cancelled;
         doc.CancelledAtUtc = now;
         transfer.ReturnedAtUtc = now;
-        audit.Add("branch.transfer_returned", entityType: "BranchTransfer", entityId: transfer.Id.ToString(),
+        audit.Add(AuditActions.BranchTransferReturned, entityType: "BranchTransfer", entityId: transfer.Id.ToString(),
             details: new { number = transfer.Number, transfer.ToBranchId, transfer.RejectReason });
     }
 

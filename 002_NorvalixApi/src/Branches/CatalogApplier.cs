@@ -235,7 +235,7 @@ internal sealed class CatalogApplier(NorvalixDbContext db, SyncActive active, Au
 
         if (mergedCode is not null)
         {
-            audit.Add("catalog.product_merged", null, null, "Product", product.Id.ToString(), new { GlobalId = item.GlobalId, MergedBarcode = mergedCode, ProductName = item.Name });
+            audit.Add(AuditActions.CatalogProductMerged, null, null, "Product", product.Id.ToString(), new { GlobalId = item.GlobalId, MergedBarcode = mergedCode, ProductName = item.Name });
         }
     }
 
@@ -245,7 +245,7 @@ internal sealed class CatalogApplier(NorvalixDbContext db, SyncActive active, Au
         foreach (ProductBarcode barcode in await db.ProductBarcodes.Where(b => codes.Contains(b.Code) && b.ProductId != product.Id).ToListAsync(ct))
         {
             db.ProductBarcodes.Remove(barcode);
-            audit.Add("catalog.conflict_resolved", null, null, "Product", barcode.ProductId.ToString(), new { Code = barcode.Code, FromGlobalId = item.GlobalId });
+            audit.Add(AuditActions.CatalogConflictResolved, null, null, "Product", barcode.ProductId.ToString(), new { Code = barcode.Code, FromGlobalId = item.GlobalId });
             changed = true;
         }
 
@@ -255,7 +255,7 @@ internal sealed class CatalogApplier(NorvalixDbContext db, SyncActive active, Au
             foreach (Product other in await db.Products.Where(p => p.Id != product.Id && p.Sku == sku).ToListAsync(ct))
             {
                 other.Sku = null;
-                audit.Add("catalog.conflict_resolved", null, null, "Product", other.Id.ToString(), new { Sku = sku, FromGlobalId = item.GlobalId });
+                audit.Add(AuditActions.CatalogConflictResolved, null, null, "Product", other.Id.ToString(), new { Sku = sku, FromGlobalId = item.GlobalId });
                 changed = true;
             }
         }

@@ -78,7 +78,7 @@ public sealed class CatalogPublisher(IServiceScopeFactory scopes, SyncIdentity i
         }
 
         var audit = scope.ServiceProvider.GetRequiredService<AuditLogger>();
-        audit.Add("catalog.published", null, null, "Catalog", branchId ?? "all",
+        audit.Add(AuditActions.CatalogPublished, null, null, "Catalog", branchId ?? "all",
             new { To = to, Categories = categories.Count, Products = products.Count, Prices = priceCount, Messages = messages });
         await db.SaveChangesAsync(ct);
         // The commit comes after the audit entry, so the messages, backfills and audit entry are

@@ -262,7 +262,7 @@ public sealed class SyncInboxProcessor
         // audit entries.
         if (row.Attempts == 1)
             scope.ServiceProvider.GetRequiredService<AuditLogger>().Add(
-                "sync.message_failed", null, null, "SyncMessage", row.Id.ToString(),
+                AuditActions.SyncMessageFailed, null, null, "SyncMessage", row.Id.ToString(),
                 new { row.Type, row.FromBranch, row.Seq, row.Error });
 
         await db.SaveChangesAsync(ct);

@@ -62,7 +62,7 @@ public sealed class ApprovalsController : ControllerBase
         await _control.SaveAsync(settings, ct);
         // The audit entry is saved by the SaveChangesAsync call below, after the settings are
         // stored.
-        _audit.Add("settings.pos_control_updated", entityType: "Settings", entityId: "pos-control", details: settings);
+        _audit.Add(AuditActions.PosControlUpdated, entityType: "Settings", entityId: "pos-control", details: settings);
         await _db.SaveChangesAsync(ct);
 
         return Ok(await ToDtoAsync(settings, ct));
@@ -125,7 +125,7 @@ public sealed class ApprovalsController : ControllerBase
             _hasher.SimulateVerify(request.Password);
             // No user row exists here, so nothing is locked out and only the typed name, trimmed,
             // goes into the audit entry.
-            _audit.Add("approval.password_failed", details: new { reason = "unknown_user", Kind = entry.Kind.ToString() }, entityType: "Approval", entityId: id.ToString(), userName: request.UserName.Trim());
+            _audit.Add(AuditActions.ApprovalPasswordFailed, details: new { reason = "unknown_user", Kind = entry.Kind.ToString() }, entityType: "Approval", entityId: id.ToString(), userName: request.UserName.Trim());
             await _db.SaveChangesAsync(ct);
             // The response is the same as for a wrong password, with no attempt count, so the
             // caller cannot tell whether the name exists.
@@ -145,7 +145,7 @@ public sealed class ApprovalsController : ControllerBase
             // RegisterFailure updates the user's counters and returns true only when this failure
             // starts a lockout; the audit entry and the counters are saved together.
             var lockedNow = _lockout.RegisterFailure(user, now);
-            _audit.Add(lockedNow ? "auth.locked_out" : "approval.password_failed",
+            _audit.Add(lockedNow ? AuditActions.LockedOut : AuditActions.ApprovalPasswordFailed,
                 userId: user.Id,
                 userName: user.UserName,
                 entityType: "Approval",
@@ -165,7 +165,7 @@ public sealed class ApprovalsController : ControllerBase
         // state to someone who knows the password.
         if (!user.IsActive || !permissions.Contains(Permissions.PosApprove))
         {
-            _audit.Add("approval.password_failed", userId: user.Id, userName: user.UserName,
+            _audit.Add(AuditActions.ApprovalPasswordFailed, userId: user.Id, userName: user.UserName,
                 entityType: "Approval", entityId: id.ToString(),
                 details: new { reason = user.IsActive ? "no_permission" : "inactive", Kind = entry.Kind.ToString() });
             await _db.SaveChangesAsync(ct);

@@ -42,7 +42,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
             // The dummy verification keeps the unknown-user path about as slow as a real hash
             // check, so response time does not reveal whether the user name exists.
             hasher.SimulateVerify(request.Password);
-            audit.Add("auth.login_failed", null, request.UserName.Trim(), details: new { reason = "unknown_user" });
+            audit.Add(AuditActions.LoginFailed, null, request.UserName.Trim(), details: new { reason = "unknown_user" });
             await db.SaveChangesAsync(ct);
             return ApiProblem.Create(401, InvalidCredentialsTitle, code: "invalid_credentials");
         }
@@ -59,7 +59,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         if (!hasher.Verify(request.Password, user.PasswordHash))
         {
             var lockedNow = lockout.RegisterFailure(user, now);
-            audit.Add(lockedNow ? "auth.locked_out" : "auth.login_failed", user.Id, user.UserName,
+            audit.Add(lockedNow ? AuditActions.LockedOut : AuditActions.LoginFailed, user.Id, user.UserName,
                 details: new { reason = "wrong_password" });
             await db.SaveChangesAsync(ct);
 
@@ -71,7 +71,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
         if (!user.IsActive)
         {
-            audit.Add("auth.login_failed", user.Id, user.UserName,
+            audit.Add(AuditActions.LoginFailed, user.Id, user.UserName,
                 details: new { reason = user.IsPendingApproval ? "pending_approval" : "inactive" });
             await db.SaveChangesAsync(ct);
             // Gözləyən hesab ayrı cavabdır — "təsdiqləndikdən sonra daxil ola bilərsiniz"i demək olar.
@@ -130,13 +130,13 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         var check = otp.Check(challenge, request.Code);
         if (check.Status != OtpCheckStatus.Ok)
         {
-            audit.Add("otp.failed", user.Id, user.UserName, nameof(OtpChallenge), challenge.Id.ToString(),
+            audit.Add(AuditActions.OtpFailed, user.Id, user.UserName, nameof(OtpChallenge), challenge.Id.ToString(),
                 new { challenge.Purpose, status = check.Status.ToString() });
             await db.SaveChangesAsync(ct);
             return OtpResults.Problem(check);
         }
 
-        audit.Add("otp.verified", user.Id, user.UserName, nameof(OtpChallenge), challenge.Id.ToString(),
+        audit.Add(AuditActions.OtpVerified, user.Id, user.UserName, nameof(OtpChallenge), challenge.Id.ToString(),
             new { challenge.Purpose });
 
         string? recoveryCode = null;
@@ -146,7 +146,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         if (challenge.Purpose == "verifyEmail")
         {
             user.EmailVerifiedAtUtc = time.GetUtcNow();
-            audit.Add("auth.email_verified", user.Id, user.UserName, nameof(UserEntity), user.Id.ToString(),
+            audit.Add(AuditActions.EmailVerified, user.Id, user.UserName, nameof(UserEntity), user.Id.ToString(),
                 new { email = ContactRules.MaskEmail(user.Email) });
 
             // Admin üçün bərpa kodu — ilk e-poçt təsdiqində verilir.
@@ -154,7 +154,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
             {
                 recoveryCode = RecoveryCode.Generate();
                 user.RecoveryCodeHash = hasher.Hash(RecoveryCode.Normalize(recoveryCode));
-                audit.Add("auth.recovery_code_generated", user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
+                audit.Add(AuditActions.RecoveryCodeGenerated, user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
             }
         }
 
@@ -230,7 +230,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
         // Challenge yeni ünvana keçir.
         challenge.Email = user.Email;
-        audit.Add("user.contact_updated", user.Id, user.UserName, nameof(UserEntity), user.Id.ToString(),
+        audit.Add(AuditActions.ContactUpdated, user.Id, user.UserName, nameof(UserEntity), user.Id.ToString(),
             new { email = ContactRules.MaskEmail(user.Email), via = "verification" });
 
         try
@@ -264,7 +264,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         var rejected = await contacts.ApplyAsync(user, request.Email, request.Phone, admin, true, ct);
         if (rejected is not null) return rejected;
 
-        audit.Add("user.contact_updated", user.Id, user.UserName, nameof(UserEntity), user.Id.ToString(), new { via = "login" });
+        audit.Add(AuditActions.ContactUpdated, user.Id, user.UserName, nameof(UserEntity), user.Id.ToString(), new { via = "login" });
 
         try
         {
@@ -320,7 +320,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
         // Rol yoxdur — rolları administrator özü verir.
         db.Users.Add(user);
-        audit.Add("auth.registered", user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
+        audit.Add(AuditActions.Registered, user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
         try
         {
             await db.SaveChangesAsync(ct);
@@ -347,7 +347,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
             // The ??= keeps the first request time, so repeated requests do not move the pending
             // request forward.
             user.PasswordResetRequestedAtUtc ??= time.GetUtcNow();
-            audit.Add("auth.password_reset_requested", user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
+            audit.Add(AuditActions.PasswordResetRequested, user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
             await db.SaveChangesAsync(ct);
         }
 
@@ -380,7 +380,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         var eligible = user is not null && user.IsActive
             && user.Email is not null && user.EmailVerifiedAtUtc is not null;
 
-        audit.Add("password.reset_email_requested", eligible ? user!.Id : null,
+        audit.Add(AuditActions.PasswordResetEmailRequested, eligible ? user!.Id : null,
             eligible ? user!.UserName : null, details: new { matched = eligible });
 
         // Cavab vaxtı hesabın tapılıb-tapılmadığını göstərməsin.
@@ -425,7 +425,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         // wrong code.
         if (check.Status != OtpCheckStatus.Ok || user is null)
         {
-            audit.Add("otp.failed", user?.Id, user?.UserName, nameof(OtpChallenge), challenge.Id.ToString(),
+            audit.Add(AuditActions.OtpFailed, user?.Id, user?.UserName, nameof(OtpChallenge), challenge.Id.ToString(),
                 new { challenge.Purpose, status = check.Status.ToString() });
             await db.SaveChangesAsync(ct);
             return OtpResults.Problem(check);
@@ -436,7 +436,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         user.PasswordResetRequestedAtUtc = null;
         user.FailedLoginCount = 0;
         user.LockoutEndUtc = null;
-        audit.Add("password.reset_by_email", user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
+        audit.Add(AuditActions.PasswordResetByEmail, user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
         // The new password is saved before sessions and devices are revoked, so a failure during
         // revocation still leaves the reset in place.
         await db.SaveChangesAsync(ct);
@@ -459,7 +459,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         {
             // "İstifadəçi yoxdur" ilə "kod səhvdir"i fərqləndirmə — adların yoxlanmasından qaçırıq.
             hasher.SimulateVerify(code);
-            audit.Add("auth.recovery_failed", user?.Id, request.UserName.Trim(), details: new
+            audit.Add(AuditActions.RecoveryFailed, user?.Id, request.UserName.Trim(), details: new
             {
                 reason = user is null ? "unknown_user" : !user.IsActive ? "inactive" : "no_code",
             });
@@ -469,7 +469,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
         if (!RecoveryCode.IsWellFormed(code) || !hasher.Verify(code, user.RecoveryCodeHash))
         {
-            audit.Add("auth.recovery_failed", user.Id, user.UserName, details: new { reason = "wrong_code" });
+            audit.Add(AuditActions.RecoveryFailed, user.Id, user.UserName, details: new { reason = "wrong_code" });
             await db.SaveChangesAsync(ct);
             return InvalidRecoveryCode();
         }
@@ -482,7 +482,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         user.PasswordResetRequestedAtUtc = null;
         user.FailedLoginCount = 0;
         user.LockoutEndUtc = null;
-        audit.Add("auth.password_recovered", user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
+        audit.Add(AuditActions.PasswordRecovered, user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
         await db.SaveChangesAsync(ct);
 
         // Köhnə parolla açılmış hər sessiya etibarsız sayılır.
@@ -503,7 +503,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
         if (!hasher.Verify(request.CurrentPassword, user.PasswordHash))
         {
-            audit.Add("auth.password_change_failed", user.Id, user.UserName);
+            audit.Add(AuditActions.PasswordChangeFailed, user.Id, user.UserName);
             await db.SaveChangesAsync(ct);
             return WrongPassword();
         }
@@ -518,7 +518,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         user.PasswordHash = hasher.Hash(request.NewPassword);
         user.MustChangePassword = false;
         user.PasswordResetRequestedAtUtc = null;
-        audit.Add("auth.password_changed", user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
+        audit.Add(AuditActions.PasswordChanged, user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
         // The new password is saved before the revocation runs, so a failed save keeps the sessions.
         await db.SaveChangesAsync(ct);
 
@@ -543,7 +543,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
         var code = RecoveryCode.Generate();
         user.RecoveryCodeHash = hasher.Hash(RecoveryCode.Normalize(code));
-        audit.Add("auth.recovery_code_generated", user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
+        audit.Add(AuditActions.RecoveryCodeGenerated, user.Id, user.UserName, nameof(UserEntity), user.Id.ToString());
         await db.SaveChangesAsync(ct);
         return Ok(new RecoveryCodeResponse(code));
     }
@@ -585,7 +585,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         // e-mail change.
         if (emailBefore != user.NormalizedEmail || phoneBefore != user.Phone)
         {
-            audit.Add("user.contact_updated", user.Id, user.UserName, nameof(UserEntity), user.Id.ToString(),
+            audit.Add(AuditActions.ContactUpdated, user.Id, user.UserName, nameof(UserEntity), user.Id.ToString(),
                 new { emailChanged = emailBefore != user.NormalizedEmail, phoneChanged = phoneBefore != user.Phone });
         }
 
@@ -647,7 +647,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         {
             // Artıq dəyişilmiş cookie yenə göstərilirsə — başqası oğurlayıb, hamısını ləğv et.
             await sessions.RevokeAllAsync(stored.UserId, ct);
-            audit.Add("auth.refresh_token_reused", stored.UserId);
+            audit.Add(AuditActions.RefreshTokenReused, stored.UserId);
             await db.SaveChangesAsync(ct);
             RefreshCookie.Delete(HttpContext);
             return SessionExpired();
@@ -686,7 +686,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
                 var now = time.GetUtcNow();
                 stored.RevokedAtUtc ??= now;
                 stored.ExpiresAtUtc = now;
-                audit.Add("auth.logout", stored.UserId);
+                audit.Add(AuditActions.Logout, stored.UserId);
                 await db.SaveChangesAsync(ct);
             }
         }

@@ -453,7 +453,7 @@ public sealed class CatalogController : ControllerBase
         // The audit entry is added before the save, so it is written in the same SaveChanges as
         // the price.
         HttpContext.RequestServices.GetRequiredService<AuditLogger>().Add(
-            "catalog.branch_price_set", null, null, nameof(Product), id.ToString(),
+            AuditActions.BranchPriceSet, null, null, nameof(Product), id.ToString(),
             new { branchId, price });
 
         await db.SaveChangesAsync(ct);

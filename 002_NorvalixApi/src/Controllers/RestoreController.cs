@@ -163,7 +163,7 @@ public sealed class RestoreController(
         var state = await recovery.StartAsync(entry, request.Language, ct);
         // The audit entry is only queued by Add. The SaveChangesAsync that follows is what writes
         // it, together with anything the recovery service staged on the same context.
-        audit.Add("backup.recovery_requested", entityType: "Backup", entityId: entry.Header.BackupId,
+        audit.Add(AuditActions.BackupRecoveryRequested, entityType: "Backup", entityId: entry.Header.BackupId,
             details: new { state.RequestId });
         await db.SaveChangesAsync(ct);
         return Ok(state);

@@ -125,7 +125,7 @@ public sealed class SetupController : ControllerBase
             admin.Roles.Add(new UserRole { User = admin, Role = adminRole });
             _db.Users.Add(admin);
 
-            _audit.Add("setup.admin_created", admin.Id, userName: admin.UserName,
+            _audit.Add(AuditActions.AdminCreated, admin.Id, userName: admin.UserName,
                 entityType: nameof(UserEntity), entityId: admin.Id.ToString());
             // The audit entry is saved in the same SaveChanges as the user, so both are committed
             // together or not at all.

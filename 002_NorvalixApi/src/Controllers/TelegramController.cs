@@ -9,6 +9,7 @@ using Norvalix.Api.Data;
 using Norvalix.Api.Infrastructure;
 using Norvalix.Api.Options;
 using Norvalix.Api.Telegram;
+using Norvalix.Core.Entities;
 
 namespace Norvalix.Api.Controllers;
 
@@ -110,7 +111,7 @@ public sealed partial class TelegramController : ControllerBase
             _pollStatus.Reset();
         }
 
-        _audit.Add("telegram.configured", entityType: "Telegram",
+        _audit.Add(AuditActions.TelegramConfigured, entityType: "Telegram",
             details: new { BotUserName = me.Username, Replaced = previousBot != me.Id });
         await _db.SaveChangesAsync(ct);
 
@@ -124,7 +125,7 @@ public sealed partial class TelegramController : ControllerBase
         _linkCodes.Clear();
         _pollStatus.Reset();
 
-        _audit.Add("telegram.removed", entityType: "Telegram");
+        _audit.Add(AuditActions.TelegramRemoved, entityType: "Telegram");
         await _db.SaveChangesAsync(ct);
         return NoContent();
     }
@@ -179,7 +180,7 @@ public sealed partial class TelegramController : ControllerBase
         // between the read and the update.
         var chat = updated.Chat(chatId) ?? throw SettingsController.NotFoundError();
 
-        _audit.Add("telegram.chat_updated", entityType: "TelegramChat",
+        _audit.Add(AuditActions.TelegramChatUpdated, entityType: "TelegramChat",
             entityId: chatId.ToString(System.Globalization.CultureInfo.InvariantCulture),
             details: new { chat.Title, chat.Language, chat.Notifications, chat.CanApprove });
         await _db.SaveChangesAsync(ct);
@@ -198,7 +199,7 @@ public sealed partial class TelegramController : ControllerBase
             Chats = c.Chats.Where(x => x.ChatId != chatId).ToList()
         }, ct);
 
-        _audit.Add("telegram.chat_unlinked", entityType: "TelegramChat",
+        _audit.Add(AuditActions.TelegramChatUnlinked, entityType: "TelegramChat",
             entityId: chatId.ToString(System.Globalization.CultureInfo.InvariantCulture),
             details: new { chat.Title });
         await _db.SaveChangesAsync(ct);

@@ -69,7 +69,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
 
         user.Roles.AddRange(roles.Select(r => new UserRole { User = user, Role = r }));
         db.Users.Add(user);
-        audit.Add("user.created", entityType: "UserEntity", entityId: user.Id.ToString(),
+        audit.Add(AuditActions.UserCreated, entityType: "UserEntity", entityId: user.Id.ToString(),
             details: new { user.UserName, request.RoleCodes });
 
         var saved = false;
@@ -201,7 +201,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         // yalnız bayrağı, sadəcə doğru.
         var emailChanged = emailBefore != user.NormalizedEmail;
 
-        audit.Add("user.updated", entityType: "UserEntity", entityId: user.Id.ToString(),
+        audit.Add(AuditActions.UserUpdated, entityType: "UserEntity", entityId: user.Id.ToString(),
             details: new { request.IsActive, request.RoleCodes, passwordChanged, emailChanged, phoneChanged = phoneBefore != user.Phone });
 
         var saved = false;
@@ -282,7 +282,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         // yet.
         user.Roles.AddRange(roles.Select(r => new UserRole { UserId = user.Id, Role = r }));
 
-        audit.Add("user.registration_approved", entityType: "UserEntity", entityId: user.Id.ToString(),
+        audit.Add(AuditActions.RegistrationApproved, entityType: "UserEntity", entityId: user.Id.ToString(),
             details: new { user.UserName, request.RoleCodes });
 
         try
@@ -320,7 +320,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         db.Users.Remove(user);
         // UserName + FullName — rədd sonradan geri qaytarılmayacaq, amma kim,
         // nə və nəyi rədd etdi sorusu eyni gün baş tutanda izah tələb edir.
-        audit.Add("user.registration_rejected", entityType: "UserEntity", entityId: user.Id.ToString(),
+        audit.Add(AuditActions.RegistrationRejected, entityType: "UserEntity", entityId: user.Id.ToString(),
             details: new { user.UserName, user.FullName });
         await db.SaveChangesAsync(ct);
         return NoContent();
@@ -339,7 +339,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         // MustChangePassword.
         SetPasswordByAdmin(user, request.NewPassword, id == User.GetUserId());
 
-        audit.Add("user.password_reset", entityType: "UserEntity", entityId: user.Id.ToString(),
+        audit.Add(AuditActions.PasswordResetByAdmin, entityType: "UserEntity", entityId: user.Id.ToString(),
             details: new { user.UserName });
         await db.SaveChangesAsync(ct);
         // The hash is saved before sessions and trusted devices are revoked, so old logins are not
@@ -368,7 +368,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         if (user.PasswordResetRequestedAtUtc is not null)
         {
             user.PasswordResetRequestedAtUtc = null;
-            audit.Add("user.password_reset_request_dismissed", entityType: "UserEntity", entityId: user.Id.ToString());
+            audit.Add(AuditActions.PasswordResetRequestDismissed, entityType: "UserEntity", entityId: user.Id.ToString());
             await db.SaveChangesAsync(ct);
         }
 
@@ -431,7 +431,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
 
         // The role change is audited under the same "user.updated" event name, with the role code
         // as entity id.
-        audit.Add("user.updated", entityType: "Role", entityId: role.Code, details: new { permissions = requested });
+        audit.Add(AuditActions.UserUpdated, entityType: "Role", entityId: role.Code, details: new { permissions = requested });
         await db.SaveChangesAsync(ct);
         return Ok(new RoleWithPermissionsDto(
             role.Code,

@@ -311,7 +311,7 @@ public sealed class BackupRestoreService
             .ExecuteDeleteAsync(ct);
 
         var audit = scope.ServiceProvider.GetRequiredService<AuditLogger>();
-        audit.Add("backup.restored", null, actor, "Backup", session.Header.BackupId,
+        audit.Add(AuditActions.BackupRestored, null, actor, "Backup", session.Header.BackupId,
             new { CreatedAt = session.Header.CreatedAtUtc, Via = session.Via, session.Header.AppVersion });
 
         // The delete runs immediately; the audit entry is saved separately here.

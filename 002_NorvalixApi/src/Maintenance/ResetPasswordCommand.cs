@@ -74,7 +74,7 @@ public static class ResetPasswordCommand
         db.AuditLog.Add(new AuditLogEntry
         {
             TimestampUtc = time.GetUtcNow(),
-            Action = "user.password_reset",
+            Action = AuditActions.PasswordResetByAdmin,
             UserName = user.UserName,
             EntityType = nameof(User),
             EntityId = user.Id.ToString(),

@@ -4,6 +4,7 @@ using Norvalix.Api.Approvals;
 using Norvalix.Api.Auditing;
 using Norvalix.Api.Business;
 using Norvalix.Api.Data;
+using Norvalix.Core.Entities;
 
 namespace Norvalix.Api.Telegram;
 
@@ -115,7 +116,7 @@ public sealed class TelegramUpdateHandler(
             return;
         }
 
-        audit.Add("telegram.chat_linked", null, "telegram:" + (message.From?.DisplayName ?? title),
+        audit.Add(AuditActions.TelegramChatLinked, null, "telegram:" + (message.From?.DisplayName ?? title),
             "TelegramChat", message.Chat.Id.ToString(CultureInfo.InvariantCulture),
             new { title, type = message.Chat.Type });
         // Audit entries are only staged by Add, and this save persists them.
