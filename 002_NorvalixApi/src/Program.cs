@@ -178,8 +178,8 @@ builder.Services.AddOptions<JwtBearerOptions>(
             ValidAudience = jwt.Audience,
             IssuerSigningKey = TokenService.CreateSigningKey(jwt),
             ValidAlgorithms = new[] { SecurityAlgorithms.HmacSha256 },
-            NameClaimType = "name",
-            RoleClaimType = "role",
+            NameClaimType = NorvalixClaims.UserName,
+            RoleClaimType = NorvalixClaims.Role,
             ClockSkew = TimeSpan.FromSeconds(30)
         };
     });
@@ -200,7 +200,7 @@ builder.Services.AddAuthorization(options =>
         // exactly that value.
         options.AddPolicy(permission, policy => policy
             .RequireAuthenticatedUser()
-            .RequireClaim("perm", permission));
+            .RequireClaim(NorvalixClaims.Permission, permission));
     }
 
     Policies.Register(options);

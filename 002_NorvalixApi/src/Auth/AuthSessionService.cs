@@ -95,7 +95,7 @@ public sealed class AuthSessionService(NorvalixDbContext db, TokenService tokens
         var me = BuildMe(user);
 
         if (me.ProfileRequired is not null ||
-            !me.Permissions.Contains("settings.manage") ||
+            !me.Permissions.Contains(Permissions.SettingsManage) ||
             !backupKeys.PasswordMissing)
             return me;
         return me with { BackupPasswordRequired = true };

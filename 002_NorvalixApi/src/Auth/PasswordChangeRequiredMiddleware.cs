@@ -37,14 +37,14 @@ public sealed class PasswordChangeRequiredMiddleware
         {
             // If a session owes several things, the checks run in this order: password first, then
             // profile, then backup password. Only the first one is reported.
-            if (context.User.HasClaim("pwd_change", "true"))
+            if (context.User.HasClaim(NorvalixClaims.MustChangePassword, "true"))
             {
                 await WriteAsync(context, Code, "Parolu dəyişmək lazımdır",
                     "Davam etmək üçün özünüzə yeni parol təyin edin.");
                 return;
             }
 
-            if (context.User.HasClaim("profile_required", "true"))
+            if (context.User.HasClaim(NorvalixClaims.ProfileRequired, "true"))
             {
                 await WriteAsync(context, ProfileIncompleteCode, "Profili tamamlamaq lazımdır",
                     "Davam etmək üçün e-poçtunuzu və telefonunuzu daxil edin (administrator e-poçtu təsdiq kodu ilə təsdiqləməlidir).");
@@ -53,7 +53,7 @@ public sealed class PasswordChangeRequiredMiddleware
 
             // The backup password is the only block with an opening of its own, so the session can
             // reach the route that clears it.
-            if (context.User.HasClaim("backup_pwd", "true") && !path.StartsWithSegments(BackupPasswordPath))
+            if (context.User.HasClaim(NorvalixClaims.BackupPasswordRequired, "true") && !path.StartsWithSegments(BackupPasswordPath))
             {
                 await WriteAsync(context, BackupPasswordRequiredCode, "Nüsxə parolunu təyin etmək lazımdır",
                     "Ehtiyat nüsxələr şifrələnsin deyə davam etməzdən əvvəl nüsxə parolunu təyin edin.");

@@ -31,7 +31,7 @@ public static class Policies
         {
             options.AddPolicy(name, policy => policy
                 .RequireAuthenticatedUser()
-                .RequireAssertion(ctx => permissions.Any(p => ctx.User.HasClaim("perm", p))));
+                .RequireAssertion(ctx => permissions.Any(p => ctx.User.HasClaim(NorvalixClaims.Permission, p))));
         }
     }
 

@@ -59,27 +59,27 @@ public sealed class TokenService
         // Plain claim names — this service sets the outbound claims, so we don't lean on
         // ClaimTypes.* and rely on JsonWebTokenHandler's extra outbound remapping (which would
         // add a "tid" claim next to the explicit "tenant" one).
-        claims.AddClaim(new Claim("sub", user.Id.ToString()));
-        claims.AddClaim(new Claim("name", user.UserName));
-        claims.AddClaim(new Claim("full_name", user.FullName));
-        claims.AddClaim(new Claim("tenant", tenantId));
+        claims.AddClaim(new Claim(NorvalixClaims.Subject, user.Id.ToString()));
+        claims.AddClaim(new Claim(NorvalixClaims.UserName, user.UserName));
+        claims.AddClaim(new Claim(NorvalixClaims.FullName, user.FullName));
+        claims.AddClaim(new Claim(NorvalixClaims.Tenant, tenantId));
         // One "role" claim per code and one "perm" claim per permission; duplicates in the input
         // become duplicate claims.
-        claims.AddClaims(roleCodes.Select(r => new Claim("role", r)));
-        claims.AddClaims(permissions.Select(p => new Claim("perm", p)));
+        claims.AddClaims(roleCodes.Select(r => new Claim(NorvalixClaims.Role, r)));
+        claims.AddClaims(permissions.Select(p => new Claim(NorvalixClaims.Permission, p)));
         // These flag claims appear only when true; a token without them means the condition is
         // off, never "false".
         if (user.MustChangePassword)
         {
-            claims.AddClaim(new Claim("pwd_change", "true"));
+            claims.AddClaim(new Claim(NorvalixClaims.MustChangePassword, "true"));
         }
         if (profileRequired)
         {
-            claims.AddClaim(new Claim("profile_required", "true"));
+            claims.AddClaim(new Claim(NorvalixClaims.ProfileRequired, "true"));
         }
         if (backupPasswordRequired)
         {
-            claims.AddClaim(new Claim("backup_pwd", "true"));
+            claims.AddClaim(new Claim(NorvalixClaims.BackupPasswordRequired, "true"));
         }
 
         var descriptor = new SecurityTokenDescriptor

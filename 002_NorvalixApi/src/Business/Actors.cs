@@ -9,7 +9,7 @@ namespace Norvalix.Api.Business;
 public sealed record Actor(Guid? Id, string? Name)
 {
     public static Actor From(ClaimsPrincipal user) =>
-        new(user.GetUserId(), user.FindFirstValue("full_name") ?? user.GetUserName());
+        new(user.GetUserId(), user.FindFirstValue(NorvalixClaims.FullName) ?? user.GetUserName());
 }
 
 /// <summary>

@@ -7,6 +7,7 @@ using Norvalix.Core.Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Norvalix.Api.Auth;
 
 namespace Norvalix.Api.Controllers;
 
@@ -133,7 +134,7 @@ public sealed class AccountingController(NorvalixDbContext db, Ledger ledger, Ti
 
     // Mənfəət = (xalis satış − maya dəyəri − itki) − xərclər + digər gəlirlər.
     [HttpGet("accounting/profit")]
-    [Authorize(Policy = "any:profit.read")]
+    [Authorize(Policy = Policies.ProfitRead)]
     public async Task<ProfitReport> Profit(DateOnly? from, DateOnly? to, CancellationToken ct)
     {
         var period = Period.Resolve(from, to, time);

@@ -86,7 +86,7 @@ public sealed class ApprovalsController : ControllerBase
 
         // A cashier who already holds pos.approve is passed to CreateAsync so it can treat the
         // request as approvable by the same user.
-        var canApproveLocally = User.HasClaim("perm", Permissions.PosApprove);
+        var canApproveLocally = User.HasClaim(NorvalixClaims.Permission, Permissions.PosApprove);
         var entry = await _approvals.CreateAsync(
             request.Kind!.Value, (request.Details ?? ApprovalDetails.None).Normalize(),
             request.TerminalId, terminalName, Actor.From(User), canApproveLocally, ct);

@@ -99,7 +99,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
     [HttpPost("otp/verify")]
     [AllowAnonymous]
-    [EnableRateLimiting("otp")]
+    [EnableRateLimiting(RateLimitPolicies.Otp)]
     public async Task<IActionResult> VerifyOtp(OtpVerifyRequest request, CancellationToken ct)
     {
         var challenge = await db.OtpChallenges.SingleOrDefaultAsync(c => c.Id == request.ChallengeId, ct);
@@ -167,7 +167,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
     [HttpPost("otp/resend")]
     [AllowAnonymous]
-    [EnableRateLimiting("otp")]
+    [EnableRateLimiting(RateLimitPolicies.Otp)]
     public async Task<IActionResult> ResendOtp(OtpResendRequest request, CancellationToken ct)
     {
         var challenge = await db.OtpChallenges.SingleOrDefaultAsync(c => c.Id == request.ChallengeId, ct);
@@ -200,7 +200,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
     [HttpPost("otp/change-email")]
     [AllowAnonymous]
-    [EnableRateLimiting("otp")]
+    [EnableRateLimiting(RateLimitPolicies.Otp)]
     public async Task<IActionResult> ChangeOtpEmail(OtpChangeEmailRequest request, CancellationToken ct)
     {
         var challenge = await db.OtpChallenges.SingleOrDefaultAsync(c => c.Id == request.ChallengeId, ct);
@@ -246,7 +246,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
     [HttpPost("complete-profile")]
     [AllowAnonymous]
-    [EnableRateLimiting("otp")]
+    [EnableRateLimiting(RateLimitPolicies.Otp)]
     public async Task<IActionResult> CompleteProfile(CompleteProfileRequest request, CancellationToken ct)
     {
         var user = ProfileTokens.TryReadUserId(request.ProfileToken, out var userId)
@@ -279,7 +279,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
     [HttpPost("register")]
     [AllowAnonymous]
-    [EnableRateLimiting("public-account")]
+    [EnableRateLimiting(RateLimitPolicies.PublicAccount)]
     public async Task<IActionResult> Register(RegisterRequest request, CancellationToken ct)
     {
         // İlk quraşdırmadan əvvəl qeydiyyat yoxdur.
@@ -334,7 +334,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
     [HttpPost("forgot-password")]
     [AllowAnonymous]
-    [EnableRateLimiting("public-account")]
+    [EnableRateLimiting(RateLimitPolicies.PublicAccount)]
     public async Task<IActionResult> ForgotPassword(ForgotPasswordRequest request, CancellationToken ct)
     {
         var normalized = UserEntity.NormalizeUserName(request.UserName);
@@ -357,7 +357,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
     [HttpPost("forgot-password/email")]
     [AllowAnonymous]
-    [EnableRateLimiting("public-account")]
+    [EnableRateLimiting(RateLimitPolicies.PublicAccount)]
     public async Task<IActionResult> ForgotPasswordByEmail(ForgotPasswordEmailRequest request, CancellationToken ct)
     {
         var key = request.UserNameOrEmail.Trim();
@@ -400,7 +400,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
     [HttpPost("forgot-password/reset")]
     [AllowAnonymous]
-    [EnableRateLimiting("otp")]
+    [EnableRateLimiting(RateLimitPolicies.Otp)]
     public async Task<IActionResult> ResetPasswordByEmail(ForgotPasswordResetRequest request, CancellationToken ct)
     {
         var challenge = await db.OtpChallenges.SingleOrDefaultAsync(c => c.Id == request.ChallengeId, ct);
@@ -448,7 +448,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
     [HttpPost("recover")]
     [AllowAnonymous]
-    [EnableRateLimiting("public-account")]
+    [EnableRateLimiting(RateLimitPolicies.PublicAccount)]
     public async Task<IActionResult> Recover(RecoverPasswordRequest request, CancellationToken ct)
     {
         var normalized = UserEntity.NormalizeUserName(request.UserName);
@@ -604,7 +604,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
     [HttpPost("me/verify-email")]
     [Authorize]
-    [EnableRateLimiting("otp")]
+    [EnableRateLimiting(RateLimitPolicies.Otp)]
     public async Task<IActionResult> StartEmailVerification(StartEmailVerificationRequest? request, CancellationToken ct)
     {
         var userId = User.GetUserId();

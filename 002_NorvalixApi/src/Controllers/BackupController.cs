@@ -7,6 +7,7 @@ using Norvalix.Api.Data;
 using Norvalix.Api.Infrastructure;
 using Norvalix.Api.Maintenance;
 using Norvalix.Core.Entities;
+using Norvalix.Core.Security;
 
 namespace Norvalix.Api.Controllers;
 
@@ -16,7 +17,7 @@ namespace Norvalix.Api.Controllers;
 /// </summary>
 [ApiController]
 [Route("api/backup")]
-[Authorize(Policy = "settings.manage")]
+[Authorize(Policy = Permissions.SettingsManage)]
 public sealed class BackupController(
     NorvalixDbContext db,
     BackupService backups,

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Norvalix.Api.Branches;
 using Norvalix.Api.Contracts;
+using Norvalix.Core.Security;
 
 namespace Norvalix.Api.Controllers;
 
@@ -11,7 +12,7 @@ namespace Norvalix.Api.Controllers;
 /// </summary>
 [ApiController]
 [Route("api/branches")]
-[Authorize(Policy = "settings.manage")]
+[Authorize(Policy = Permissions.SettingsManage)]
 public sealed class BranchesController(
     BranchService branches, CatalogPublisher catalog, SyncWorker worker) : ControllerBase
 {

@@ -8,6 +8,7 @@ using Norvalix.Api.Contracts;
 using Norvalix.Api.Data;
 using Norvalix.Core.Business;
 using Norvalix.Core.Entities;
+using Norvalix.Api.Auth;
 
 namespace Norvalix.Api.Controllers;
 
@@ -129,7 +130,7 @@ public sealed class CatalogController : ControllerBase
     }
 
     [HttpGet("products")]
-    [Authorize(Policy = "any:products.read")]
+    [Authorize(Policy = Policies.ProductsRead)]
     public async Task<Paged<ProductListItem>> Products(
         string? search, Guid? categoryId, string? status, int? page, int? pageSize,
         CancellationToken ct)
@@ -184,7 +185,7 @@ public sealed class CatalogController : ControllerBase
     }
 
     [HttpGet("products/{id:guid}")]
-    [Authorize(Policy = "any:products.read")]
+    [Authorize(Policy = Policies.ProductsRead)]
     public async Task<ProductDetails> Product(Guid id, CancellationToken ct)
     {
         var product = await db.Products.AsNoTracking()
@@ -239,7 +240,7 @@ public sealed class CatalogController : ControllerBase
 
         // Sənədi yazmaq üçün anbar sənədləri icazəsi də lazımdır, yalnız
         // məhsul icazəsi kifayət etmir.
-        if (!User.HasClaim("perm", "warehouse.manage"))
+        if (!User.HasClaim(NorvalixClaims.Permission, "warehouse.manage"))
         {
             throw new BusinessException(403, "forbidden", "Başlanğıc qalıq üçün anbar sənədləri icazəsi lazımdır");
         }
@@ -366,7 +367,7 @@ public sealed class CatalogController : ControllerBase
 
     /// <summary>Bütün filiallarda eyni məhsulun mağaza qiymətləri.</summary>
     [HttpGet("products/{id:guid}/branch-prices")]
-    [Authorize(Policy = "any:products.read")]
+    [Authorize(Policy = Policies.ProductsRead)]
     public async Task<ProductBranchPricesDto> BranchPrices(Guid id, CancellationToken ct)
     {
         var active = identity.ActiveHeadOffice ?? throw BranchErrors.NotHeadOffice();
@@ -564,7 +565,7 @@ public sealed class CatalogController : ControllerBase
     private static readonly decimal[] AllowedVatRates = [0m, 18m];
 
     [HttpGet("products/lookup")]
-    [Authorize(Policy = "any:catalog.lookup")]
+    [Authorize(Policy = Policies.CatalogLookup)]
     public async Task<IReadOnlyList<ProductLookup>> Lookup(string? q, Guid? warehouseId, CancellationToken ct)
     {
         var term = (q ?? string.Empty).Trim();
@@ -602,7 +603,7 @@ public sealed class CatalogController : ControllerBase
 
     /// <summary>Barkodla axtarış; məhsul tapılmasa, kod çəki barkodu kimi oxunur.</summary>
     [HttpGet("products/by-barcode/{code}")]
-    [Authorize(Policy = "any:catalog.lookup")]
+    [Authorize(Policy = Policies.CatalogLookup)]
     public async Task<ProductLookup> ByBarcode(string code, Guid? warehouseId, CancellationToken ct)
     {
         code = code.Trim();
@@ -638,7 +639,7 @@ public sealed class CatalogController : ControllerBase
     /// warehouses.
     /// </summary>
     private bool CanSeeCost() =>
-        User.HasClaim("perm", "products.manage") || User.HasClaim("perm", "warehouse.view");
+        User.HasClaim(NorvalixClaims.Permission, "products.manage") || User.HasClaim(NorvalixClaims.Permission, "warehouse.view");
 
     private async Task<Dictionary<Guid, decimal>> StockTotalsAsync(IReadOnlyList<Guid> productIds, CancellationToken ct)
     {

@@ -5,6 +5,7 @@ using Norvalix.Api.Business;
 using Norvalix.Api.Contracts;
 using Norvalix.Api.Data;
 using Norvalix.Core.Entities;
+using Norvalix.Api.Auth;
 
 namespace Norvalix.Api.Controllers;
 
@@ -15,7 +16,7 @@ namespace Norvalix.Api.Controllers;
 /// </summary>
 [ApiController]
 [Route("api/counterparties")]
-[Authorize(Policy = "any:counterparties.read")]
+[Authorize(Policy = Policies.CounterpartiesRead)]
 public sealed class CounterpartiesController : ControllerBase
 {
   private readonly NorvalixDbContext db;
@@ -70,7 +71,7 @@ public sealed class CounterpartiesController : ControllerBase
   // ---------- Kaydet ----------
 
   [HttpPost]
-  [Authorize(Policy = "any:counterparties.write")]
+  [Authorize(Policy = Policies.CounterpartiesWrite)]
   public async Task<CounterpartyDto> Create(CounterpartyInput input, CancellationToken ct)
   {
     var counterparty = new Counterparty { Name = input.Name.Trim(), CreatedAtUtc = time.GetUtcNow() };
@@ -84,7 +85,7 @@ public sealed class CounterpartiesController : ControllerBase
   }
 
   [HttpPut("{id:guid}")]
-  [Authorize(Policy = "any:counterparties.write")]
+  [Authorize(Policy = Policies.CounterpartiesWrite)]
   public async Task<CounterpartyDto> Update(Guid id, CounterpartyInput input, CancellationToken ct)
   {
     // A tracked load is needed here because Apply's changes are saved through the change tracker.

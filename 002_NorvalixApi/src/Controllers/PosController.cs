@@ -7,6 +7,8 @@ using Norvalix.Api.Contracts;
 using Norvalix.Api.Data;
 using Norvalix.Core.Business;
 using Norvalix.Core.Entities;
+using Norvalix.Api.Auth;
+using Norvalix.Core.Security;
 
 namespace Norvalix.Api.Controllers;
 
@@ -17,7 +19,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
     CompanySettingsStore company, TimeProvider time) : ControllerBase
 {
     [HttpGet("shifts/current")]
-    [Authorize(Policy = "pos.sell")]
+    [Authorize(Policy = Permissions.PosSell)]
     public async Task<IActionResult> CurrentShift(Guid terminalId, CancellationToken ct)
     {
         var shift = await db.Shifts.AsNoTracking()
@@ -27,7 +29,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
     }
 
     [HttpPost("shifts/open")]
-    [Authorize(Policy = "pos.sell")]
+    [Authorize(Policy = Permissions.PosSell)]
     public async Task<ShiftDto> OpenShift(OpenShiftRequest request, CancellationToken ct)
     {
         var terminal = await db.PosTerminals.SingleOrDefaultAsync(
@@ -72,7 +74,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
     }
 
     [HttpGet("shifts/{id:guid}")]
-    [Authorize(Policy = "any:shifts.read")]
+    [Authorize(Policy = Policies.ShiftsRead)]
     public async Task<ShiftDto> GetShift(Guid id, CancellationToken ct)
     {
         var shift = await db.Shifts.AsNoTracking()
@@ -83,7 +85,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
     }
 
     [HttpPost("shifts/{id:guid}/close")]
-    [Authorize(Policy = "pos.sell")]
+    [Authorize(Policy = Permissions.PosSell)]
     public async Task<ShiftDto> CloseShift(Guid id, CloseShiftRequest request, CancellationToken ct)
     {
         var shift = await db.Shifts.Include(s => s.Terminal)
@@ -110,7 +112,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
     }
 
     [HttpGet("shifts")]
-    [Authorize(Policy = "any:shifts.read")]
+    [Authorize(Policy = Policies.ShiftsRead)]
     public async Task<Paged<ShiftDto>> Shifts(Guid? terminalId, DateOnly? from, DateOnly? to,
         int? page, int? pageSize, CancellationToken ct)
     {
@@ -133,7 +135,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
     }
 
     [HttpPost("sales")]
-    [Authorize(Policy = "pos.sell")]
+    [Authorize(Policy = Permissions.PosSell)]
     public async Task<SaleDto> CreateSale(SaleRequest request, CancellationToken ct)
     {
         // Eyni Id ilə retry idempotent cavab qaytarır — offline queue üçün.
@@ -410,7 +412,7 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
     }
 
     [HttpGet("sales")]
-    [Authorize(Policy = "any:shifts.read")]
+    [Authorize(Policy = Policies.ShiftsRead)]
     public async Task<Paged<SaleListItem>> Sales(string? search, Guid? shiftId, Guid? terminalId, SaleType? type,
         DateOnly? from, DateOnly? to, int? page, int? pageSize, CancellationToken ct)
     {
@@ -449,11 +451,11 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
     }
 
     [HttpGet("sales/{id:guid}")]
-    [Authorize(Policy = "any:shifts.read")]
+    [Authorize(Policy = Policies.ShiftsRead)]
     public Task<SaleDto> Sale(Guid id, CancellationToken ct) => SaleDtoAsync(id, ct);
 
     [HttpGet("sales/by-number/{number}")]
-    [Authorize(Policy = "pos.sell")]
+    [Authorize(Policy = Permissions.PosSell)]
     public async Task<SaleDto> SaleByNumber(string number, CancellationToken ct)
     {
         // The lookup is exact on the normalized number. SingleOrDefault throws if two receipts

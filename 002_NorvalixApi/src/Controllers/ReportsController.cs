@@ -7,6 +7,7 @@ using Norvalix.Api.Contracts;
 using Norvalix.Api.Data;
 using Norvalix.Core.Business;
 using Norvalix.Core.Entities;
+using Norvalix.Api.Auth;
 
 namespace Norvalix.Api.Controllers;
 
@@ -182,7 +183,7 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
     /// mínimo.
     /// </summary>
     [HttpGet("reports/stock")]
-    [Authorize(Policy = "any:stock-report.read")]
+    [Authorize(Policy = Policies.StockReportRead)]
     public async Task<StockReport> Stock(Guid? warehouseId, CancellationToken ct)
     {
         // El mismo agregado que devuelve /api/stock, sin filtro de
@@ -205,7 +206,7 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
     /// arriba. Visible con cualquier permiso que amplíe el informe.
     /// </summary>
     [HttpGet("reports/debts")]
-    [Authorize(Policy = "any:debts.read")]
+    [Authorize(Policy = Policies.DebtsRead)]
     public async Task<DebtsReport> Debts(CancellationToken ct)
     {
         // Only counterparties that have a ledger balance are loaded. The balance sign comes from
@@ -256,14 +257,14 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
 
         // Without the reports.view claim the profit stays null rather than 0, so the client can
         // tell "hidden" from "no profit".
-        decimal? profitToday = User.HasClaim("perm", "reports.view")
+        decimal? profitToday = User.HasClaim(NorvalixClaims.Permission, "reports.view")
             ? todays
                 .Sum(s => (s.Type == SaleType.Sale ? 1 : -1) * (s.Total - s.CostTotal))
             : null;
 
         int belowMin = 0;
         // Either claim is enough. Without one, belowMin stays 0 and the stock query is skipped.
-        if (User.HasClaim("perm", "warehouse.view") || User.HasClaim("perm", "reports.view"))
+        if (User.HasClaim(NorvalixClaims.Permission, "warehouse.view") || User.HasClaim(NorvalixClaims.Permission, "reports.view"))
         {
             var lines = await InventoryController.StockRowsAsync(db, null, null, ct);
             belowMin = lines.Count(r => r.BelowMin);

@@ -10,6 +10,7 @@ using Norvalix.Api.Data;
 using Norvalix.Api.Infrastructure;
 using Norvalix.Api.Maintenance;
 using Norvalix.Core.Entities;
+using Norvalix.Core.Security;
 using Norvalix.Licensing.Online;
 
 namespace Norvalix.Api.Controllers;
@@ -137,7 +138,7 @@ public sealed class RestoreController(
     /// birbaşa götürmür, bu token-i göndərir.
     /// </summary>
     [HttpPost("unlock")]
-    [EnableRateLimiting("otp")]
+    [EnableRateLimiting(RateLimitPolicies.Otp)]
     public async Task<IActionResult> Unlock(RestoreUnlockRequest request, CancellationToken ct)
     {
         if (await DenyAsync(ct) is { } denied) return denied;
@@ -154,7 +155,7 @@ public sealed class RestoreController(
     /// Parolsuz bərpa üçün şəxsiyyət yoxlamasını başladır və sorğunu audit-ə yazır.
     /// </summary>
     [HttpPost("recovery")]
-    [EnableRateLimiting("public-account")]
+    [EnableRateLimiting(RateLimitPolicies.PublicAccount)]
     public async Task<IActionResult> StartRecovery(RestorePathRequest request, CancellationToken ct)
     {
         if (await DenyAsync(ct) is { } denied) return denied;
@@ -241,7 +242,7 @@ public sealed class RestoreController(
                     "backup_restore_not_allowed", null);
             return unauthenticated;
         }
-        return User.HasClaim("perm", "settings.manage")
+        return User.HasClaim(NorvalixClaims.Permission, Permissions.SettingsManage)
             ? null
             : ApiProblem.Create(403, "Bu əməliyyata icazəniz yoxdur", null, "forbidden", null);
     }

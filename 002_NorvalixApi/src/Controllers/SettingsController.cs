@@ -6,6 +6,8 @@ using Norvalix.Api.Contracts;
 using Norvalix.Api.Data;
 using Norvalix.Core.Entities;
 using Norvalix.Licensing;
+using Norvalix.Api.Auth;
+using Norvalix.Core.Security;
 
 namespace Norvalix.Api.Controllers;
 
@@ -28,7 +30,7 @@ public sealed class SettingsController : ControllerBase
     [HttpGet("settings/company")]
     public Task<CompanySettingsDto> GetCompany(CancellationToken ct) => company.GetAsync(ct);
 
-    [HttpPut("settings/company"), Authorize(Policy = "settings.manage")]
+    [HttpPut("settings/company"), Authorize(Policy = Permissions.SettingsManage)]
     public async Task<CompanySettingsDto> PutCompany(CompanySettingsDto input, CancellationToken ct)
     {
         // The default Guid is used only to build the query; the lookup runs only when an account
@@ -48,7 +50,7 @@ public sealed class SettingsController : ControllerBase
     public async Task<IReadOnlyList<WarehouseDto>> Warehouses(CancellationToken ct)
         => await db.Warehouses.AsNoTracking().OrderBy(w => w.Name).Select(w => new WarehouseDto(w.Id, w.Name, w.Address, w.IsActive)).ToListAsync(ct);
 
-    [HttpPost("warehouses"), Authorize(Policy = "settings.manage")]
+    [HttpPost("warehouses"), Authorize(Policy = Permissions.SettingsManage)]
     public async Task<WarehouseDto> CreateWarehouse(WarehouseInput input, CancellationToken ct)
     {
         var warehouse = new Warehouse { Name = input.Name.Trim(), Address = Clean(input.Address), IsActive = input.IsActive };
@@ -59,7 +61,7 @@ public sealed class SettingsController : ControllerBase
         return new WarehouseDto(warehouse.Id, warehouse.Name, warehouse.Address, warehouse.IsActive);
     }
 
-    [HttpPut("warehouses/{id:guid}"), Authorize(Policy = "settings.manage")]
+    [HttpPut("warehouses/{id:guid}"), Authorize(Policy = Permissions.SettingsManage)]
     public async Task<WarehouseDto> UpdateWarehouse(Guid id, WarehouseInput input, CancellationToken ct)
     {
         var warehouse = await db.Warehouses.SingleOrDefaultAsync(w => w.Id == id, ct) ?? throw NotFoundError();
@@ -76,7 +78,7 @@ public sealed class SettingsController : ControllerBase
     public async Task<IReadOnlyList<TerminalDto>> Terminals(CancellationToken ct)
         => await db.PosTerminals.AsNoTracking().OrderBy(t => t.Code).Select(t => new TerminalDto(t.Id, t.Code, t.Name, t.WarehouseId, t.Warehouse.Name, t.CashAccountId, t.CashAccount.Name, t.IsActive)).ToListAsync(ct);
 
-    [HttpPost("terminals"), Authorize(Policy = "settings.manage")]
+    [HttpPost("terminals"), Authorize(Policy = Permissions.SettingsManage)]
     public async Task<TerminalDto> CreateTerminal(TerminalInput input, CancellationToken ct)
     {
         var terminal = new PosTerminal { Code = input.Code.Trim().ToUpperInvariant(), Name = input.Name.Trim() };
@@ -87,7 +89,7 @@ public sealed class SettingsController : ControllerBase
         return await TerminalDtoAsync(terminal.Id, ct);
     }
 
-    [HttpPut("terminals/{id:guid}"), Authorize(Policy = "settings.manage")]
+    [HttpPut("terminals/{id:guid}"), Authorize(Policy = Permissions.SettingsManage)]
     public async Task<TerminalDto> UpdateTerminal(Guid id, TerminalInput input, CancellationToken ct)
     {
         var terminal = await db.PosTerminals.SingleOrDefaultAsync(t => t.Id == id, ct) ?? throw NotFoundError();
@@ -133,7 +135,7 @@ public sealed class SettingsController : ControllerBase
     {
         // Balans həssas əməliyyat məlumatıdır: satışçı hesabı görə bilər, lakin qalıq
         // yalnız müşahidə səlahiyyətindən sonra göndərilir.
-        var canSeeBalance = User.HasClaim("perm", "accounting.view");
+        var canSeeBalance = User.HasClaim(NorvalixClaims.Permission, "accounting.view");
         // Without the permission the ledger is never queried and every balance is sent as null,
         // not as zero.
         var balances = canSeeBalance ? await ledger.AccountBalancesAsync(ct) : new Dictionary<Guid, decimal>();
@@ -141,7 +143,7 @@ public sealed class SettingsController : ControllerBase
             .Select(a => new MoneyAccountDto(a.Id, a.Name, a.Type, a.IsActive, canSeeBalance ? balances.GetValueOrDefault(a.Id) : null)).ToList();
     }
 
-    [HttpPost("accounts"), Authorize(Policy = "any:accounts.write")]
+    [HttpPost("accounts"), Authorize(Policy = Policies.AccountsWrite)]
     public async Task<MoneyAccountDto> CreateAccount(MoneyAccountInput input, CancellationToken ct)
     {
         var account = new MoneyAccount { Name = input.Name.Trim(), Type = input.Type, IsActive = input.IsActive };
@@ -152,7 +154,7 @@ public sealed class SettingsController : ControllerBase
         return new MoneyAccountDto(account.Id, account.Name, account.Type, account.IsActive, 0);
     }
 
-    [HttpPut("accounts/{id:guid}"), Authorize(Policy = "any:accounts.write")]
+    [HttpPut("accounts/{id:guid}"), Authorize(Policy = Policies.AccountsWrite)]
     public async Task<MoneyAccountDto> UpdateAccount(Guid id, MoneyAccountInput input, CancellationToken ct)
     {
         var account = await db.MoneyAccounts.SingleOrDefaultAsync(a => a.Id == id, ct) ?? throw NotFoundError();
@@ -162,7 +164,7 @@ public sealed class SettingsController : ControllerBase
         await SaveUniqueAsync(ct);
         // The returned balance is the plain sum of this account's transactions; as in the list, it
         // is sent only with the accounting view permission, and null otherwise.
-        decimal? balance = User.HasClaim("perm", "accounting.view")
+        decimal? balance = User.HasClaim(NorvalixClaims.Permission, "accounting.view")
             ? await db.MoneyTransactions.Where(t => t.AccountId == id).SumAsync(t => t.Amount, ct) : null;
         return new MoneyAccountDto(account.Id, account.Name, account.Type, account.IsActive, balance);
     }
@@ -171,7 +173,7 @@ public sealed class SettingsController : ControllerBase
     public async Task<IReadOnlyList<ExpenseCategoryDto>> ExpenseCategories(CancellationToken ct)
         => await db.ExpenseCategories.AsNoTracking().OrderBy(c => c.Name).Select(c => new ExpenseCategoryDto(c.Id, c.Name, c.IsActive)).ToListAsync(ct);
 
-    [HttpPost("expense-categories"), Authorize(Policy = "any:expense-categories.write")]
+    [HttpPost("expense-categories"), Authorize(Policy = Policies.ExpenseCategoriesWrite)]
     public async Task<ExpenseCategoryDto> CreateExpenseCategory(ExpenseCategoryInput input, CancellationToken ct)
     {
         var category = new ExpenseCategory { Name = input.Name.Trim(), IsActive = input.IsActive };
@@ -181,7 +183,7 @@ public sealed class SettingsController : ControllerBase
         return new ExpenseCategoryDto(category.Id, category.Name, category.IsActive);
     }
 
-    [HttpPut("expense-categories/{id:guid}"), Authorize(Policy = "any:expense-categories.write")]
+    [HttpPut("expense-categories/{id:guid}"), Authorize(Policy = Policies.ExpenseCategoriesWrite)]
     public async Task<ExpenseCategoryDto> UpdateExpenseCategory(Guid id, ExpenseCategoryInput input, CancellationToken ct)
     {
         var category = await db.ExpenseCategories.SingleOrDefaultAsync(c => c.Id == id, ct) ?? throw NotFoundError();

@@ -10,13 +10,14 @@ using Norvalix.Api.Infrastructure;
 using Norvalix.Api.Options;
 using Norvalix.Api.Telegram;
 using Norvalix.Core.Entities;
+using Norvalix.Core.Security;
 
 namespace Norvalix.Api.Controllers;
 
 /// <summary>İçdaxili bildiriş kanalı admin əməliyyatları.</summary>
 [ApiController]
 [Route("api/settings/telegram")]
-[Authorize(Policy = "settings.manage")]
+[Authorize(Policy = Permissions.SettingsManage)]
 public sealed partial class TelegramController : ControllerBase
 {
     private readonly TelegramSettingsStore _store;

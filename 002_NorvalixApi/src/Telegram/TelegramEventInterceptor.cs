@@ -265,10 +265,10 @@ public sealed class TelegramEventInterceptor : ISaveChangesInterceptor, IDbTrans
 
     private string? CurrentActor()
     {
-        System.Security.Claims.ClaimsPrincipal? user = _http.HttpContext?.User;
+        ClaimsPrincipal? user = _http.HttpContext?.User;
         // Anonymous or background work records no actor, and the resulting events carry null.
         if (user?.Identity?.IsAuthenticated != true) return null;
         // The full_name claim takes priority over the user name.
-        return user.FindFirstValue("full_name") ?? user.GetUserName();
+        return user.FindFirstValue(NorvalixClaims.FullName) ?? user.GetUserName();
     }
 }
