@@ -88,7 +88,7 @@ builder.Services.AddScoped<Ledger>();
 
 // Lisenziya serverinə HTTP müştəri (rotasiya + yoxlama + qeydiyyat).
 builder.Services.AddHttpContextAccessor();
-builder.Services.AddHttpClient("license-server", LicenseServerClient.Configure);
+builder.Services.AddHttpClient(LicenseServerClient.HttpClientName, LicenseServerClient.Configure);
 builder.Services.AddSingleton<LicenseServerClient>();
 builder.Services.AddSingleton<OnlineLicenseManager>();
 builder.Services.AddSingleton<LicenseCheckWorker>();

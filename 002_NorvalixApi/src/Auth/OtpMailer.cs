@@ -35,24 +35,24 @@ public sealed class OtpMailer(
         // No server configured means codes cannot be mailed, so the request fails with 400, not a
         // server error.
         if (!server.IsConfigured)
-            return new OtpSendError(StatusCodes.Status400BadRequest, "otp_online_disabled");
+            return new OtpSendError(StatusCodes.Status400BadRequest, OtpErrors.OnlineDisabled);
 
-        var client = httpClients.CreateClient("license-server");
+        var client = httpClients.CreateClient(LicenseServerClient.HttpClientName);
         var request = new MailOtpRequest(email, code, purpose, language, licenses.MachineId, AppInfo.Version);
 
         HttpResponseMessage response;
         try
         {
-            response = await client.PostAsJsonAsync("/api/v1/mail/otp", request, OnlineProtocol.Json, ct);
+            response = await client.PostAsJsonAsync(OnlineProtocol.MailOtpPath, request, OnlineProtocol.Json, ct);
         }
         catch (HttpRequestException ex)
         {
             logger.LogWarning("Təsdiq kodu məktubu: lisenziya serverinə qoşulmaq olmadı: {Error}", ex.Message);
-                        return Unreachable();
-                    }
-                    catch (TaskCanceledException) when (!ct.IsCancellationRequested)
-                    {
-                        logger.LogWarning(
+            return Unreachable();
+        }
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
+        {
+            logger.LogWarning(
                 "Təsdiq kodu məktubu: lisenziya serveri {Timeout} saniyə ərzində cavab vermədi.",
                 LicenseServerClient.Timeout.TotalSeconds);
             return Unreachable();
@@ -63,7 +63,7 @@ public sealed class OtpMailer(
             if (response.IsSuccessStatusCode)
                 return null;
 
-            var code2 = await ReadProblemCodeAsync(response, ct);
+            var serverCode = await ReadProblemCodeAsync(response, ct);
             var to = ContactRules.MaskEmail(email);
 
             if (response.StatusCode == HttpStatusCode.TooManyRequests)
@@ -74,28 +74,28 @@ public sealed class OtpMailer(
                 logger.LogWarning("Təsdiq kodu məktubu: server limiti ({Email}), {Seconds} saniyə gözləmək lazımdır.",
                     to, seconds);
                 return new OtpSendError(StatusCodes.Status429TooManyRequests,
-                    "otp_send_limited", Math.Max(1, seconds));
+                    OtpErrors.SendLimited, Math.Max(1, seconds));
             }
 
             // Only these server codes are passed through; any other failure becomes 502
             // otp_send_failed.
-            switch (code2)
+            switch (serverCode)
             {
-                                case "email_invalid":
-                                    return new OtpSendError(StatusCodes.Status400BadRequest, "email_invalid");
-                                case "email_not_configured":
-                                    logger.LogWarning("Təsdiq kodu məktubu: lisenziya serverində e-poçt xidməti qoşulmayıb.");
-                    return new OtpSendError(StatusCodes.Status503ServiceUnavailable, "otp_email_not_configured");
+                case "email_invalid":
+                    return new OtpSendError(StatusCodes.Status400BadRequest, ContactRules.EmailInvalid);
+                case "email_not_configured":
+                    logger.LogWarning("Təsdiq kodu məktubu: lisenziya serverində e-poçt xidməti qoşulmayıb.");
+                    return new OtpSendError(StatusCodes.Status503ServiceUnavailable, OtpErrors.EmailNotConfigured);
             }
 
             logger.LogWarning("Təsdiq kodu məktubu göndərilmədi ({Email}): HTTP {Status}, kod {Code}.",
-                to, (int)response.StatusCode, code2 ?? "-");
-            return new OtpSendError(StatusCodes.Status502BadGateway, "otp_send_failed");
+                to, (int)response.StatusCode, serverCode ?? "-");
+            return new OtpSendError(StatusCodes.Status502BadGateway, OtpErrors.SendFailed);
         }
     }
 
     private static OtpSendError Unreachable() =>
-        new(StatusCodes.Status503ServiceUnavailable, "otp_server_unreachable");
+        new(StatusCodes.Status503ServiceUnavailable, OtpErrors.ServerUnreachable);
 
     /// <summary>
     /// Reads the "code" string from a problem body; a non-JSON body, non-object root or missing

@@ -54,32 +54,32 @@ public static class OtpResults
     public static ObjectResult Problem(OtpCheck check) => check.Status switch
     {
         OtpCheckStatus.Invalid => ApiProblem.Create(StatusCodes.Status400BadRequest,
-            "Kod yanlışdır", code: "otp_invalid",
+            "Kod yanlışdır", code: OtpErrors.Invalid,
             extra: new Dictionary<string, object?> { ["attemptsLeft"] = check.AttemptsLeft }),
         OtpCheckStatus.Expired => Expired(),
         OtpCheckStatus.TooManyAttempts => ApiProblem.Create(StatusCodes.Status429TooManyRequests,
             "Çox sayda səhv kod daxil edildi", "Yenidən daxil olun və ya kodu yenidən istəyin.",
-            "otp_too_many_attempts"),
+            OtpErrors.TooManyAttempts),
         _ => NotFound(),
     };
 
     public static ObjectResult NotFound() => ApiProblem.Create(StatusCodes.Status404NotFound,
-        "Təsdiq sorğusu tapılmadı", "Yenidən daxil olun.", "otp_not_found");
+        "Təsdiq sorğusu tapılmadı", "Yenidən daxil olun.", OtpErrors.NotFound);
 
     public static ObjectResult Expired() => ApiProblem.Create(StatusCodes.Status410Gone,
-        "Kodun müddəti bitib", "Kodu yenidən istəyin.", "otp_expired");
+        "Kodun müddəti bitib", "Kodu yenidən istəyin.", OtpErrors.Expired);
 
     // The codes the portal keys on are stable (they are matched there, literally);
     // these texts are only ever shown next to the code the server actually returned.
     private static string Title(string? code) => code switch
     {
-        "otp_resend_too_soon" => "Kodu yenidən göndərmək üçün bir az gözləyin",
-        "otp_resend_limit" => "Kod çox dəfə göndərilib. Yenidən daxil olun.",
-        "otp_server_unreachable" => "Təsdiq kodunu göndərmək mümkün olmadı: internet bağlantısını yoxlayın",
-        "otp_email_not_configured" => "E-poçt xidməti hazırda işləmir",
-        "otp_send_limited" => "Bu ünvana çox sayda məktub göndərilib. Bir az sonra yenidən cəhd edin.",
-        "otp_online_disabled" => "Təsdiq kodu göndərilə bilmir: lisenziya serverinin ünvanı təyin edilməyib",
-        "email_invalid" => "E-poçt ünvanı düzgün deyil",
+        OtpErrors.ResendTooSoon => "Kodu yenidən göndərmək üçün bir az gözləyin",
+        OtpErrors.ResendLimit => "Kod çox dəfə göndərilib. Yenidən daxil olun.",
+        OtpErrors.ServerUnreachable => "Təsdiq kodunu göndərmək mümkün olmadı: internet bağlantısını yoxlayın",
+        OtpErrors.EmailNotConfigured => "E-poçt xidməti hazırda işləmir",
+        OtpErrors.SendLimited => "Bu ünvana çox sayda məktub göndərilib. Bir az sonra yenidən cəhd edin.",
+        OtpErrors.OnlineDisabled => "Təsdiq kodu göndərilə bilmir: lisenziya serverinin ünvanı təyin edilməyib",
+        ContactRules.EmailInvalid => "E-poçt ünvanı düzgün deyil",
         _ => "Təsdiq kodu göndərilmədi",
     };
 }

@@ -123,14 +123,14 @@ public sealed class OtpService
         {
             var wait = (int)Math.Ceiling((ResendInterval - (now - last)).TotalSeconds);
             return new OtpOutcome(challenge,
-                new OtpSendError(429, "otp_resend_too_soon", wait), DebugCode: null, wait);
+                new OtpSendError(StatusCodes.Status429TooManyRequests, OtpErrors.ResendTooSoon, wait), DebugCode: null, wait);
         }
         // This runs after the interval check, so a caller who is both too early and over the cap
         // sees the wait first.
         if (challenge.SendCount >= MaxSends)
         {
             return new OtpOutcome(challenge,
-                new OtpSendError(429, "otp_resend_limit"), DebugCode: null, 0);
+                new OtpSendError(StatusCodes.Status429TooManyRequests, OtpErrors.ResendLimit), DebugCode: null, 0);
         }
 
         // The new code replaces the old hash, so any earlier code stops matching as soon as this

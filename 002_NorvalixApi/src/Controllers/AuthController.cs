@@ -218,10 +218,10 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         if (challenge.Purpose != "verifyEmail" || user.EmailVerifiedAtUtc is not null)
         {
             return ApiProblem.Create(409, "E-poçtu burada dəyişmək olmaz",
-                "Ünvanı yalnız e-poçtun təsdiqi zamanı dəyişmək olar.", code: "otp_email_change_not_allowed");
+                "Ünvanı yalnız e-poçtun təsdiqi zamanı dəyişmək olar.", code: OtpErrors.EmailChangeNotAllowed);
         }
 
-        if (string.IsNullOrWhiteSpace(request.Email)) return ContactUpdater.Problem("email_required");
+        if (string.IsNullOrWhiteSpace(request.Email)) return ContactUpdater.Problem(ContactRules.EmailRequired);
 
         // ApplyAsync changes the tracked user; nothing is written until the resend saves, which is
         // why the duplicate-address conflict is caught around the resend.
@@ -240,7 +240,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         }
         catch (DbUpdateException)
         {
-            return ContactUpdater.Problem("email_taken");
+            return ContactUpdater.Problem(ContactRules.EmailTaken);
         }
     }
 
@@ -273,7 +273,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         }
         catch (DbUpdateException)
         {
-            return ContactUpdater.Problem("email_taken");
+            return ContactUpdater.Problem(ContactRules.EmailTaken);
         }
     }
 
@@ -595,7 +595,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         }
         catch (DbUpdateException)
         {
-            return ContactUpdater.Problem("email_taken");
+            return ContactUpdater.Problem(ContactRules.EmailTaken);
         }
 
         var me = sessions.Describe(user);
@@ -611,7 +611,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         var user = userId is null ? null : await db.Users.SingleOrDefaultAsync(u => u.Id == userId, ct);
         if (user is null || !user.IsActive) return SessionExpired();
 
-        if (user.Email is null) return ContactUpdater.Problem("email_required");
+        if (user.Email is null) return ContactUpdater.Problem(ContactRules.EmailRequired);
         if (user.EmailVerifiedAtUtc is not null)
         {
             return ApiProblem.Create(409, "E-poçt artıq təsdiqlənib", code: "email_already_verified");
@@ -711,7 +711,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
     {
         // Both errors are replaced by a normal success with the usual resend wait, so a caller
         // cannot tell a bad or limited address from a sent code.
-        if (outcome.Error?.Code is "email_invalid" or "otp_send_limited")
+        if (outcome.Error?.Code is ContactRules.EmailInvalid or OtpErrors.SendLimited)
         {
             // Cavab hesabın və ünvanın vəziyyəti barədə məlumat ötürməsin.
             outcome = outcome with { Error = null, ResendAfterSeconds = (int)OtpService.ResendInterval.TotalSeconds };

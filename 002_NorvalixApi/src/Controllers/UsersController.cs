@@ -95,7 +95,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
             // contact and email_taken is returned.
             return await db.Users.AnyAsync(u => u.NormalizedUserName == normalized, ct)
                 ? UserNameTaken()
-                : ContactUpdater.Problem("email_taken");
+                : ContactUpdater.Problem(ContactRules.EmailTaken);
         }
 
         return CreatedAtAction(nameof(List), ToListItem(user, now));
@@ -223,7 +223,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         {
             // A DbUpdateException here means a unique contact clashed with another request between
             // the check and the save. The response is email_taken rather than an unhandled 500.
-            return ContactUpdater.Problem("email_taken");
+            return ContactUpdater.Problem(ContactRules.EmailTaken);
         }
 
         // Şifrə dəyişəndə və ya hesab dayandırılanda bütün oturumlar və
@@ -292,7 +292,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         }
         catch (DbUpdateException)
         {
-            return ContactUpdater.Problem("email_taken");
+            return ContactUpdater.Problem(ContactRules.EmailTaken);
         }
 
         return Ok(ToListItem(user, time.GetUtcNow()));
