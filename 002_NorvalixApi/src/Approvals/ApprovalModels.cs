@@ -36,7 +36,7 @@ public sealed record ApprovalDetails(
             var t = s.Trim();
             // Whitespace-only text becomes null; a trimmed 300-char name keeps its first 256
             // characters.
-            return t.Length > max ? t[..max] : s.Trim();
+            return t.Length > max ? t[..max] : t;
         }
 
         decimal? Number(decimal? v, int decimals) =>

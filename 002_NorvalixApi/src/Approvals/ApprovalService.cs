@@ -64,7 +64,7 @@ public sealed class ApprovalService(
         Task.FromResult(_entries.GetValueOrDefault(id));
 
     public async Task<ApprovalDecision> DecideAsync(Guid id, bool approved, ApprovalVia via, string? decidedByName,
-        Guid? decidedByUserId, string? decidedByUserName, CancellationToken ct, object? reason = null)
+        Guid? decidedByUserId, string? decidedByUserName, CancellationToken ct, object? auditDetails = null)
     {
         if (!_entries.TryGetValue(id, out var entry)) return new(DecisionOutcome.NotFound, null);
         var decided = await ResolveAsync(entry, now =>
@@ -78,7 +78,7 @@ public sealed class ApprovalService(
 
         // A Telegram decision has no signed-in user, so the name is marked as coming from Telegram.
         await AuditAsync(approved ? AuditActions.ApprovalApproved : AuditActions.ApprovalRejected, decidedByUserId,
-            decidedByUserName ?? (via == ApprovalVia.Telegram ? "telegram:" + decidedByName : decidedByName), entry, reason, ct);
+            decidedByUserName ?? (via == ApprovalVia.Telegram ? "telegram:" + decidedByName : decidedByName), entry, auditDetails, ct);
         Push(entry);
         return new(DecisionOutcome.Decided, entry);
     }

@@ -107,14 +107,14 @@ public sealed class ApprovalEntry
     /// <summary>When it was decided.</summary>
     public DateTimeOffset? DecidedAtUtc { get; set; }
 
-    /// <summary>Whether a coordinator is configured and at least one
+    /// <summary>Whether a Telegram bot is configured and at least one
     /// Telegram chat was opted in when the request was made. Captured at
     /// request time, so a configure or opt-in that lands while the request
     /// is still in flight does not flip the badge.</summary>
     public bool TelegramTargets { get; set; }
 
     /// <summary>Whether the configured channel refused the send; drives
-    /// the cashier's note. The push is best effort and PIN entry works
+    /// the cashier's note. The push is best effort and password approval works
     /// regardless.</summary>
     public bool TelegramFailed { get; set; }
 

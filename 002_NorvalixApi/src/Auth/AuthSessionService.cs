@@ -15,12 +15,6 @@ namespace Norvalix.Api.Auth;
 
 public sealed class AuthSessionService(NorvalixDbContext db, TokenService tokens, ITenantContext tenant, BackupKeyStore backupKeys, TimeProvider time)
 {
-    private NorvalixDbContext db = db;
-    private TokenService tokens = tokens;
-    private ITenantContext tenant = tenant;
-    private BackupKeyStore backupKeys = backupKeys;
-    private TimeProvider time = time;
-
     public IQueryable<User> UsersWithRoles() => db.Users
         .Include(u => u.Roles).ThenInclude(ur => ur.Role).ThenInclude(r => r.Permissions)
         .AsSplitQuery();

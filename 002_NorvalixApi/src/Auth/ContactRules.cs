@@ -86,8 +86,8 @@ public static class ContactRules
         if (!MailAddress.TryCreate(s, out var mail) || !string.Equals(mail.Address, s, StringComparison.Ordinal)) return null;
 
         var host = mail.Host;
-        var local = mail.User.Length;
-        if (local <= 0 || local > 64 ||
+        var localPartLength = mail.User.Length;
+        if (localPartLength <= 0 || localPartLength > 64 ||
             host.Length <= 2 || !host.Contains('.') ||
             host.StartsWith('.') || host.EndsWith('.') ||
             host.StartsWith('-') || host.Contains("..", StringComparison.Ordinal)) return null;

@@ -13,7 +13,7 @@ public sealed class PasswordChangeRequiredMiddleware
     /// <summary>
     /// Clients match these codes literally.
     /// </summary>
-    public const string Code = "password_change_required";
+    public const string PasswordChangeRequiredCode = "password_change_required";
     public const string ProfileIncompleteCode = "profile_incomplete";
     public const string BackupPasswordRequiredCode = "backup_password_required";
 
@@ -39,7 +39,7 @@ public sealed class PasswordChangeRequiredMiddleware
             // profile, then backup password. Only the first one is reported.
             if (context.User.HasClaim(NorvalixClaims.MustChangePassword, "true"))
             {
-                await WriteAsync(context, Code, "Parolu dəyişmək lazımdır",
+                await WriteAsync(context, PasswordChangeRequiredCode, "Parolu dəyişmək lazımdır",
                     "Davam etmək üçün özünüzə yeni parol təyin edin.");
                 return;
             }

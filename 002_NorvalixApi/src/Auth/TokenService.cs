@@ -41,7 +41,7 @@ public sealed class TokenService
 
     /// <param name="profileRequired">
     /// When true, the token carries a <c>profile_required</c> claim that the shell
-    /// redirects on until the cashier sets their own name and password.
+    /// redirects on until the missing contact is filled in or the e-mail is confirmed.
     /// </param>
     /// <param name="backupPasswordRequired">
     /// When true, the token carries a <c>backup_pwd</c> claim.

@@ -7,8 +7,8 @@ using Norvalix.Core.Entities;
 namespace Norvalix.Api.Auth;
 
 /// <summary>
-/// "Remember this device": a per-user, per-browser long-lived marker that suppresses the
-/// second-backup-password step on this workstation. The opaque token lives in a hardened
+/// "Remember this device": a per-user, per-browser long-lived marker that skips the
+/// new-device e-mail code step on this workstation. The opaque token lives in a hardened
 /// cookie (HttpOnly, SameSite=Strict, Secure on HTTPS) and only its hash is stored.
 /// </summary>
 public sealed class TrustedDeviceService
@@ -72,14 +72,14 @@ public sealed class TrustedDeviceService
             .SingleOrDefaultAsync(d => d.UserId == user.Id && d.TokenHash == hash, ct);
         if (device is null)
         {
-            var ua = http.Request.Headers.UserAgent.ToString();
+            var userAgent = http.Request.Headers.UserAgent.ToString();
             _db.TrustedDevices.Add(new TrustedDevice
             {
                 UserId = user.Id,
                 TokenHash = hash,
                 CreatedAtUtc = now,
                 LastUsedAtUtc = now,
-                UserAgent = ua.Length > MaxUserAgentLength ? ua[..MaxUserAgentLength] : ua
+                UserAgent = userAgent.Length > MaxUserAgentLength ? userAgent[..MaxUserAgentLength] : userAgent
             });
             // Only a newly minted trust is audited; refreshing an existing one is not.
             _audit.Add(AuditActions.DeviceTrusted, user.Id, user.UserName, nameof(User), user.Id.ToString());

@@ -190,7 +190,7 @@ public sealed class ApprovalsController : ControllerBase
             id, approved: true, via: ApprovalVia.Password,
             decidedByName: user.FullName, decidedByUserId: user.Id,
             decidedByUserName: user.UserName, ct,
-            reason: new { approver = user.UserName, requestedBy = User.GetUserName() });
+            auditDetails: new { approver = user.UserName, requestedBy = User.GetUserName() });
 
         return decision.Outcome switch
         {

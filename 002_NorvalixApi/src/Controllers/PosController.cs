@@ -612,17 +612,17 @@ public sealed class PosController(NorvalixDbContext db, StockService stock, Ledg
             var ownPayments = payments.Where(x => x.ShiftId == s.Id).ToList();
             // Return payments are subtracted, so each method shows its net amount for the shift. A
             // 100 cash sale followed by a 30 cash refund gives 70.
-            decimal Cash(PaymentMethod method) => ownPayments.Where(p => p.Method == method)
+            decimal NetPaid(PaymentMethod method) => ownPayments.Where(p => p.Method == method)
                 .Sum(p => p.Type == SaleType.Sale ? p.Amount : -p.Amount);
 
             var saleTotal = ownSales.Where(x => x.Type == SaleType.Sale).Sum(x => x.Total);
             var refundTotal = ownSales.Where(x => x.Type == SaleType.Return).Sum(x => x.Total);
-            var cashNet = Cash(PaymentMethod.Cash);
+            var cashNet = NetPaid(PaymentMethod.Cash);
             return new ShiftSummary(
                 ownSales.Count(x => x.Type == SaleType.Sale), ownSales.Count(x => x.Type == SaleType.Return),
                 saleTotal, refundTotal,
                 ownSales.Where(x => x.Type == SaleType.Sale).Sum(x => x.DiscountTotal),
-                cashNet, Cash(PaymentMethod.Card), Cash(PaymentMethod.Credit),
+                cashNet, NetPaid(PaymentMethod.Card), NetPaid(PaymentMethod.Credit),
                 saleTotal - refundTotal, s.OpeningCash + cashNet);
         });
     }

@@ -41,12 +41,10 @@ public sealed class TelegramClient
 
     /// <summary>
     /// Detaches any registered webhook so the long-poll <c>getUpdates</c> path
-    /// works. Distribution provisioning never sets a webhook, but a bot token
-    /// often arrives via BotFather where one may already exist — and while a
-    /// webhook is registered Telegram rejects <c>getUpdates</c> with HTTP 409,
-    /// which would otherwise spin the supervision loop forever. Called once when
-    /// a session starts polling; the keep argument leaves pending updates queued
-    /// so nothing typed while supervision was off is dropped.
+    /// works: while a webhook is registered Telegram rejects <c>getUpdates</c> with
+    /// HTTP 409, which would otherwise spin the poller's loop forever. Called once
+    /// for each bot token the poller starts with; DropPendingUpdates = false leaves
+    /// pending updates queued, so nothing typed while polling was off is dropped.
     /// </summary>
     public Task<bool> DeleteWebhookAsync(string token, CancellationToken ct)
         => CallAsync<bool>(token, "deleteWebhook", new DeleteWebhookParams(false), ct);

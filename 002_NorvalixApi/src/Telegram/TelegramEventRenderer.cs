@@ -81,7 +81,7 @@ public sealed class TelegramEventRenderer(NorvalixDbContext db, TelegramMessages
         lines.AddRange(prices.Take(ListLimit).Select(p =>
             $"• {TelegramMessages.H(p.Name)}: {TelegramMessages.Money(p.OldPrice)} → <b>{TelegramMessages.Money(p.NewPrice)}</b>"));
         // With 14 changes, 10 are listed and the tail reads "and 4 more".
-        if (prices.Count > ListLimit) lines.Add($"{t.AndMore(prices.Count - ListLimit)}");
+        if (prices.Count > ListLimit) lines.Add(t.AndMore(prices.Count - ListLimit));
         lines.Add(TelegramMessages.By(prices[0].Actor));
         lines.Add("🕒 " + fmt.Time(prices[0].AtUtc));
         return TelegramMessages.Lines(lines.ToArray());
@@ -141,13 +141,13 @@ public sealed class TelegramEventRenderer(NorvalixDbContext db, TelegramMessages
         var returnsCount = sales.Count(s => s.Type == SaleType.Return);
         var discounts = sales.Where(s => s.Type == SaleType.Sale).Sum(s => s.DiscountTotal);
 
-        // Payments on returns are subtracted. With a 500 cash sale and a 120 cash refund, Cash
+        // Payments on returns are subtracted. With a 500 cash sale and a 120 cash refund, NetPaid
         // gives 380.
-        decimal Cash(PaymentMethod method) =>
+        decimal NetPaid(PaymentMethod method) =>
             payments.Where(p => p.Method == method).Sum(p => p.Type == SaleType.Sale ? p.Amount : -p.Amount);
-        var cash = Cash(PaymentMethod.Cash);
-        var card = Cash(PaymentMethod.Card);
-        var credit = Cash(PaymentMethod.Credit);
+        var cash = NetPaid(PaymentMethod.Cash);
+        var card = NetPaid(PaymentMethod.Card);
+        var credit = NetPaid(PaymentMethod.Credit);
 
         // The expected cash stored on the shift wins. Otherwise it is the opening cash plus net
         // cash takings, e.g. 1000 + 380 = 1380.

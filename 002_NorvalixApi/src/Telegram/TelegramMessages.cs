@@ -85,7 +85,7 @@ public sealed class TelegramMessages(TimeProvider time)
             change,
             d.SaleNumber is not null ? $"🧾 {t.Receipt}: <b>{H(d.SaleNumber)}</b>" : null,
             d.Percent is { } pct ? $"🏷 {t.Discount}: <b>{Percent(pct)}</b>" : null,
-            d.Lines is { } n2 ? "📋 " + t.Lines(n2) : null,
+            d.Lines is { } lineCount ? "📋 " + t.Lines(lineCount) : null,
             d.Amount is { } amount ? $"💰 {t.Amount}: <b>{Money(amount)}</b>" : null,
             d.Total is { } grand ? "🧾 " + t.Total + ": " + Money(grand) : null,
             e.TerminalLabel is not null ? "🏪 " + t.Terminal + ": " + H(e.TerminalLabel) : null,

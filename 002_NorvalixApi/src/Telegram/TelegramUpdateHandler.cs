@@ -81,8 +81,8 @@ public sealed class TelegramUpdateHandler(
         }
 
         // Titles are cut to 128 characters. A title of 200 characters keeps its first 128.
-        var title = message.Chat.DisplayTitle is { Length: > 128 } long128
-            ? long128[..128]
+        var title = message.Chat.DisplayTitle is { Length: > 128 } longTitle
+            ? longTitle[..128]
             : message.Chat.DisplayTitle;
         var now = time.GetUtcNow();
         // The chat list is copied and the config is replaced through a with-expression instead of
@@ -122,8 +122,8 @@ public sealed class TelegramUpdateHandler(
         // Audit entries are only staged by Add, and this save persists them.
         await db.SaveChangesAsync(ct);
 
-        var customerName = (await company.GetAsync(ct)).Name;
-        await ReplyAsync(config, message.Chat.Id, TelegramMessages.Linked(texts, customerName), ct);
+        var storeName = (await company.GetAsync(ct)).Name;
+        await ReplyAsync(config, message.Chat.Id, TelegramMessages.Linked(texts, storeName), ct);
     }
 
     private async Task HandleCallbackAsync(TelegramConfig config, TgCallbackQuery callback, CancellationToken ct)
@@ -148,15 +148,15 @@ public sealed class TelegramUpdateHandler(
         bool approve;
         string idText;
         // Callback data is "approve:<guid>" or "reject:<guid>", matched case-sensitively.
-        if (data.StartsWith("approve:", StringComparison.Ordinal))
+        if (data.StartsWith(TelegramMessages.ApprovePrefix, StringComparison.Ordinal))
         {
             approve = true;
-            idText = data["approve:".Length..];
+            idText = data[TelegramMessages.ApprovePrefix.Length..];
         }
-        else if (data.StartsWith("reject:", StringComparison.Ordinal))
+        else if (data.StartsWith(TelegramMessages.RejectPrefix, StringComparison.Ordinal))
         {
             approve = false;
-            idText = data["reject:".Length..];
+            idText = data[TelegramMessages.RejectPrefix.Length..];
         }
         else
         {
