@@ -73,7 +73,7 @@ public sealed class BranchService(
             {
                 await RefreshMeAsync(ct);
                 // Təsdiq gözləyir — son baxış statusu da təzələnir (təsdiq olanda filial qoşulur).
-                if ((await keys.GetJoinAsync(ct))?.Status == "pending") await CheckJoinAsync(ct);
+                if ((await keys.GetJoinAsync(ct))?.Status == SyncJoinStates.Pending) await CheckJoinAsync(ct);
             }
             catch (BusinessException ex)
             {
@@ -179,18 +179,18 @@ public sealed class BranchService(
             if (me.IsHeadOffice || (me.Joined && identity.Active != null)) throw BranchErrors.AlreadyJoined();
 
             // Əvvəlki sorğu artıq təsdiqlənibsə, açar açılır və filial qoşulur.
-            var pending = await keys.GetOrCreateJoinKeysAsync(ct);
-            if (pending.Status == "pending")
+            var join = await keys.GetOrCreateJoinKeysAsync(ct);
+            if (join.Status == SyncJoinStates.Pending)
             {
                 // A null result keeps the old record, so the checks below still see a usable
                 // value. If the request was approved here, identity.Active is set and the branch
                 // is joined without sending a new request.
-                pending = await CheckJoinCoreAsync(pending, ct) ?? pending;
+                join = await CheckJoinCoreAsync(join, ct) ?? join;
                 if (identity.Active != null) return await BuildStatusAsync(null, ct);
             }
             // Approval clears PrivateKeyPem, and an expired or rejected record may not have one,
             // so a fresh key pair is fetched before the public key is sent again.
-            if (pending.PrivateKeyPem == null) pending = await keys.GetOrCreateJoinKeysAsync(ct);
+            if (join.PrivateKeyPem == null) join = await keys.GetOrCreateJoinKeysAsync(ct);
 
             // Filialın adı: mərkəzdəki ad, yoxdursa şirkətin adı.
             string company;
@@ -198,20 +198,20 @@ public sealed class BranchService(
                 company = (await scope.ServiceProvider.GetRequiredService<CompanySettingsStore>().GetAsync(ct)).Name;
             var response = await relay.JoinAsync(new SyncJoinRequest(
                 licenses.Key ?? throw LicenseErrors.NoKey(), licenses.MachineId,
-                pending.PublicKeyPem,
+                join.PublicKeyPem,
                 BranchName: me.BranchName ?? (string.IsNullOrWhiteSpace(company) ? null : company.Trim()),
                 MachineName: Environment.MachineName,
                 AppVersion: AppInfo.Version), ct);
 
-            pending = pending with
+            join = join with
             {
-                Status = "pending",
+                Status = SyncJoinStates.Pending,
                 RequestId = response.RequestId,
                 Code = response.Code,
                 RequestedAtUtc = response.RequestedAtUtc,
                 DecidedAtUtc = null
             };
-            await keys.SetJoinAsync(pending, ct);
+            await keys.SetJoinAsync(join, ct);
 
             await AuditAsync(AuditActions.BranchJoinRequested, me.BranchId, new { response.RequestId, response.Code }, ct);
             return await BuildStatusAsync(null, ct);
@@ -225,12 +225,12 @@ public sealed class BranchService(
         await _joinGate.WaitAsync(ct);
         try
         {
-            var pending = await keys.GetJoinAsync(ct);
+            var join = await keys.GetJoinAsync(ct);
             // CheckJoinAsync takes the same gate as JoinAsync, so JoinAsync calls
             // CheckJoinCoreAsync directly; calling CheckJoinAsync from inside JoinAsync would wait
             // on its own gate forever, because the SemaphoreSlim allows one holder and is not
             // re-entrant.
-            return pending?.Status != "pending" ? pending : await CheckJoinCoreAsync(pending, ct);
+            return join?.Status != SyncJoinStates.Pending ? join : await CheckJoinCoreAsync(join, ct);
         }
         finally { _joinGate.Release(); }
     }
@@ -251,7 +251,7 @@ public sealed class BranchService(
         catch (BusinessException ex) when (ex.Code == "sync_join_request_not_found")
         {
             // Sorğu mərkəzdə tapılmadı — sıfırla ki, yeni sorğu göndərmək olsun.
-            record = record with { Status = "none", RequestId = null, Code = null, RequestedAtUtc = null };
+            record = record with { Status = SyncJoinStates.None, RequestId = null, Code = null, RequestedAtUtc = null };
             await keys.SetJoinAsync(record, ct);
             return record;
         }
@@ -260,7 +260,7 @@ public sealed class BranchService(
         switch (response.Status)
         {
             case SyncJoinStatus.Rejected:
-                record = record with { Status = "rejected", DecidedAtUtc = now };
+                record = record with { Status = SyncJoinStates.Rejected, DecidedAtUtc = now };
                 await keys.SetJoinAsync(record, ct);
                 await AuditAsync(AuditActions.BranchJoinRejected, null, new { record.RequestId, record.Code }, ct);
                 return record;
@@ -271,7 +271,7 @@ public sealed class BranchService(
                 // a new request.
                 if (response.WrappedOrgKey == null || record.PrivateKeyPem == null)
                 {
-                    record = record with { Status = "expired", DecidedAtUtc = now };
+                    record = record with { Status = SyncJoinStates.Expired, DecidedAtUtc = now };
                     await keys.SetJoinAsync(record, ct);
                     return record;
                 }
@@ -280,7 +280,7 @@ public sealed class BranchService(
                 catch (CryptographicException ex)
                 {
                     logger.LogWarning("Mərkəzin göndərdiyi açar açılmadı: {Error}", ex.Message);
-                    record = record with { Status = "expired", DecidedAtUtc = now };
+                    record = record with { Status = SyncJoinStates.Expired, DecidedAtUtc = now };
                     await keys.SetJoinAsync(record, ct);
                     return record;
                 }
@@ -292,7 +292,7 @@ public sealed class BranchService(
                 // The private key is cleared only after the org key is saved and set on identity.
                 // If SaveAsync throws, the record stays pending with its key, and the next check
                 // can unwrap again.
-                record = record with { Status = "approved", PrivateKeyPem = null, DecidedAtUtc = now };
+                record = record with { Status = SyncJoinStates.Approved, PrivateKeyPem = null, DecidedAtUtc = now };
                 await keys.SetJoinAsync(record, ct);
 
                 await AuditAsync(AuditActions.BranchJoined, me.BranchId,
@@ -347,7 +347,7 @@ public sealed class BranchService(
         else if (me == null) state = "unknown";
         else if (me.IsHeadOffice) state = "headOffice";
         else if (me.Joined && sameKey) state = "branch";
-        else state = join?.Status == "pending" ? "joinPending" : "notJoined";
+        else state = join?.Status == SyncJoinStates.Pending ? "joinPending" : "notJoined";
 
         using var scope = scopes.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<NorvalixDbContext>();
@@ -360,7 +360,7 @@ public sealed class BranchService(
         var failed = await db.SyncOutbox.CountAsync(m => m.FailedAtUtc != null, ct);
         var inboxDead = await db.SyncInbox.CountAsync(m => m.Status == SyncInboxStatus.Failed, ct);
         var orgKeyRecord = await scope.ServiceProvider.GetRequiredService<SettingsJson>()
-            .GetAsync<OrgKeyRecord>("sync:org-key", ct);
+            .GetAsync<OrgKeyRecord>(SyncKeyStore.OrgKeySettingKey, ct);
 
         // With no identity fetched yet, the key is shown as it is. Once an identity is known, a
         // key from another org is hidden.

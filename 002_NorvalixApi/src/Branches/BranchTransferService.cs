@@ -152,7 +152,7 @@ public sealed class BranchTransferService(
                 barcodes.GetValueOrDefault(p.Id), p.Unit, l.Quantity, l.UnitCost!.Value);
         }).ToList();
         var payload = SyncPayloads.Serialize(new SyncTransferPayload(
-            1, doc.Id, doc.Number,
+            SyncPayloads.Version, doc.Id, doc.Number,
             active.BranchId, active.BranchCode, active.BranchName,
             target.BranchId, target.Code, target.Name,
             doc.Date, now, doc.CreatedByName, sourceWarehouseName, doc.Note, doc.Total, snapshot));
@@ -491,7 +491,7 @@ public sealed class BranchTransferService(
         // office, which would otherwise send it a duplicate.
         if (!self.IsHeadOffice && otherBranchId != identity.HeadOfficeBranchId)
         {
-            result.Add("hq");
+            result.Add(SyncRecipients.HeadOffice);
         }
         return result;
     }
@@ -499,7 +499,7 @@ public sealed class BranchTransferService(
     private void AddStatusMessages(SyncActive active, BranchTransfer t, IReadOnlyList<BranchTransferLineData> lines, DateTimeOffset now)
     {
         var payload = SyncPayloads.Serialize(new SyncTransferStatusPayload(
-            1, t.Id, t.Number,
+            SyncPayloads.Version, t.Id, t.Number,
             t.FromBranchId, t.FromBranchCode, t.FromBranchName,
             t.ToBranchId, t.ToBranchCode, t.ToBranchName,
             t.Date, t.SentAtUtc, t.Total, t.Status, t.DecidedAtUtc ?? now, t.DecidedByName, t.RejectReason,

@@ -59,7 +59,7 @@ internal sealed class CatalogApplier(NorvalixDbContext db, SyncActive active, Au
                 product.BranchPriceUpdatedAtUtc = item.UpdatedAtUtc;
             }
 
-            Effective(product);
+            ApplyEffectivePrice(product);
         }
 
         await db.SaveChangesAsync(ct);
@@ -79,8 +79,7 @@ internal sealed class CatalogApplier(NorvalixDbContext db, SyncActive active, Au
             {
                 // A category still referenced by products is detached from head office rather than
                 // deleted, keeping those products' CategoryId valid.
-                bool used = await db.Products.AnyAsync(p => p.CategoryId == category.Id, ct);
-                if (used)
+                if (await db.Products.AnyAsync(p => p.CategoryId == category.Id, ct))
                 {
                     category.GlobalId = null;
                     category.ManagedByHeadOffice = false;
@@ -113,8 +112,7 @@ internal sealed class CatalogApplier(NorvalixDbContext db, SyncActive active, Au
 
     private async Task<string> UniqueCategoryNameAsync(string name, Guid selfId, Guid globalId, CancellationToken ct)
     {
-        bool taken = await db.Categories.AnyAsync(c => c.Id != selfId && c.Name.ToLower() == name.ToLower(), ct);
-        if (!taken)
+        if (!await db.Categories.AnyAsync(c => c.Id != selfId && c.Name.ToLower() == name.ToLower(), ct))
         {
             return name;
         }
@@ -182,7 +180,7 @@ internal sealed class CatalogApplier(NorvalixDbContext db, SyncActive active, Au
             // An older catalog entry still carries a price with its own timestamp, so the price
             // may advance even when the rest of the record is stale.
             ApplyGeneralPrice(product, item.SalePrice, item.PriceUpdatedAtUtc);
-            Effective(product);
+            ApplyEffectivePrice(product);
             return;
         }
 
@@ -209,7 +207,7 @@ internal sealed class CatalogApplier(NorvalixDbContext db, SyncActive active, Au
         // one.
         product.PurchasePrice ??= item.PurchasePrice;
         ApplyGeneralPrice(product, item.SalePrice, item.PriceUpdatedAtUtc);
-        Effective(product);
+        ApplyEffectivePrice(product);
 
         if (created)
         {
@@ -277,7 +275,7 @@ internal sealed class CatalogApplier(NorvalixDbContext db, SyncActive active, Au
         }
     }
 
-    private static void Effective(Product product)
+    private static void ApplyEffectivePrice(Product product)
     {
         // Precedence is branch price, then head-office price, then the existing sale price when
         // neither is set.

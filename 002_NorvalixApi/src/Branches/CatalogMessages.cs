@@ -11,7 +11,7 @@ namespace Norvalix.Api.Branches;
 internal static class CatalogMessages
 {
     /// <summary>
-    /// Splits items into chunks of at most 512000, wraps each chunk and queues one outbox row per
+    /// Splits items into chunks of at most MaxCatalogPartBytes, wraps each chunk and queues one outbox row per
     /// chunk; nothing is saved here, so the caller's single save commits every chunk or none.
     /// </summary>
     public static int Add<TItem, TPayload>(
@@ -21,7 +21,7 @@ internal static class CatalogMessages
     {
         // The returned chunk count is what the caller gets back, so an empty list yields whatever
         // Chunk returns for no items.
-        var parts = SyncPayloads.Chunk(items, 512000);
+        var parts = SyncPayloads.Chunk(items, SyncPayloads.MaxCatalogPartBytes);
         foreach (var part in parts)
             db.SyncOutbox.Add(SyncOutbox.Create(active, to, type,
                 SyncPayloads.Serialize(wrap(part)), null, now));
@@ -35,15 +35,12 @@ internal static class CatalogMessages
     public static int AddCategories(NorvalixDbContext db, SyncActive active, string to,
         IReadOnlyList<SyncCatalogCategory> items, DateTimeOffset now)
         => Add(db, active, to, "catalogCategory", items,
-            part => new SyncCatalogCategoriesPayload(1, part), now);
+            part => new SyncCatalogCategoriesPayload(SyncPayloads.Version, part), now);
 
-    /// <summary>
-    /// Payloads are built with 1 as the first argument for every chunk.
-    /// </summary>
     public static int AddProducts(NorvalixDbContext db, SyncActive active, string to,
         IReadOnlyList<SyncCatalogProduct> items, DateTimeOffset now)
         => Add(db, active, to, "catalogProduct", items,
-            part => new SyncCatalogProductsPayload(1, part), now);
+            part => new SyncCatalogProductsPayload(SyncPayloads.Version, part), now);
 
     /// <summary>
     /// Prices go out as their own message type, separate from full product bodies.
@@ -51,7 +48,7 @@ internal static class CatalogMessages
     public static int AddPrices(NorvalixDbContext db, SyncActive active, string to,
         IReadOnlyList<SyncPriceItem> items, DateTimeOffset now)
         => Add(db, active, to, "price", items,
-            part => new SyncPricesPayload(1, part), now);
+            part => new SyncPricesPayload(SyncPayloads.Version, part), now);
 
     /// <summary>Bir ürünün şubeye gönderilen tam gövdesi; fiyat ya da katalog zamanı
     /// yoksa <c>now</c> kullanılır.</summary>

@@ -22,7 +22,7 @@ public sealed class CatalogPublisher(IServiceScopeFactory scopes, SyncIdentity i
         var db = scope.ServiceProvider.GetRequiredService<NorvalixDbContext>();
         // One truncated time is used for every timestamp written in this run.
         var now = CatalogVersions.Truncate(time.GetUtcNow());
-        var to = branchId is null ? "all" : SyncRecipients.Branch(branchId);
+        var to = branchId is null ? SyncRecipients.All : SyncRecipients.Branch(branchId);
         await using var tx = await db.Database.BeginTransactionAsync(ct);
 
         // Runs first so every category has a global id before the read below, which relies on

@@ -74,7 +74,7 @@ internal static class HeadOfficeCatalogCollector
         foreach (var id in central.Where(products.ContainsKey))
         {
             var product = products[id];
-            var globalId = product.GlobalId ?? (product.GlobalId = Guid.NewGuid());
+            product.GlobalId ??= Guid.NewGuid();
             product.ManagedByHeadOffice = true;
             product.CatalogVersion++;
             product.CatalogUpdatedAtUtc = now;
@@ -98,7 +98,7 @@ internal static class HeadOfficeCatalogCollector
 
         foreach (var category in categories.Values)
         {
-            var globalId = category.GlobalId ?? (category.GlobalId = Guid.NewGuid());
+            category.GlobalId ??= Guid.NewGuid();
             category.ManagedByHeadOffice = true;
             category.CatalogVersion++;
             category.CatalogUpdatedAtUtc = now;
@@ -108,7 +108,7 @@ internal static class HeadOfficeCatalogCollector
             .Select(c => new SyncCatalogCategory(c.GlobalId!.Value, c.Name, false, c.CatalogVersion, now))
             .Concat(deletedCategories)
             .ToList();
-        if (categoryItems.Count > 0) CatalogMessages.AddCategories(db, active, "all", categoryItems, now);
+        if (categoryItems.Count > 0) CatalogMessages.AddCategories(db, active, SyncRecipients.All, categoryItems, now);
 
         var centralProducts = central.Where(products.ContainsKey).Select(id => products[id]).ToList();
         if (centralProducts.Count > 0)
@@ -120,10 +120,10 @@ internal static class HeadOfficeCatalogCollector
                 var category = product.CategoryId is { } categoryId ? await db.Categories.FindAsync([categoryId], ct) : null;
                 items.Add(CatalogMessages.Item(product, barcodes.GetValueOrDefault(product.Id) ?? [], category, now));
             }
-            CatalogMessages.AddProducts(db, active, "all", items, now);
+            CatalogMessages.AddProducts(db, active, SyncRecipients.All, items, now);
         }
         if (priceOnly.Count > 0)
-            CatalogMessages.AddPrices(db, active, "all", priceOnly.Select(p => new SyncPriceItem(p.GlobalId!.Value, null, p.SalePrice, now)).ToList(), now);
+            CatalogMessages.AddPrices(db, active, SyncRecipients.All, priceOnly.Select(p => new SyncPriceItem(p.GlobalId!.Value, null, p.SalePrice, now)).ToList(), now);
         // Branch prices go only to their own branch. Prices for products that were not found or
         // are being deleted are dropped.
         foreach (var group in branchPrices.Where(b => products.ContainsKey(b.ProductId)).GroupBy(b => b.BranchId))

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Norvalix.Api.Data;
+using Norvalix.Licensing.Online;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -71,8 +72,8 @@ public sealed class StockSnapshotService
             // All parts share snapshotId and carry index i of chunks.Count so the receiver can
             // reassemble them.
             var part = new SyncStockSnapshotPayload(
-                1, snapshotId, now, i, chunks.Count, chunks[i]);
-            db.SyncOutbox.Add(SyncOutbox.Create(active, "hq", "stockSnapshot",
+                SyncPayloads.Version, snapshotId, now, i, chunks.Count, chunks[i]);
+            db.SyncOutbox.Add(SyncOutbox.Create(active, SyncRecipients.HeadOffice, "stockSnapshot",
                 SyncPayloads.Serialize(part), correlationId: snapshotId, createdAt: now));
         }
 
@@ -81,7 +82,7 @@ public sealed class StockSnapshotService
     }
 
     /// <summary>Split items into ≤ maxBytes chunks (conservative per-item estimate).</summary>
-    public static List<List<SyncStockItem>> Split(IReadOnlyList<SyncStockItem> items, int maxBytes = 512_000)
+    public static List<List<SyncStockItem>> Split(IReadOnlyList<SyncStockItem> items, int maxBytes = SyncPayloads.MaxSnapshotPartBytes)
     {
         var chunks = new List<List<SyncStockItem>>();
         var current = new List<SyncStockItem>();

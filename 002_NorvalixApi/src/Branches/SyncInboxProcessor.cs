@@ -11,7 +11,7 @@ using Norvalix.Licensing.Online;
 namespace Norvalix.Api.Branches;
 
 /// <summary>
-/// Head office side. Everything is idempotent. A message id already in the inbox
+/// Everything is idempotent. A message id already in the inbox
 /// is skipped. Sales, shifts, documents and money rows are upserted by branch and
 /// original id, so re-delivery or retry lands on the same row. A processed message
 /// does not keep its encrypted contents.
@@ -42,14 +42,14 @@ public sealed class SyncInboxProcessor
     public static bool IsKnownType(string type) =>
         HeadOfficeTypes.Contains(type) || CatalogTypes.Contains(type) || TransferTypes.Contains(type);
 
-    /// <summary>Stores and applies one message pulled by the online collector. Returns null when it was already known.</summary>
+    /// <summary>Stores and applies one message pulled by SyncWorker. Returns null when it was already known.</summary>
     public async Task<SyncInboxStatus?> ProcessAsync(SyncActive active, SyncIncomingMessage message, CancellationToken ct)
     {
         using var scope = scopes.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<NorvalixDbContext>();
 
         // A message id already stored in any status returns null without counting an attempt. Only
-        // the startup sweeps re-run stored messages.
+        // the retry sweeps re-run stored messages.
         if (await db.SyncInbox.AsNoTracking().AnyAsync(m => m.Id == message.Id, ct))
             return null;
 
@@ -69,7 +69,7 @@ public sealed class SyncInboxProcessor
         return await HandleAsync(scope, db, active, message, row, isNew: true, ct);
     }
 
-    /// <summary>Startup sweep: retries failed messages that still carry their payload.</summary>
+    /// <summary>Retry sweep, run every cycle: retries failed messages that still carry their payload.</summary>
     public async Task<int> RetryFailedAsync(SyncActive active, CancellationToken ct)
     {
         // At most a hundred per sweep, oldest first.
@@ -101,7 +101,7 @@ public sealed class SyncInboxProcessor
     }
 
     /// <summary>
-    /// Second startup sweep: messages archived as Unsupported that still carry their encrypted
+    /// Second sweep, run once per process: messages archived as Unsupported that still carry their encrypted
     /// payload get a fresh pass when their type is one this build knows how to apply.
     /// </summary>
     public async Task<int> RetryUnsupportedAsync(SyncActive active, CancellationToken ct)
@@ -161,9 +161,9 @@ public sealed class SyncInboxProcessor
         }
 
         var version = SyncPayloads.ReadVersion(plaintext);
-        // Version must be exactly 1. Both a newer and an unreadable or older version are archived
+        // Version must be exactly SyncPayloads.Version. Both a newer and an unreadable or older version are archived
         // as Unsupported with their payload, like an unknown type.
-        if (!IsKnownType(message.Type) || version > 1 || version < 1)
+        if (!IsKnownType(message.Type) || version != SyncPayloads.Version)
         {
             // Not applied: it is archived as Unsupported with its payload so the
             // person in charge can see it, and a later app version can retry.
@@ -221,7 +221,7 @@ public sealed class SyncInboxProcessor
             db.ChangeTracker.Clear();
             if (!isNew)
                 db.Entry(row).State = EntityState.Modified;
-            // Unlike a decrypt failure, an apply failure keeps its nonce and data, so the startup
+            // Unlike a decrypt failure, an apply failure keeps its nonce and data, so the retry
             // sweep can retry it up to MaxAttempts.
             await FailAsync(scope, db, row, isNew, error, message, ct);
             return SyncInboxStatus.Failed;
@@ -249,7 +249,7 @@ public sealed class SyncInboxProcessor
         // The error is cut to 500 characters. A 700-character exception message keeps its first
         // 500.
         row.Error = error.Length > 500 ? error[..500] : error;
-        // Keeps the encrypted copy of the failed message so the startup sweep can
+        // Keeps the encrypted copy of the failed message so the retry sweep can
         // apply it once the cause is fixed.
         row.Nonce = keepPayload?.Nonce;
         row.Data = keepPayload?.Data;
@@ -490,7 +490,7 @@ public sealed class SyncInboxProcessor
 
         // A complete snapshot already held for this branch that is at least as
         // new as this one wins; this part is dropped.
-        var newerHeld = await db.BranchStockSnapshots.AsNoTracking()
+        var latestCompleteAt = await db.BranchStockSnapshots.AsNoTracking()
             .Where(s => s.BranchId == message.From && s.Complete)
             .OrderByDescending(s => s.TakenAtUtc)
             .Select(s => (DateTimeOffset?)s.TakenAtUtc)
@@ -498,7 +498,7 @@ public sealed class SyncInboxProcessor
         // Ties go to the held snapshot. A part whose TakenAtUtc equals the newest complete
         // snapshot's time is dropped, so a resent final part cannot rebuild a snapshot that is
         // already complete.
-        if (newerHeld is not null && newerHeld >= p.TakenAtUtc) return;
+        if (latestCompleteAt is not null && latestCompleteAt >= p.TakenAtUtc) return;
 
         var snapshot = await db.BranchStockSnapshots.FindAsync([message.From, p.SnapshotId], ct);
         if (snapshot is null)

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Norvalix.Api.Data;
+using Norvalix.Licensing.Online;
 using Norvalix.Core.Entities;
 
 namespace Norvalix.Api.Branches;
@@ -70,5 +71,5 @@ public sealed class SyncOutboxInterceptor(SyncIdentity identity, SyncSignals sig
         entry.State == EntityState.Added || entry.State == EntityState.Modified && entry.Property(property).IsModified;
 
     private static void Add(NorvalixDbContext db, SyncActive active, string type, byte[] payload, Guid id, DateTimeOffset now) =>
-        db.SyncOutbox.Add(SyncOutbox.Create(active, "hq", type, payload, id, now));
+        db.SyncOutbox.Add(SyncOutbox.Create(active, SyncRecipients.HeadOffice, type, payload, id, now));
 }

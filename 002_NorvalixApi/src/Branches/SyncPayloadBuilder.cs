@@ -25,7 +25,7 @@ internal sealed class SyncPayloadBuilder
             : null;
         Dictionary<Guid, ProductCodes> codes = await ProductCodesAsync(sale.Lines.Select(l => l.ProductId), ct);
         return new SyncSalePayload(
-            1, sale.Id, sale.Number, sale.Type, sale.CreatedAtUtc,
+            SyncPayloads.Version, sale.Id, sale.Number, sale.Type, sale.CreatedAtUtc,
             sale.ShiftId, terminal?.Code, terminal?.Name,
             warehouse, sale.CashierName, customer,
             sale.Subtotal, sale.DiscountTotal, sale.Total, sale.VatTotal, sale.CostTotal,
@@ -53,7 +53,7 @@ internal sealed class SyncPayloadBuilder
         // give a cash total of 70.
         var summary = (await PosController.SummariesAsync(_db, [shift], ct))[shift.Id];
         return new SyncShiftPayload(
-            1, shift.Id, shift.Number,
+            SyncPayloads.Version, shift.Id, shift.Number,
             terminal?.Code, terminal?.Name,
             shift.OpenedAtUtc, shift.OpenedByName, shift.ClosedAtUtc!.Value, shift.ClosedByName,
             shift.OpeningCash, shift.ClosingCash, shift.ExpectedCash,
@@ -74,7 +74,7 @@ internal sealed class SyncPayloadBuilder
         string? target = doc.TargetWarehouseId is { } tw ? await WarehouseNameAsync(tw, ct) : null;
         string? counterparty = doc.CounterpartyId is { } cp ? await CounterpartyNameAsync(cp, ct) : null;
         var payload = new SyncStockDocumentPayload(
-            1, doc.Id, doc.Number, doc.Type, doc.Status, doc.Date,
+            SyncPayloads.Version, doc.Id, doc.Number, doc.Type, doc.Status, doc.Date,
             warehouse, target, counterparty,
             doc.Total, doc.PaidAmount, doc.Note, doc.CreatedByName, doc.PostedAtUtc, doc.CancelledAtUtc,
             lines.Count, false,
@@ -87,10 +87,10 @@ internal sealed class SyncPayloadBuilder
                     c?.Unit ?? Unit.Piece, l.Quantity, l.UnitCost, l.ExpectedQuantity, c?.GlobalId);
             }).ToList());
         var bytes = SyncPayloads.Serialize(payload);
-        // Stock documents serialized above 900 KiB are re-sent with an empty line list and
+        // Stock documents serialized above MaxDocumentBytes (900 KiB) are re-sent with an empty line list and
         // LinesOmitted set; LineCount still carries the real number of lines, so the receiver can
         // tell the lines were dropped rather than absent.
-        return bytes.Length <= 900 * 1024 ? bytes
+        return bytes.Length <= SyncPayloads.MaxDocumentBytes ? bytes
             : SyncPayloads.Serialize(payload with { Lines = Array.Empty<SyncDocumentLine>(), LinesOmitted = true });
     }
 
@@ -103,9 +103,9 @@ internal sealed class SyncPayloadBuilder
             ? Tracked<ExpenseCategory>(c => c.Id == categoryId)?.Name
               ?? await _db.ExpenseCategories.AsNoTracking().Where(c => c.Id == categoryId).Select(c => c.Name).FirstOrDefaultAsync(ct)
             : null;
-        string? customer = t.CounterpartyId is { } cp ? await CounterpartyNameAsync(cp, ct) : null;
-        return new SyncMoneyPayload(1, t.Id, t.Kind, t.DateUtc, t.Amount,
-            account?.Name, account?.Type, category, customer,
+        string? counterparty = t.CounterpartyId is { } cp ? await CounterpartyNameAsync(cp, ct) : null;
+        return new SyncMoneyPayload(SyncPayloads.Version, t.Id, t.Kind, t.DateUtc, t.Amount,
+            account?.Name, account?.Type, category, counterparty,
             t.Note, t.DocumentNumber, t.CreatedByName, t.TransferGroupId, deleted);
     }
 
@@ -128,9 +128,9 @@ internal sealed class SyncPayloadBuilder
     private async Task<(string Name, MoneyAccountType Type)?> AccountAsync(Guid id, CancellationToken ct)
     {
         if (Tracked<MoneyAccount>(a => a.Id == id) is { } a) return (a.Name, a.Type);
-        var x = await _db.MoneyAccounts.AsNoTracking().Where(a => a.Id == id)
+        var stored = await _db.MoneyAccounts.AsNoTracking().Where(a => a.Id == id)
             .Select(a => new { a.Name, a.Type }).FirstOrDefaultAsync(ct);
-        return x is null ? null : (x.Name, x.Type);
+        return stored is null ? null : (stored.Name, stored.Type);
     }
 
     /// <summary>Məhsullardan SKU/Barkod/Ad — payload-da yalnız ProductId olur.

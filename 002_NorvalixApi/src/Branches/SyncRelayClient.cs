@@ -76,25 +76,25 @@ public sealed class SyncRelayClient
     // --- Endpoint-lər. Hamısı eyni SendAsync-dən keçir. ---
 
     public Task<SyncMeResponse> MeAsync(SyncAuthRequest request, CancellationToken ct)
-        => SendAsync<SyncMeResponse>("/api/v1/sync/me", request, ct);
+        => SendAsync<SyncMeResponse>(SyncProtocol.MePath, request, ct);
 
     public Task<SyncPushResponse> PushAsync(SyncPushRequest request, CancellationToken ct)
-        => SendAsync<SyncPushResponse>("/api/v1/sync/push", request, ct);
+        => SendAsync<SyncPushResponse>(SyncProtocol.PushPath, request, ct);
 
     public Task<SyncPullResponse> PullAsync(SyncPullRequest request, CancellationToken ct)
-        => SendAsync<SyncPullResponse>("/api/v1/sync/pull", request, ct);
+        => SendAsync<SyncPullResponse>(SyncProtocol.PullPath, request, ct);
 
     public Task<SyncAckResponse> AckAsync(SyncAckRequest request, CancellationToken ct)
-        => SendAsync<SyncAckResponse>("/api/v1/sync/ack", request, ct);
+        => SendAsync<SyncAckResponse>(SyncProtocol.AckPath, request, ct);
 
     public Task<SyncJoinResponse> JoinAsync(SyncJoinRequest request, CancellationToken ct)
-        => SendAsync<SyncJoinResponse>("/api/v1/sync/join", request, ct);
+        => SendAsync<SyncJoinResponse>(SyncProtocol.JoinPath, request, ct);
 
     public Task<SyncJoinStatusResponse> JoinStatusAsync(SyncJoinStatusRequest request, CancellationToken ct)
-        => SendAsync<SyncJoinStatusResponse>("/api/v1/sync/join/status", request, ct);
+        => SendAsync<SyncJoinStatusResponse>(SyncProtocol.JoinStatusPath, request, ct);
 
     public Task<SyncJoinRequestsResponse> JoinRequestsAsync(SyncAuthRequest request, CancellationToken ct)
-        => SendAsync<SyncJoinRequestsResponse>("/api/v1/sync/join-requests", request, ct);
+        => SendAsync<SyncJoinRequestsResponse>(SyncProtocol.JoinRequestsPath, request, ct);
 
     /// <summary>
     /// The request id goes into the path through SyncProtocol, not into the body.

@@ -4,6 +4,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using Norvalix.Api.Business;
 using Norvalix.Api.Data;
+using Norvalix.Api.Licensing;
 using Norvalix.Api.Maintenance;
 using Norvalix.Api.Options;
 using Norvalix.Core;
@@ -167,7 +168,7 @@ public sealed partial class SyncWorker : BackgroundService
             _backoff = TimeSpan.Zero;
             return new(true, pushed, pulled, failed, snapshotParts, null, Interval);
         }
-        catch (BusinessException e) when (e.Code == "license_server_unreachable")
+        catch (BusinessException e) when (e.Code == LicenseErrors.UnreachableCode)
         {
             // First failure waits one Interval, and each later one doubles it, capped at
             // MaxBackoff. With a 30 s interval the waits are 30, 60, 120, 240, 300, 300 s. If
@@ -224,8 +225,8 @@ public sealed partial class SyncWorker : BackgroundService
         // The resend window counts from the last send that produced parts, because SentAtUtc keeps
         // its old value when nothing goes out. Passing null instead of the stored hash happens
         // when nothing has ever been sent or 24 h have passed.
-        var send = record?.SentAtUtc is not { } sentAt || now - sentAt >= SnapshotResendInterval;
-        var (parts, hash) = await _snapshots.CreateAsync(active, send ? null : record?.Hash, ct);
+        var forceResend = record?.SentAtUtc is not { } sentAt || now - sentAt >= SnapshotResendInterval;
+        var (parts, hash) = await _snapshots.CreateAsync(active, forceResend ? null : record?.Hash, ct);
         await _settings.SetAsync(SnapshotSettingKey,
             new SnapshotRecord(hash, parts > 0 ? now : record?.SentAtUtc, now), ct);
         if (parts > 0)
@@ -245,7 +246,7 @@ public sealed partial class SyncWorker : BackgroundService
         for (var page = 0; page < 1000; page++)
         {
             var auth = _branches.Auth();
-            var response = await _relay.PullAsync(new SyncPullRequest(auth.Key, auth.MachineId, cursor, 500), ct);
+            var response = await _relay.PullAsync(new SyncPullRequest(auth.Key, auth.MachineId, cursor, SyncProtocol.MaxPullLimit), ct);
             foreach (var message in response.Messages)
             {
                 var status = await _inbox.ProcessAsync(active, message, ct);
@@ -275,7 +276,7 @@ public sealed partial class SyncWorker : BackgroundService
                 {
                     await _relay.AckAsync(new SyncAckRequest(auth.Key, auth.MachineId, next), ct);
                 }
-                catch (BusinessException e) when (e.Code != "license_server_unreachable")
+                catch (BusinessException e) when (e.Code != LicenseErrors.UnreachableCode)
                 {
                     _logger.LogInformation("Ack göndərilmədi: {Code}", e.Code);
                 }
