@@ -61,9 +61,7 @@ public static class BackupAgentProgram
         builder.Services.AddSingleton(new BackupAgentConfigFile(config));
         builder.Services.AddSingleton<BackupAgentRunner>();
 
-        // The client is registered under Command, which equals BackupAgentRunner.HttpClientName,
-        // so the worker gets this configured client.
-        builder.Services.AddHttpClient(Command, client =>
+        builder.Services.AddHttpClient(BackupAgentRunner.HttpClientName, client =>
         {
             // The long timeout allows downloading a large backup over a slow network; a timeout
             // surfaces as TaskCanceledException, which the runner records as Failed.

@@ -161,7 +161,7 @@ public sealed class BackupAgentRunner(
 
         response.EnsureSuccessStatusCode();
 
-        var header = response.Headers.TryGetValues("X-Backup-Id", out var ids)
+        var announcedId = response.Headers.TryGetValues("X-Backup-Id", out var ids)
             ? ids.FirstOrDefault()
             : null;
 
@@ -173,7 +173,7 @@ public sealed class BackupAgentRunner(
         var partial = Path.Combine(
             directory, $"yuklenir-{Guid.NewGuid():N}.oblerel.partial");
 
-        BackupHeader header2;
+        BackupHeader header;
         try
         {
             await using (var output = new FileStream(
@@ -189,18 +189,18 @@ public sealed class BackupAgentRunner(
 
             await using (var check = File.OpenRead(partial))
             {
-                header2 = await BackupFile.ReadHeaderAsync(check, ct);
+                header = await BackupFile.ReadHeaderAsync(check, ct);
             }
 
             // The check runs only when the server sent X-Backup-Id; without that header only the
             // file's own header is read.
-            if (header is not null && header != header2.BackupId)
+            if (announcedId is not null && announcedId != header.BackupId)
             {
                 throw new IOException(
                     "Yüklənmiş faylın başlığı serverin göstərdiyi nüsxə ilə uyğun deyil.");
             }
 
-            var local = TimeZoneInfo.ConvertTime(header2.CreatedAtUtc, time.LocalTimeZone).DateTime;
+            var local = TimeZoneInfo.ConvertTime(header.CreatedAtUtc, time.LocalTimeZone).DateTime;
             // The name comes from the local-time creation moment, so another download of the same
             // backup overwrites it instead of making a duplicate.
             File.Move(partial, Path.Combine(directory, BackupRetention.FileName(local)), overwrite: true);
@@ -216,8 +216,8 @@ public sealed class BackupAgentRunner(
 
         // These fields are changed only after the file is in place, so a failed download keeps the
         // previous If-None-Match identity.
-        config.LastBackupId = header2.BackupId;
-        config.LastBackupCreatedAtUtc = header2.CreatedAtUtc;
+        config.LastBackupId = header.BackupId;
+        config.LastBackupCreatedAtUtc = header.CreatedAtUtc;
         config.LastDownloadAtUtc = time.GetUtcNow();
 
         // Serverə nüsxənin alındığını bildiririk.
@@ -226,7 +226,7 @@ public sealed class BackupAgentRunner(
             using var confirm = new HttpRequestMessage(HttpMethod.Post, server + "/api/backup/agents/confirm")
             {
                 Content = JsonContent.Create(
-                    new AgentConfirmRequest(header2.BackupId, header2.CreatedAtUtc)),
+                    new AgentConfirmRequest(header.BackupId, header.CreatedAtUtc)),
             };
             confirm.Headers.Authorization = new AuthenticationHeaderValue("Bearer", config.Token);
 
@@ -241,7 +241,7 @@ public sealed class BackupAgentRunner(
 
         logger.LogInformation(
             "Serverdən yeni nüsxə köçürüldü: {BackupId} ({CreatedAt:O}).",
-            header2.BackupId, header2.CreatedAtUtc);
+            header.BackupId, header.CreatedAtUtc);
         return Save(config, AgentRunResult.Downloaded);
     }
 

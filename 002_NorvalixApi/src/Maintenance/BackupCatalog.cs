@@ -22,7 +22,7 @@ public static class BackupCatalog
 
             // The full path is stored so entries match the dedup keys. The size is the stream
             // length of the file that was opened.
-            return new BackupFileEntry(Path: System.IO.Path.GetFullPath(path), Header: header, SizeBytes: stream.Length);
+            return new BackupFileEntry(Path: Path.GetFullPath(path), Header: header, SizeBytes: stream.Length);
         }
         catch (Exception e) when (e is BackupFormatException or IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
@@ -43,7 +43,7 @@ public static class BackupCatalog
                 // Paths are compared as full paths, ignoring case, so a folder given twice or by
                 // another spelling is read only once. A path is marked seen before reading, so an
                 // unreadable file is not retried.
-                if (!seen.Add(System.IO.Path.GetFullPath(file)))
+                if (!seen.Add(Path.GetFullPath(file)))
                 {
                     continue;
                 }

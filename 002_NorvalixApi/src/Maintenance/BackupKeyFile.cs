@@ -77,13 +77,13 @@ public static class BackupKeyFile
 
         // Asking for protection off Windows quietly writes the raw key with mode byte 0, so the
         // mode byte, not the caller's flag, records what was done.
-        var sealed_ = protect && OperatingSystem.IsWindows();
-        var payload = sealed_ ? Dpapi.Protect(masterKey, entropy) : masterKey;
+        var useDpapi = protect && OperatingSystem.IsWindows();
+        var payload = useDpapi ? Dpapi.Protect(masterKey, entropy) : masterKey;
 
         // Layout example: a 32-byte plain key gives 6 + 1 + 32 = 39 bytes.
         var blob = new byte[Magic.Length + 1 + payload.Length];
         Magic.CopyTo(blob, 0);
-        blob[Magic.Length] = sealed_ ? DpapiMode : PlainMode;
+        blob[Magic.Length] = useDpapi ? DpapiMode : PlainMode;
         payload.CopyTo(blob, Magic.Length + 1);
 
         var directory = Path.GetDirectoryName(Path.GetFullPath(path));
@@ -152,15 +152,15 @@ public static class BackupKeyFile
         private static byte[] Run(byte[] data, byte[] entropy, bool protect)
         {
             var input = Blob.From(data);
-            var extra = Blob.From(entropy);
+            var entropyBlob = Blob.From(entropy);
             // The output buffer is allocated by the native call and must go back through
             // LocalFree, not FreeHGlobal, which is why it is not freed by Blob.Free.
             Blob output = default;
             try
             {
                 var ok = protect
-                    ? CryptProtectData(ref input, "DaldaBex", ref extra, nint.Zero, nint.Zero, LocalMachine | UiForbidden, ref output)
-                    : CryptUnprotectData(ref input, nint.Zero, ref extra, nint.Zero, nint.Zero, UiForbidden, ref output);
+                    ? CryptProtectData(ref input, "DaldaBex", ref entropyBlob, nint.Zero, nint.Zero, LocalMachine | UiForbidden, ref output)
+                    : CryptUnprotectData(ref input, nint.Zero, ref entropyBlob, nint.Zero, nint.Zero, UiForbidden, ref output);
                 if (!ok)
                 {
                     // The last Win32 error is read before anything else can overwrite it, which
@@ -176,7 +176,7 @@ public static class BackupKeyFile
             finally
             {
                 input.Free();
-                extra.Free();
+                entropyBlob.Free();
                 if (output.Data != nint.Zero)
                 {
                     LocalFree(output.Data);

@@ -140,11 +140,11 @@ public sealed class BackupKeyStore(
         {
             var existing = await GetRecordAsync(ct);
             var now = time.GetUtcNow();
-            var protectedKey = ReadKeyFileOrNull();
+            var masterKey = ReadKeyFileOrNull();
 
             // The file is trusted only when it holds the key the record names; otherwise the key
             // has to come from the password wrap or be replaced.
-            if (existing is not null && (protectedKey is null || BackupCrypto.KeyId(protectedKey) != existing.KeyId))
+            if (existing is not null && (masterKey is null || BackupCrypto.KeyId(masterKey) != existing.KeyId))
             {
                 if (existing.PasswordWrap is not null)
                 {
@@ -157,7 +157,7 @@ public sealed class BackupKeyStore(
                         throw BackupErrors.KeyMissingError();
                     }
 
-                    protectedKey = previous;
+                    masterKey = previous;
                     logger.LogWarning(
                         "Əsas açarın faylı bazadakı parolla bağlanmış formadan bərpa olundu: {File}",
                         paths.KeyFile);
@@ -166,32 +166,32 @@ public sealed class BackupKeyStore(
                 {
                     // A record with no password wrap has encrypted nothing, so its key is
                     // discarded and a fresh one generated.
-                    protectedKey = null;
+                    masterKey = null;
                     existing = null;
                 }
             }
 
             // When the file holds a key but there is no record, that key is kept, yet it still
             // counts as generated because the record is new.
-            var generated = protectedKey is null || existing is null;
-            protectedKey ??= BackupCrypto.NewMasterKey();
-            var keyId = BackupCrypto.KeyId(protectedKey);
+            var generated = masterKey is null || existing is null;
+            masterKey ??= BackupCrypto.NewMasterKey();
+            var keyId = BackupCrypto.KeyId(masterKey);
             // The vendor wrap is reused only when the key is unchanged, so the vendor's copy
             // always opens the same key as the password wrap.
             var vendorWrap = existing?.KeyId == keyId
                 ? existing.VendorWrap
-                : BackupCrypto.WrapForPublicKey(protectedKey, paths.RecoveryPublicKeyPem, "daldabex-backup-vendor-v1");
+                : BackupCrypto.WrapForPublicKey(masterKey, paths.RecoveryPublicKeyPem, "daldabex-backup-vendor-v1");
 
             var record = new BackupKeyRecord(
                 keyId,
-                BackupCrypto.WrapWithPassword(protectedKey, newPassword, paths.PasswordIterations),
+                BackupCrypto.WrapWithPassword(masterKey, newPassword, paths.PasswordIterations),
                 vendorWrap,
                 existing?.KeyId == keyId ? existing.CreatedAtUtc : now,
                 now);
 
             // The file is written before the record, and the record is what switches backups
             // over: there is no moment when armed backups exist without a key to open them.
-            BackupKeyFile.Write(paths.KeyFile, protectedKey, paths.ProtectKeyWithDpapi);
+            BackupKeyFile.Write(paths.KeyFile, masterKey, paths.ProtectKeyWithDpapi);
             await settings.SetAsync(SettingKey, record, ct);
 
             SetCache(record);
@@ -202,7 +202,7 @@ public sealed class BackupKeyStore(
 
             // The record is saved before the key is wiped; an exception earlier leaves the key
             // unwiped but nothing half-written.
-            CryptographicOperations.ZeroMemory(protectedKey);
+            CryptographicOperations.ZeroMemory(masterKey);
             return record;
         }
         finally

@@ -8,7 +8,7 @@ using Norvalix.Licensing.Online;
 
 namespace Norvalix.Api.Maintenance;
 
-/// <summary>DaldaBex-a baş müştəri kimi gedən nüsxə açar istəyi (web README 12.3.1).
+/// <summary>DaldaBex-a baş müştəri kimi gedən nüsxə açar istəyi.
 /// Sorğu xaricdəki DaldaBex-da saxlanır; bu sinif onun cavabını əldə edir.</summary>
 public sealed class BackupRecoveryService
 {

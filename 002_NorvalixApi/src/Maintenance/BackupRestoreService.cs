@@ -11,7 +11,7 @@ using Norvalix.Licensing.Backup;
 
 namespace Norvalix.Api.Maintenance;
 
-/// <summary>Nüsxədən bərpa (web README 12.3.1 Step5). Tək axın;
+/// <summary>Nüsxədən bərpa. Tək axın;
 /// <see cref="InProgress"/>-də <see cref="RestoreGateMiddleware"/> həmin anda gələn sorğuları
 /// proqram yenidən başlayana qədər 503 verir.</summary>
 public sealed class BackupRestoreService
@@ -306,8 +306,8 @@ public sealed class BackupRestoreService
 
         // Bərpadan əvvəlki açma, bərpa və son nüsxə qeydləri artıq keçərsizdir.
         await db.Settings.Where(s => s.Key == BackupRecoveryService.SettingKey
-            || s.Key == "backup:last"
-            || s.Key.StartsWith("backup:unlock:"))
+            || s.Key == BackupService.SettingKey
+            || s.Key.StartsWith(BackupUnlockService.SettingPrefix))
             .ExecuteDeleteAsync(ct);
 
         var audit = scope.ServiceProvider.GetRequiredService<AuditLogger>();

@@ -198,7 +198,7 @@ public sealed class BackupService
         var record = await _keys.GetRecordAsync(ct);
         var history = await _settings.GetAsync<List<BackupHistoryEntry>>(HistoryKey, ct) ?? [];
         // ToDictionary throws if the history holds the same BackupId twice.
-        var byFile = history.ToDictionary(h => h.BackupId, h => h.Reason);
+        var reasonById = history.ToDictionary(h => h.BackupId, h => h.Reason);
         var entries = await BackupCatalog.ReadFoldersAsync(folders.Select(f => f.Path), ct);
 
         return entries
@@ -214,7 +214,7 @@ public sealed class BackupService
                     AppVersion: first.Header.AppVersion,
                     KeyId: first.Header.KeyId,
                     CurrentKey: first.Header.KeyId == record?.KeyId,
-                    Reason: byFile.TryGetValue(g.Key, out var reason) ? JsonNamingPolicy.CamelCase.ConvertName(reason.ToString()) : null,
+                    Reason: reasonById.TryGetValue(g.Key, out var reason) ? JsonNamingPolicy.CamelCase.ConvertName(reason.ToString()) : null,
                     Paths: g.Select(e => e.Path).ToList());
             })
             .OrderByDescending(f => f.CreatedAtUtc)
@@ -275,7 +275,7 @@ public sealed class BackupService
 
             // On failure the last good record is kept and only the error fields change, so status
             // still shows the previous successful file, size and time next to the new error.
-            var record = (previous ?? new BackupRecord(null, null, null, null, Encrypted: false, null, null, null, null, null, null)) with
+            var record = (previous ?? new BackupRecord(null, null, null, null)) with
             {
                 Error = Truncate(text),
                 ErrorAtUtc = _time.GetUtcNow(),
@@ -343,11 +343,11 @@ public sealed class BackupService
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 TryDelete(partial);
-                var reason2 = ex is BackupFormatException
+                var error = ex is BackupFormatException
                     ? "Yazılmış nüsxə yoxlamadan keçmədi (disk zədələnib və ya doludur)."
                     : ex.Message;
-                results[folder.Path] = reason2;
-                _logger.LogWarning("Nüsxə qovluğa yazılmadı ({Folder}): {Error}", folder.Path, reason2);
+                results[folder.Path] = error;
+                _logger.LogWarning("Nüsxə qovluğa yazılmadı ({Folder}): {Error}", folder.Path, error);
             }
             catch (OperationCanceledException)
             {
@@ -487,7 +487,7 @@ public sealed class BackupService
         {
             // Only names that BackupRetention.TryParse understands take part in retention; other
             // files in the folder are never deleted.
-            var candidates = Directory.EnumerateFiles(folder, "wolkpos-*.wolkbak")
+            var candidates = Directory.EnumerateFiles(folder, $"{BackupRetention.FilePrefix}*{BackupRetention.FileExtension}")
                 .Select(path => (path, ok: BackupRetention.TryParse(Path.GetFileName(path), out var time), time))
                 .Where(c => c.ok)
                 .ToList();
@@ -511,7 +511,7 @@ public sealed class BackupService
     {
         // Leftover .partial files come from interrupted runs; they are removed before a new write
         // so they do not pile up.
-        foreach (var file in Directory.EnumerateFiles(folder, $"*.wolkbak{PartialSuffix}"))
+        foreach (var file in Directory.EnumerateFiles(folder, $"*{BackupRetention.FileExtension}{PartialSuffix}"))
         {
             TryDelete(file);
         }
@@ -570,7 +570,7 @@ public sealed class BackupService
 
         DeleteOldLegacyBackups(directory, _paths.LegacyKeepDays, file);
 
-        return new BackupRecord(startedAt, file, size, null, Encrypted: false, null, reason, null, null, null, null);
+        return new BackupRecord(startedAt, file, size, null, Reason: reason);
     }
 
     private async Task WaitAsync(System.Diagnostics.Process process, string name, CancellationToken ct)
@@ -618,7 +618,7 @@ public sealed class BackupService
         // Age is judged by the file's last write time, not by the date in its name. Example: with
         // keepDays 7, a dump last written 8 days ago is deleted.
         var cutoff = DateTime.UtcNow - TimeSpan.FromDays(keepDays);
-        foreach (var file in Directory.EnumerateFiles(directory, "wolkpos-*.dump"))
+        foreach (var file in Directory.EnumerateFiles(directory, $"{LegacyPrefix}*{LegacyExtension}"))
         {
             if (BackupPaths.SamePath(file, current)) continue;
             try

@@ -19,7 +19,7 @@ public static class FolderBrowser
             .Select(Environment.GetFolderPath)
             .Where(p => p.Length > 0 && Directory.Exists(p))
             .Distinct()
-            .Select(p => new BrowseEntryDto(System.IO.Path.GetFileName(p), p, FolderKind))
+            .Select(p => new BrowseEntryDto(Path.GetFileName(p), p, FolderKind))
             .ToList();
 
         if (string.IsNullOrWhiteSpace(path))
@@ -44,7 +44,7 @@ public static class FolderBrowser
             throw BusinessException.BadRequest("folder_unreadable", "Qovluq oxunmur");
         }
 
-        return new BrowseResponse(full, System.IO.Path.GetDirectoryName(full), entries, shortcuts);
+        return new BrowseResponse(full, Path.GetDirectoryName(full), entries, shortcuts);
     }
 
     private static List<BrowseEntryDto> Drives()

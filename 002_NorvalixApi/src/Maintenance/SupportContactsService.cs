@@ -4,7 +4,7 @@ using Norvalix.Licensing.Online;
 namespace Norvalix.Api.Maintenance;
 
 /// <summary>İstifadəçiyə göstərilən kanalları serverdən alır və altı saat yadda
-/// saxlayır (web README 12.3.1 Step3, Messages/supportOptions). Serverə əlçatmazlıqda
+/// saxlayır. Serverə əlçatmazlıqda
 /// son məlum cavab, o da olmasa <see cref="SupportContacts.Default"/> qaytarılır.</summary>
 public sealed class SupportContactsService
 {
@@ -27,8 +27,7 @@ public sealed class SupportContactsService
         var cached = await this.settings.GetAsync<SupportCache>(SettingKey, ct);
         // Cache is fresh for under six hours since the last fetch; for example, fetched at 08:00
         // it is served until just before 14:00.
-        var fresh = cached is not null && this.time.GetUtcNow() - cached.FetchedAtUtc < CacheLifetime;
-        if (fresh && cached is not null)
+        if (cached is not null && this.time.GetUtcNow() - cached.FetchedAtUtc < CacheLifetime)
         {
             return cached.Contacts;
         }
