@@ -25,7 +25,7 @@ if (args.Length > 0 && args[0] == "backup-agent")
 {
     // The verb is stripped with args[1..], so the agent sees only its own arguments; its result
     // becomes the process exit code and no web host is built.
-    Environment.ExitCode = await Norvalix.Api.Maintenance.BackupAgentProgram
+    Environment.ExitCode = await BackupAgentProgram
         .RunAsync(args[1..]);
     return;
 }
@@ -50,7 +50,7 @@ builder.WebHost.ConfigureKestrel(o => o.AddServerHeader = false);
 InstalledConfiguration.Add(builder);
 
 builder.Services.Configure<NorvalixOptions>(
-    builder.Configuration.GetSection("Norvalix"));
+    builder.Configuration.GetSection(NorvalixOptions.SectionName));
 
 builder.Services.AddSingleton(TimeProvider.System);
 // Tək-firma (local): hər model cari firmaya aiddir.
@@ -275,7 +275,7 @@ if (migrateOnly)
 // the password is reset.
 if (args.Length > 0 && args[0] == "reset-password")
 {
-    Environment.ExitCode = await Norvalix.Api.Maintenance.ResetPasswordCommand.RunAsync(app.Services, args);
+    Environment.ExitCode = await ResetPasswordCommand.RunAsync(app.Services, args);
     return;
 }
 

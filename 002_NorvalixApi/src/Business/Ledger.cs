@@ -63,19 +63,17 @@ public sealed class Ledger(NorvalixDbContext db)
     {
         // The sum runs in the database per counterparty; counterparties with no debt rows are
         // absent from the dictionary rather than mapped to zero.
-        Dictionary<Guid, decimal> rows = await _db.DebtEntries
+        return await _db.DebtEntries
             .GroupBy(d => d.CounterpartyId)
             .Select(g => new { g.Key, Sum = g.Sum(d => d.Amount) })
             .ToDictionaryAsync(x => x.Key, x => x.Sum, ct);
-        return rows;
     }
 
     public async Task<decimal> CounterpartyBalanceAsync(Guid counterpartyId, CancellationToken ct)
     {
         // With no rows for this counterparty the sum is zero, so an unknown id reads as a zero
         // balance.
-        decimal r = await _db.DebtEntries.Where(d => d.CounterpartyId == counterpartyId).SumAsync(d => d.Amount, ct);
-        return r;
+        return await _db.DebtEntries.Where(d => d.CounterpartyId == counterpartyId).SumAsync(d => d.Amount, ct);
     }
 
     /// <summary>Bütün hesabların balansları (account id → balans), pul ledgerindən.</summary>
@@ -83,10 +81,9 @@ public sealed class Ledger(NorvalixDbContext db)
     {
         // Balance is the plain sum of signed amounts, so outflows must already be negative when
         // recorded; accounts with no transactions are absent from the result.
-        Dictionary<Guid, decimal> rows = await _db.MoneyTransactions
+        return await _db.MoneyTransactions
             .GroupBy(t => t.AccountId)
             .Select(g => new { g.Key, Sum = g.Sum(t => t.Amount) })
             .ToDictionaryAsync(x => x.Key, x => x.Sum, ct);
-        return rows;
     }
 }

@@ -33,7 +33,7 @@ public sealed class StockService(NorvalixDbContext db, Numbering numbering)
             DocumentId = doc.Id, LineNo = 1, ProductId = product.Id, Quantity = quantity, UnitCost = unitCost,
         });
         // The document total is quantity times unit cost rounded to 2 places. For example, 3 ×
-        // 1.255 = 3.765 becomes 3.77 if Round2 rounds half away from zero.
+        // 1.255 = 3.765 becomes 3.77, as Round2 rounds half away from zero.
         doc.Total = Money.Round2(quantity * unitCost);
         db.StockDocuments.Add(doc);
 

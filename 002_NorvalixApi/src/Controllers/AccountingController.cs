@@ -160,9 +160,9 @@ public sealed class AccountingController(NorvalixDbContext db, Ledger ledger, Ti
             .Select(g => new { g.Key.Kind, g.Key.ExpenseCategoryId, g.Key.Name, Sum = g.Sum(t => t.Amount) })
             .ToListAsync(ct);
 
-        var sale = receipts?.Total ?? 0m;
+        var saleTotal = receipts?.Total ?? 0m;
         var refundTotal = refunds?.Total ?? 0m;
-        var net = sale - refundTotal;
+        var net = saleTotal - refundTotal;
         // Cost of goods nets returned cost out of sold cost and adds rounded stock losses, e.g.
         // 800 sold cost, 50 returned, 7.50 loss gives 757.50.
         var cogs = (receipts?.Cost ?? 0m) - (refunds?.Cost ?? 0m) + Money.Round2(loss);
@@ -174,7 +174,7 @@ public sealed class AccountingController(NorvalixDbContext db, Ledger ledger, Ti
         var expenseTotal = byCategory.Sum(e => e.Amount);
         var income = expenses.Where(m => m.Kind == MoneyTransactionKind.Income).Sum(m => m.Sum);
 
-        return new ProfitReport(period.From, period.To, sale, refundTotal, net, cogs, gross,
+        return new ProfitReport(period.From, period.To, saleTotal, refundTotal, net, cogs, gross,
             expenseTotal, income, gross - expenseTotal + income,
             (receipts?.Vat ?? 0m) - (refunds?.Vat ?? 0m), byCategory);
     }

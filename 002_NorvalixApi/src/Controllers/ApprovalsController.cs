@@ -44,8 +44,7 @@ public sealed class ApprovalsController : ControllerBase
     [HttpGet("settings/pos-control")]
     public async Task<PosControlDto> GetControl(CancellationToken ct)
     {
-        var stored = await _control.GetAsync(ct);
-        return await ToDtoAsync(stored, ct);
+        return await ToDtoAsync(await _control.GetAsync(ct), ct);
     }
 
     [HttpPut("settings/pos-control")]
@@ -136,8 +135,7 @@ public sealed class ApprovalsController : ControllerBase
         // end the lockout early.
         if (_lockout.IsLockedOut(user, now))
         {
-            var lockoutEnd = user.LockoutEndUtc!.Value;
-            return LockedOut(lockoutEnd, now);
+            return LockedOut(user.LockoutEndUtc!.Value, now);
         }
 
         if (!_hasher.Verify(request.Password, user.PasswordHash))
@@ -236,7 +234,7 @@ public sealed class ApprovalsController : ControllerBase
         // left shows 1, so the message never says 0.
         var minutes = Math.Max(1, (int)Math.Ceiling((lockoutEnd - now).TotalMinutes));
         return ApiProblem.Create(
-            423,
+            StatusCodes.Status423Locked,
             "Hesab müvəqqəti bloklanıb",
             $"Çox sayda səhv parol daxil edildi. {minutes} dəqiqədən sonra yenidən cəhd edin.",
             code: "locked_out",

@@ -225,8 +225,8 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
 
         // ApplyAsync changes the tracked user; nothing is written until the resend saves, which is
         // why the duplicate-address conflict is caught around the resend.
-        var invalid = await contacts.ApplyAsync(user, request.Email, user.Phone, ContactRules.IsAdmin(user), true, ct);
-        if (invalid is not null) return invalid;
+        var rejected = await contacts.ApplyAsync(user, request.Email, user.Phone, ContactRules.IsAdmin(user), true, ct);
+        if (rejected is not null) return rejected;
 
         // Challenge yeni ünvana keçir.
         challenge.Email = user.Email;
@@ -302,7 +302,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
         // is mapped to the same answer.
         if (await db.Users.AnyAsync(u => u.NormalizedUserName == normalized, ct)) return UserNameTaken();
 
-        var user = new User
+        var user = new UserEntity
         {
             UserName = request.UserName.Trim(),
             NormalizedUserName = normalized,
@@ -361,7 +361,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
     public async Task<IActionResult> ForgotPasswordByEmail(ForgotPasswordEmailRequest request, CancellationToken ct)
     {
         var key = request.UserNameOrEmail.Trim();
-        User? user;
+        UserEntity? user;
 
         // An '@' decides the lookup, so a user name containing '@' is searched as an e-mail
         // address.
@@ -598,8 +598,7 @@ public sealed class AuthController(NorvalixDbContext db, PasswordHasher hasher,
             return ContactUpdater.Problem(ContactRules.EmailTaken);
         }
 
-        var me = sessions.Describe(user);
-        return Ok(me);
+        return Ok(sessions.Describe(user));
     }
 
     [HttpPost("me/verify-email")]

@@ -19,7 +19,7 @@ namespace Norvalix.Api.Controllers;
 [ApiController]
 [Route("api/reports/branches")]
 [Authorize(Policy = "reports.view")]
-public sealed partial class BranchReportsController(
+public sealed class BranchReportsController(
     NorvalixDbContext db, SyncIdentity identity, IOptionsMonitor<NorvalixOptions> options, TimeProvider time) : ControllerBase
 {
     /// <summary>Soft cap on an operations report's per-transaction rows; totals stay exact.</summary>
@@ -368,20 +368,20 @@ public sealed partial class BranchReportsController(
         var end = period.EndUtc;
 
         // Shitjet e vetë qendrës.
-        var synced = await db.Sales.AsNoTracking()
+        var ownSales = await db.Sales.AsNoTracking()
             .Where(s => s.CreatedAtUtc >= start && s.CreatedAtUtc < end)
             .Select(s => new SaleFact(self.BranchId, s.Type, s.CreatedAtUtc, s.Total, s.DiscountTotal, s.CostTotal))
             .ToListAsync(ct);
 
         // Shitjet e degëve, të sinkronizuara në qendër.
-        var live = await db.BranchSales.AsNoTracking()
+        var branchSales = await db.BranchSales.AsNoTracking()
             .Where(s => s.CreatedAtUtc >= start && s.CreatedAtUtc < end)
             .Select(s => new SaleFact(s.BranchId, s.Type, s.CreatedAtUtc, s.Total, s.DiscountTotal, s.CostTotal))
             .ToListAsync(ct);
 
         // Head-office sales are tagged with the caller's branch id, so both lists share one key
         // space for the grouping below.
-        var facts = synced.Concat(live).ToList();
+        var facts = ownSales.Concat(branchSales).ToList();
 
         // Pagesat e shitjeve të qendrës, sipas mënyrës së pagesës.
         var receipts = await db.SalePayments.AsNoTracking()
@@ -463,12 +463,10 @@ public sealed partial class BranchReportsController(
 
         // The summary row uses an empty branch id and the sum of all expense values, including the
         // head office entry set above.
-        var total = new BranchSalesReport(period.From, period.To, branches,
+        return new BranchSalesReport(period.From, period.To, branches,
             Summary(string.Empty, facts, expensesByBranch.Values.Sum()),
             days,
-            (IReadOnlyList<BranchPaymentRow>)payments, info);
-
-        return total;
+            payments, info);
     }
 
     /// <summary>
@@ -604,12 +602,12 @@ public sealed partial class BranchReportsController(
                 .Select(pr => new { GlobalId = pr.GlobalId!.Value, pr.Name, pr.Sku, Barcode = pr.Barcodes.OrderBy(c => c.Code).Select(c => c.Code).FirstOrDefault() })
                 .ToListAsync(ct);
             // Product GlobalId values must be unique here, or ToDictionary throws.
-            var bgId = catalog.ToDictionary(x => x.GlobalId);
+            var catalogByGlobalId = catalog.ToDictionary(x => x.GlobalId);
             rows.AddRange(all.Select(r =>
             {
                 // The current catalog name, SKU and barcode replace the snapshot's copy when the
                 // global id is known locally.
-                var m = r.ProductGlobalId is { } gid && bgId.TryGetValue(gid, out var hit) ? hit : null;
+                var m = r.ProductGlobalId is { } gid && catalogByGlobalId.TryGetValue(gid, out var hit) ? hit : null;
                 return new BranchStockRowDto(
                     r.BranchId,
                     r.ProductId,

@@ -16,7 +16,7 @@ namespace Norvalix.Api.Controllers;
 [ApiController]
 [Route("api/branch-transfers")]
 [Authorize(Policy = "warehouse.view")]
-public sealed partial class BranchTransfersController(
+public sealed class BranchTransfersController(
     NorvalixDbContext db,
     BranchTransferService transfers,
     SyncIdentity identity) : ControllerBase

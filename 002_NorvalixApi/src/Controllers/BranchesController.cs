@@ -47,8 +47,8 @@ public sealed class BranchesController(
     [HttpPost("catalog/publish")]
     public async Task<CatalogPublishResultDto> Publish(string? branchId, CancellationToken ct)
     {
-        var r = await catalog.PublishAsync(branchId, ct);
-        return new CatalogPublishResultDto(r.Categories, r.Products, r.Prices, r.Messages);
+        var result = await catalog.PublishAsync(branchId, ct);
+        return new CatalogPublishResultDto(result.Categories, result.Products, result.Prices, result.Messages);
     }
 
     /// <summary>Runs one sync cycle now; waits for a cycle already running.</summary>

@@ -81,8 +81,8 @@ public sealed class CatalogController : ControllerBase
         await EnsureCategoryNameAsync(category.Name, id, ct);
         await db.SaveChangesAsync(ct);
 
-        var products = await db.Products.CountAsync(p => p.CategoryId == id, ct);
-        return new CategoryDto(category.Id, category.Name, products, category.ManagedByHeadOffice, false);
+        var productCount = await db.Products.CountAsync(p => p.CategoryId == id, ct);
+        return new CategoryDto(category.Id, category.Name, productCount, category.ManagedByHeadOffice, false);
     }
 
     [HttpDelete("categories/{id:guid}")]
@@ -120,10 +120,8 @@ public sealed class CatalogController : ControllerBase
     /// </summary>
     private async Task EnsureCategoryNameAsync(string name, Guid? exceptId, CancellationToken ct)
     {
-        var exists = await db.Categories.AnyAsync(
-            c => c.Id != exceptId && c.Name.ToLower() == name.ToLower(), ct);
-
-        if (exists)
+        if (await db.Categories.AnyAsync(
+            c => c.Id != exceptId && c.Name.ToLower() == name.ToLower(), ct))
         {
             throw BusinessException.Conflict("name_taken", "Bu ad artıq istifadə olunur");
         }
@@ -172,13 +170,13 @@ public sealed class CatalogController : ControllerBase
             .AsSplitQuery()
             .ToListAsync(ct);
 
-        var stock = await StockTotalsAsync(products.Select(p => p.Id).ToList(), ct);
+        var stockByProduct = await StockTotalsAsync(products.Select(p => p.Id).ToList(), ct);
         var showCost = CanSeeCost();
 
         var locked = identity.CatalogLocked;
 
         return new Paged<ProductListItem>(
-            products.Select(p => ToListItem(p, stock.GetValueOrDefault(p.Id), showCost, locked)).ToList(),
+            products.Select(p => ToListItem(p, stockByProduct.GetValueOrDefault(p.Id), showCost, locked)).ToList(),
             total,
             pageNumber,
             size);
@@ -242,7 +240,7 @@ public sealed class CatalogController : ControllerBase
         // məhsul icazəsi kifayət etmir.
         if (!User.HasClaim(NorvalixClaims.Permission, "warehouse.manage"))
         {
-            throw new BusinessException(403, "forbidden", "Başlanğıc qalıq üçün anbar sənədləri icazəsi lazımdır");
+            throw new BusinessException(StatusCodes.Status403Forbidden, "forbidden", "Başlanğıc qalıq üçün anbar sənədləri icazəsi lazımdır");
         }
 
         // Rounded to three places before the sign check, so a tiny positive quantity such as
@@ -527,12 +525,12 @@ public sealed class CatalogController : ControllerBase
 
         // Removes stored barcodes that are no longer requested; the list is copied first because
         // the collection is modified inside the loop.
-        foreach (var kept in product.Barcodes.Where(b => !barcodes.Contains(b.Code)).ToList())
+        foreach (var removed in product.Barcodes.Where(b => !barcodes.Contains(b.Code)).ToList())
         {
-            product.Barcodes.Remove(kept);
+            product.Barcodes.Remove(removed);
             if (tracked)
             {
-                db.ProductBarcodes.Remove(kept);
+                db.ProductBarcodes.Remove(removed);
             }
         }
 
@@ -595,10 +593,10 @@ public sealed class CatalogController : ControllerBase
             .ThenBy(p => p.Name)
             .ToList();
 
-        var stock = await StockForAsync(products.Select(p => p.Id).ToList(), warehouseId, ct);
+        var stockByProduct = await StockForAsync(products.Select(p => p.Id).ToList(), warehouseId, ct);
         var showCost = CanSeeCost();
 
-        return products.Select(p => ToLookup(p, term, stock.GetValueOrDefault(p.Id), showCost)).ToList();
+        return products.Select(p => ToLookup(p, term, stockByProduct.GetValueOrDefault(p.Id), showCost)).ToList();
     }
 
     /// <summary>Barkodla axtarış; məhsul tapılmasa, kod çəki barkodu kimi oxunur.</summary>
@@ -629,9 +627,9 @@ public sealed class CatalogController : ControllerBase
             throw BusinessException.NotFound("product_not_found", "Məhsul tapılmadı");
         }
 
-        var stock = await StockForAsync(new[] { product.Id }, warehouseId, ct);
+        var stockByProduct = await StockForAsync(new[] { product.Id }, warehouseId, ct);
 
-        return ToLookup(product, code, stock.GetValueOrDefault(product.Id), CanSeeCost(), quantity);
+        return ToLookup(product, code, stockByProduct.GetValueOrDefault(product.Id), CanSeeCost(), quantity);
     }
 
     /// <summary>
@@ -693,29 +691,29 @@ public sealed class CatalogController : ControllerBase
             .Join(db.Warehouses, b => b.WarehouseId, w => w.Id, (b, w) => new WarehouseStock(w.Id, w.Name, b.Quantity))
             .ToListAsync(ct);
 
-        var list = ToListItem(p, warehouses.Sum(s => s.Quantity), CanSeeCost(), identity.CatalogLocked);
+        var item = ToListItem(p, warehouses.Sum(s => s.Quantity), CanSeeCost(), identity.CatalogLocked);
 
         return new ProductDetails(
-            list.Id,
-            list.Name,
-            list.Sku,
-            list.CategoryId,
-            list.CategoryName,
-            list.Unit,
-            list.SalePrice,
-            list.PurchasePrice,
-            list.AverageCost,
-            list.VatRate,
-            list.MinStock,
-            list.IsActive,
-            list.Barcodes,
-            list.Stock,
+            item.Id,
+            item.Name,
+            item.Sku,
+            item.CategoryId,
+            item.CategoryName,
+            item.Unit,
+            item.SalePrice,
+            item.PurchasePrice,
+            item.AverageCost,
+            item.VatRate,
+            item.MinStock,
+            item.IsActive,
+            item.Barcodes,
+            item.Stock,
             warehouses.OrderBy(s => s.WarehouseName).ToList(),
-            list.GlobalId,
-            list.Central,
-            list.Locked,
-            list.HeadOfficePrice,
-            list.BranchPrice);
+            item.GlobalId,
+            item.Central,
+            item.Locked,
+            item.HeadOfficePrice,
+            item.BranchPrice);
     }
 
     private static ProductLookup ToLookup(Product p, string term, decimal stock, bool showCost, decimal? quantity = null) => new(

@@ -27,12 +27,12 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
         {
             rows = rows.Where(r => r.BelowMin).ToList();
         }
-        var (p, size) = Paging.Normalize(page, pageSize);
+        var (pageNumber, size) = Paging.Normalize(page, pageSize);
         // Low-stock filtering and paging are done in memory after the full list is built, so the
         // total counts rows after the filter, and every page loads all active products.
         var total = rows.Count;
-        var items = rows.Skip((p - 1) * size).Take(size).ToList();
-        return new Paged<StockRow>(items, total, p, size);
+        var items = rows.Skip((pageNumber - 1) * size).Take(size).ToList();
+        return new Paged<StockRow>(items, total, pageNumber, size);
     }
 
     /// <summary>Cari stok üzrə sətirlər.</summary>
@@ -163,14 +163,14 @@ public sealed class InventoryController(NorvalixDbContext db, StockService stock
     [HttpGet("stock-documents/{id:guid}")]
     public async Task<StockDocumentDto> Document(Guid id, CancellationToken ct)
     {
-        var d = await db.StockDocuments.AsNoTracking()
+        var document = await db.StockDocuments.AsNoTracking()
             .Include(d => d.Warehouse)
             .Include(d => d.TargetWarehouse)
             .Include(d => d.Counterparty)
             .Include(d => d.Lines).ThenInclude(l => l.Product)
             .AsSplitQuery()
             .SingleOrDefaultAsync(d => d.Id == id, ct) ?? throw SettingsController.NotFoundError();
-        return ToDto(d);
+        return ToDto(document);
     }
 
     // ----- Documents: write ------------------------------------------------

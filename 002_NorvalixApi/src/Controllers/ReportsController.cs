@@ -37,7 +37,7 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
         CancellationToken ct)
     {
         var period = Period.Resolve(from, to, time);
-        var groupBy_ = groupBy ?? SalesGroupBy.Day;
+        var grouping = groupBy ?? SalesGroupBy.Day;
 
         var sales = await db.Sales.AsNoTracking()
             .Where(s => s.CreatedAtUtc >= period.StartUtc && s.CreatedAtUtc < period.EndUtc)
@@ -49,7 +49,7 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
         // NetTotal = ventas - devoluciones, tanto por fila como en los
         // totales.
         List<SalesReportRow> rows;
-        if (groupBy_ == SalesGroupBy.Payment)
+        if (grouping == SalesGroupBy.Payment)
         {
             // The payment join repeats the sales period filter because only payments of sales
             // inside the period may be counted.
@@ -65,15 +65,15 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
                 // "creditCard", so it matches how the enum is written in JSON. The key also serves
                 // as the label.
                 var key = System.Text.Json.JsonNamingPolicy.CamelCase.ConvertName(g.Key.ToString());
-                var sales_ = g.Where(p => p.Type == SaleType.Sale).ToList();
-                var devs = g.Where(p => p.Type == SaleType.Return).ToList();
-                var revenue = sales_.Sum(p => p.Amount);
-                var refunds = devs.Sum(p => p.Amount);
+                var salePayments = g.Where(p => p.Type == SaleType.Sale).ToList();
+                var returnPayments = g.Where(p => p.Type == SaleType.Return).ToList();
+                var revenue = salePayments.Sum(p => p.Amount);
+                var refunds = returnPayments.Sum(p => p.Amount);
                 // A sale paid with two methods counts once under each method, so the per-method
                 // counts can add up to more than the sale count in the totals. The discount is 0
                 // because a discount belongs to the sale, not to a single payment.
-                return new SalesReportRow(key, key, sales_.Select(p => p.SaleId).Distinct().Count(),
-                    devs.Select(p => p.SaleId).Distinct().Count(), revenue, refunds, 0m, revenue - refunds);
+                return new SalesReportRow(key, key, salePayments.Select(p => p.SaleId).Distinct().Count(),
+                    returnPayments.Select(p => p.SaleId).Distinct().Count(), revenue, refunds, 0m, revenue - refunds);
             }).ToList();
         }
         else
@@ -81,13 +81,13 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
             // La clave es el id y la etiqueta el nombre legible: agrupar por
             // ambos evita que dos usuarios con el mismo nombre se fundan en
             // una fila.
-            var groups = groupBy_ switch
+            var groups = grouping switch
             {
                 SalesGroupBy.Cashier => sales.GroupBy(s => (s.CashierId?.ToString() ?? "-", s.CashierName ?? "-")),
                 SalesGroupBy.Terminal => sales.GroupBy(s => (s.TerminalId.ToString(), s.TerminalCode + " · " + s.TerminalName)),
                 _ => sales.GroupBy(s => { string d = Period.LocalDate(s.CreatedAtUtc).ToString("yyyy-MM-dd"); return (d, d); }),
             };
-            // A devolution's Total is stored as a positive amount and subtracted here. Discounts
+            // A return's Total is stored as a positive amount and subtracted here. Discounts
             // are summed over sales only.
             rows = groups.Select(g => new SalesReportRow(
                 g.Key.Item1, g.Key.Item2,
@@ -101,7 +101,7 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
 
             // Orden coherente con lo que se devuelve (clave asc para el día;
             // descendente por venta neta para cajero/terminal).
-            rows = groupBy_ == SalesGroupBy.Day
+            rows = grouping == SalesGroupBy.Day
                 ? rows.OrderBy(r => r.Key).ToList()
                 : rows.OrderByDescending(r => r.NetTotal).ToList();
         }
@@ -116,7 +116,7 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
             sales.Where(s => s.Type == SaleType.Sale).Sum(s => s.DiscountTotal),
             sales.Where(s => s.Type == SaleType.Sale).Sum(s => s.Total) - sales.Where(s => s.Type == SaleType.Return).Sum(s => s.Total));
 
-        return new SalesReport(period.From, period.To, groupBy_, rows, totals);
+        return new SalesReport(period.From, period.To, grouping, rows, totals);
     }
 
     /// <summary>
@@ -143,18 +143,18 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
 
         var rows = lines.GroupBy(l => l.ProductId).Select(g =>
         {
-            // Devolutions count as negative quantity and revenue, so a product that was sold and
+            // Returns count as negative quantity and revenue, so a product that was sold and
             // fully returned in the period nets to zero.
             var qty = g.Sum(l => l.Type == SaleType.Sale ? l.Quantity : -l.Quantity);
             var revenue = g.Sum(l => l.Type == SaleType.Sale ? l.Total : -l.Total);
             // Each line's cost is rounded to cents before summing, so the total cost equals the
-            // sum of the per-line costs. For example, 3 × 0.333 gives 1.00, and a devolution of
+            // sum of the per-line costs. For example, 3 × 0.333 gives 1.00, and a return of
             // that line subtracts the same 1.00.
             var cost = g.Sum(l => (l.Type == SaleType.Sale ? 1 : -1) * Money.Round2(l.Quantity * l.UnitCost));
             // All lines of a product share its id, so the first line's stored name and unit label
             // the row; a later rename is not reflected.
-            var pivot = g.First();
-            return new ProductSalesRow(g.Key, pivot.Name, pivot.Unit, qty, revenue, cost, revenue - cost);
+            var first = g.First();
+            return new ProductSalesRow(g.Key, first.Name, first.Unit, qty, revenue, cost, revenue - cost);
         });
 
         rows = sort switch
@@ -282,7 +282,7 @@ public sealed class ReportsController(NorvalixDbContext db, Ledger ledger, TimeP
         int openShifts = await db.Shifts.CountAsync(s => s.ClosedAtUtc == null, ct);
 
         // The average ticket is the net sales divided by the number of sales, rounded to cents.
-        // Devolutions reduce the numerator but not the count. Zero sales gives 0 instead of
+        // Returns reduce the numerator but not the count. Zero sales gives 0 instead of
         // dividing by zero.
         return new DashboardDto(salesToday, countToday, Money.Round2(countToday == 0 ? 0 : salesToday / countToday), profitToday, belowMin, openShifts, lastDays);
     }

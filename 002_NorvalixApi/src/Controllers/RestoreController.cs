@@ -47,8 +47,7 @@ public sealed class RestoreController(
         if (await DenyAsync(ct) is { } denied) return denied;
 
         var files = await BackupCatalog.ReadFoldersAsync(await SearchFoldersAsync(ct), ct);
-        var report = await ToCandidatesAsync(files, ct);
-        return Ok(report);
+        return Ok(await ToCandidatesAsync(files, ct));
     }
 
     /// <summary>
@@ -176,8 +175,7 @@ public sealed class RestoreController(
         if (await DenyAsync(ct) is { } denied) return denied;
 
         var entry = await ReadAsync(request.Path, ct);
-        var state = await recovery.CheckAsync(entry, ct);
-        return Ok(state);
+        return Ok(await recovery.CheckAsync(entry, ct));
     }
 
     [HttpPost("recovery/state")]
@@ -186,8 +184,7 @@ public sealed class RestoreController(
         if (await DenyAsync(ct) is { } denied) return denied;
 
         var entry = await ReadAsync(request.Path, ct);
-        var state = await recovery.GetStateAsync(entry, ct);
-        return Ok(state);
+        return Ok(await recovery.GetStateAsync(entry, ct));
     }
 
     /// <summary>
@@ -229,18 +226,16 @@ public sealed class RestoreController(
 
         // Openness depends on the Users table at the moment of each request. Once any user exists,
         // every endpoint here needs a signed-in caller with settings.manage.
-        var empty = !await db.Users.AnyAsync(ct);
-        if (empty) return null;
+        if (!await db.Users.AnyAsync(ct)) return null;
         if (User.Identity?.IsAuthenticated != true)
         {
             // Başlıq göndərilibsə sessiya bitib (401); başlıqsız sorğu isə 403 alır.
-            var unauthenticated = Request.Headers.Authorization.Count > 0
+            return Request.Headers.Authorization.Count > 0
                 ? ApiProblem.Create(401, "Sessiyanın müddəti bitib", "Yenidən daxil olun.", "session_expired", null)
                 : ApiProblem.Create(403,
                     "Bərpa üçün daxil olun",
                     "Proqram artıq quraşdırılıb: nüsxədən bərpa Ayarlar → Ehtiyat nüsxə bölməsindədir.",
                     "backup_restore_not_allowed", null);
-            return unauthenticated;
         }
         return User.HasClaim(NorvalixClaims.Permission, Permissions.SettingsManage)
             ? null

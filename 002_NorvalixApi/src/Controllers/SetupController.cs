@@ -98,10 +98,9 @@ public sealed class SetupController : ControllerBase
                     409, "Administrator artıq yaradılıb", "İlk quraşdırma artıq tamamlanıb. Mövcud hesabla daxil olun.",
                     "setup_already_done");
 
-            string? email, phone;
             var contactProblem = ContactRules.Validate(
                 request.Email, request.Phone, true, true,
-                out email, out phone);
+                out var email, out var phone);
             if (contactProblem != null) return ContactUpdater.Problem(contactProblem);
 
             // İcazələr rol ilə birlikdə yüklənir.
@@ -136,7 +135,7 @@ public sealed class SetupController : ControllerBase
 
         // The one-time code is started only after commit and outside the lock, so a failure here
         // leaves the admin created but unverified.
-        var result = await _otp.StartAsync(admin, "verifyEmail", Contracts.Languages.Resolve(request.Language), ct);
+        var result = await _otp.StartAsync(admin, "verifyEmail", Languages.Resolve(request.Language), ct);
         return OtpResults.From(result, hideEmail: false);
     }
 }

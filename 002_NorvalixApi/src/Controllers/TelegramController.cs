@@ -96,7 +96,7 @@ public sealed partial class TelegramController : ControllerBase
             return InvalidToken();
 
         var current = await _store.GetAsync(ct);
-        var previousBot = current.BotId;
+        var previousBotId = current.BotId;
 
         // The same bot keeps its linked chats and only refreshes its token and names; a different
         // bot starts with an empty chat list.
@@ -106,14 +106,14 @@ public sealed partial class TelegramController : ControllerBase
                 : new TelegramConfig(token, me.Id, me.Username, me.FirstName, []), ct);
 
         // Bot dəyişsə, köhnə bağlama kodları və sorğu vəziyyəti sıfırlanır.
-        if (previousBot != me.Id)
+        if (previousBotId != me.Id)
         {
             _linkCodes.Clear();
             _pollStatus.Reset();
         }
 
         _audit.Add(AuditActions.TelegramConfigured, entityType: "Telegram",
-            details: new { BotUserName = me.Username, Replaced = previousBot != me.Id });
+            details: new { BotUserName = me.Username, Replaced = previousBotId != me.Id });
         await _db.SaveChangesAsync(ct);
 
         return Ok(ToDto(updated));
@@ -149,7 +149,7 @@ public sealed partial class TelegramController : ControllerBase
     public async Task<IActionResult> UpdateChat(long chatId, TelegramChatUpdate input, CancellationToken ct)
     {
         var language = input.Language.Trim().ToLowerInvariant();
-        if (!Contracts.Languages.Supported.Contains(language))
+        if (!Languages.Supported.Contains(language))
             return ApiProblem.Create(StatusCodes.Status400BadRequest,
                 "Bu dil dəstəklənmir", null, "unsupported_language");
 

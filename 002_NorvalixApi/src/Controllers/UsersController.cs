@@ -14,7 +14,7 @@ namespace Norvalix.Api.Controllers;
 [ApiController]
 [Route("api/users")]
 [Authorize(Policy = "users.manage")]
-public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher hasher, LoginLockoutPolicy lockout,
+public sealed class UsersController(NorvalixDbContext db, PasswordHasher hasher, LoginLockoutPolicy lockout,
     AuthSessionService sessions, TrustedDeviceService devices, ContactUpdater contacts, UserSeats seats,
     Auditing.AuditLogger audit, TimeProvider time) : ControllerBase
 {
@@ -116,8 +116,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
             return UnknownRole();
         }
 
-        var selfId = User.GetUserId();
-        var isSelf = id == selfId;
+        var isSelf = id == User.GetUserId();
 
         // Öz hesabımı deaktiv edib çıxa bilmərəm — kilid kimi yox, kimsəsiz
         // qalan hesab kimi: geri dönüş yoxdur.
@@ -418,7 +417,7 @@ public sealed partial class UsersController(NorvalixDbContext db, PasswordHasher
         var requested = request.Permissions.Distinct().ToList();
         if (requested.Any(p => !Permissions.All.Contains(p)))
         {
-            return ApiProblem.Create(400, "Naməlum icazə", code: "validation_failed");
+            return ApiProblem.Create(StatusCodes.Status400BadRequest, "Naməlum icazə", code: "validation_failed");
         }
 
         // The role's permission set is replaced by the request: missing entries are removed and

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using Norvalix.Api.Business;
 using Norvalix.Api.Contracts;
 using Norvalix.Core.Entities;
 using Norvalix.Core.Security;
@@ -63,7 +64,7 @@ public static class DbSeeder
             new ExpenseCategory { Name = "Nəqliyyat" },
             new ExpenseCategory { Name = "Vergi və rüsumlar" },
             new ExpenseCategory { Name = "Digər xərclər" });
-        if (!await db.Settings.AnyAsync(s => s.Key == "company", ct))
+        if (!await db.Settings.AnyAsync(s => s.Key == CompanySettingsStore.Key, ct))
         {
             // The bank account's Id is stored inside the JSON, so it must already be set here,
             // before SaveChanges.
@@ -71,7 +72,7 @@ public static class DbSeeder
                 "Alış-verişiniz üçün təşəkkür edirik!", true, bank.Id);
             db.Settings.Add(new Setting
             {
-                Key = "company",
+                Key = CompanySettingsStore.Key,
                 Value = JsonSerializer.Serialize(company, new JsonSerializerOptions(JsonSerializerDefaults.Web)),
             });
         }

@@ -24,7 +24,7 @@ public static class InstalledConfiguration
             // A path set explicitly but missing is an error; a missing default file is silently
             // skipped.
             if (!string.IsNullOrWhiteSpace(explicitPath))
-                throw new FileNotFoundException($"DALDABEX_CONFIG mühit dəyişənindəki konfiqurasiya faylı tapılmadı: {path}", path);
+                throw new FileNotFoundException($"{EnvironmentVariable} mühit dəyişənindəki konfiqurasiya faylı tapılmadı: {path}", path);
             return;
         }
 

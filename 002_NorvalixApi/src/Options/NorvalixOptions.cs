@@ -68,7 +68,7 @@ public sealed class LicenseCheckOptions
 
 public sealed class SyncOptions
 {
-    /// <summary>Marketplace sinxronlaşmasını aç/bağla.</summary>
+    /// <summary>Filial sinxronlaşmasını aç/bağla.</summary>
     public bool Enabled { get; set; } = true;
 
     /// <summary>Yoxlanış intervalı (saniyə).</summary>
