@@ -53,17 +53,17 @@ public sealed record LoginRequest(
 }
 
 public sealed record CreateAdminRequest(
-    [Required(ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır."), StringLength(128, MinimumLength = 2, ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır.")] string FullName,
-    [Required(ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."), StringLength(64, MinimumLength = 3, ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."), RegularExpression(@"^[\p{L}\p{N}._-]+$", ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər.")] string UserName,
-    [Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır."), StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string Password,
+    [Required(ErrorMessage = ValidationRules.FullNameMessage), StringLength(128, MinimumLength = 2, ErrorMessage = ValidationRules.FullNameMessage)] string FullName,
+    [Required(ErrorMessage = ValidationRules.UserNameMessage), StringLength(64, MinimumLength = 3, ErrorMessage = ValidationRules.UserNameMessage), RegularExpression(ValidationRules.UserNamePattern, ErrorMessage = ValidationRules.UserNameMessage)] string UserName,
+    [Required(ErrorMessage = ValidationRules.PasswordMessage), StringLength(128, MinimumLength = 8, ErrorMessage = ValidationRules.PasswordMessage)] string Password,
     string? Email = null,
     string? Phone = null,
     [StringLength(16)] string? Language = null);
 
 public sealed record RegisterRequest(
-    [Required(ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır."), StringLength(128, MinimumLength = 2, ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır.")] string FullName,
-    [Required(ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."), StringLength(64, MinimumLength = 3, ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."), RegularExpression(@"^[\p{L}\p{N}._-]+$", ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər.")] string UserName,
-    [Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır."), StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string Password,
+    [Required(ErrorMessage = ValidationRules.FullNameMessage), StringLength(128, MinimumLength = 2, ErrorMessage = ValidationRules.FullNameMessage)] string FullName,
+    [Required(ErrorMessage = ValidationRules.UserNameMessage), StringLength(64, MinimumLength = 3, ErrorMessage = ValidationRules.UserNameMessage), RegularExpression(ValidationRules.UserNamePattern, ErrorMessage = ValidationRules.UserNameMessage)] string UserName,
+    [Required(ErrorMessage = ValidationRules.PasswordMessage), StringLength(128, MinimumLength = 8, ErrorMessage = ValidationRules.PasswordMessage)] string Password,
     string? Phone = null,
     string? Email = null);
 
@@ -74,16 +74,16 @@ public sealed record RegisterResponse(string Status);
 /// rule, but neither the minimum nor the pattern is enforced on this request.
 /// </summary>
 public sealed record ForgotPasswordRequest(
-    [Required(ErrorMessage = "İstifadəçi adını daxil edin."), StringLength(64, ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər.")] string UserName);
+    [Required(ErrorMessage = "İstifadəçi adını daxil edin."), StringLength(64, ErrorMessage = ValidationRules.UserNameMessage)] string UserName);
 
 public sealed record RecoverPasswordRequest(
-    [Required(ErrorMessage = "İstifadəçi adını daxil edin."), StringLength(64, ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər.")] string UserName,
-    [Required(ErrorMessage = "Bərpa kodunu daxil edin."), StringLength(64, ErrorMessage = "Bərpa kodunu daxil edin.")] string RecoveryCode,
-    [Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır."), StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string NewPassword);
+    [Required(ErrorMessage = "İstifadəçi adını daxil edin."), StringLength(64, ErrorMessage = ValidationRules.UserNameMessage)] string UserName,
+    [Required(ErrorMessage = ValidationRules.RecoveryCodeMessage), StringLength(64, ErrorMessage = ValidationRules.RecoveryCodeMessage)] string RecoveryCode,
+    [Required(ErrorMessage = ValidationRules.PasswordMessage), StringLength(128, MinimumLength = 8, ErrorMessage = ValidationRules.PasswordMessage)] string NewPassword);
 
 public sealed record ChangePasswordRequest(
     [Required(ErrorMessage = "Hazırkı parolu daxil edin.")] string CurrentPassword,
-    [Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır."), StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string NewPassword);
+    [Required(ErrorMessage = ValidationRules.PasswordMessage), StringLength(128, MinimumLength = 8, ErrorMessage = ValidationRules.PasswordMessage)] string NewPassword);
 
 /// <summary>
 /// Required rejects a missing or null password during model validation; StringLength is not set, so

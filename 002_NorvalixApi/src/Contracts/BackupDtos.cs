@@ -65,7 +65,7 @@ public sealed record BrowseEntryDto(string Name, string Path, string Kind, strin
 /// <summary>Folder chosen in the folder picker.</summary>
 public sealed record BackupFolderRequest([Required, StringLength(400)] string Path);
 
-/// <summary>Backup bin password rotation request. NewPassword is the bin credential; CurrentPassword and AccountPassword are optional. None of the values are written out by ToString.</summary>
+/// <summary>Backup password rotation request. NewPassword is the new backup password; CurrentPassword and AccountPassword are optional. None of the values are written out by ToString.</summary>
 public sealed record BackupPasswordRequest(
     [Required, StringLength(256)] string NewPassword,
     [StringLength(256)] string? CurrentPassword = null,

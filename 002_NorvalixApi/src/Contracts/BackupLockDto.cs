@@ -1,6 +1,6 @@
 namespace Norvalix.Api.Contracts;
 
-/// <summary>Estado de bloqueo de un backup (RPS-019).</summary>
+/// <summary>Estado de bloqueo de un backup.</summary>
 public sealed record BackupLockDto(
     int Failures,
     int AttemptsLeft,

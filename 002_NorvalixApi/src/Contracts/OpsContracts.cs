@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 namespace Norvalix.Api.Contracts;
 
 /// <summary>
-/// Paginación: respuesta genérica con Items + contadores. La usan liquidaciones y demás
+/// Paginación: respuesta genérica con Items + contadores. La usan las
 /// listas que crecen (un año de ventas o cierres no cabe en una llamada sin acotar).
 /// </summary>
 public sealed record Paged<T>(IReadOnlyList<T> Items, int Total, int Page, int PageSize);

@@ -18,8 +18,8 @@ public sealed record ForgotPasswordResetRequest(
     [Required(ErrorMessage = "Kodu daxil edin.")]
     [StringLength(16)]
     string Code,
-    [Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")]
-    [StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")]
+    [Required(ErrorMessage = ValidationRules.PasswordMessage)]
+    [StringLength(128, MinimumLength = 8, ErrorMessage = ValidationRules.PasswordMessage)]
     string NewPassword)
 {
     /// <summary>

@@ -6,6 +6,6 @@ namespace Norvalix.Api.Contracts;
 /// The password must be 8 to 128 characters; both attributes share one message even when too long.
 /// </summary>
 public sealed record ResetPasswordRequest(
-    [Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")]
-    [StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")]
+    [Required(ErrorMessage = ValidationRules.PasswordMessage)]
+    [StringLength(128, MinimumLength = 8, ErrorMessage = ValidationRules.PasswordMessage)]
     string NewPassword);

@@ -3,7 +3,7 @@ using System.Text;
 
 namespace Norvalix.Api.Contracts;
 
-/// <summary>Desbloqueo de un backup con su contraseña (RPS-019; la contraseña nunca va en la URL).</summary>
+/// <summary>Desbloqueo de un backup con su contraseña (la contraseña nunca va en la URL).</summary>
 public sealed record RestoreUnlockRequest(
     [Required][StringLength(600)] string Path,
     [Required][StringLength(256)] string Password)

@@ -2,7 +2,7 @@ using Norvalix.Core.Entities;
 
 namespace Norvalix.Api.Contracts;
 
-/// <summary>Una forma de pago de la venta. Suman la venta completa (§4.3; account.payment).</summary>
+/// <summary>Una forma de pago de la venta. Suman la venta completa.</summary>
 public sealed record PaymentRequest(PaymentMethod Method, decimal Amount);
 
 /// <summary>Cobro de una venta a crédito pendiente (registrar el pago de la deuda): método y monto pagado ahora.</summary>
@@ -15,8 +15,8 @@ public sealed record PayCreditRequest(PaymentMethod Method, decimal Amount);
 public sealed record LoyaltyLineRequest(Guid ProductVariantId, decimal Quantity);
 
 /// <summary>
-/// Crear una venta. El punto de venta la inserta cifrada (SAL-01); el backend descuenta el stock (RF-03), imputa las
-/// líneas al turno abierto y recalcula totales y vuelto (SAL-01 a SAL-06). No devuelve confirmación (SAL-05).
+/// Crear una venta. El punto de venta la inserta cifrada; el backend descuenta el stock, imputa las
+/// líneas al turno abierto y recalcula totales y vuelto. No devuelve confirmación.
 /// Devolución: lleva AMBAS (OriginalSaleId + OriginalSaleNumber) — el backend exige el id; el número es la traza legible.
 /// CorrelationId: id de negocio fuera de línea (colas): el backend inserta o reencuela las ventas con el mismo,
 /// sin duplicados — un reintento de la cola nunca inserta dos veces.

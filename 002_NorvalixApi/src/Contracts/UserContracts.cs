@@ -27,11 +27,11 @@ public sealed record UserListItem(
 /// "əli.m_1" passes but a space fails.
 /// </summary>
 public sealed record CreateUserRequest(
-    [Required(ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır."), StringLength(128, MinimumLength = 2, ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır.")] string FullName,
-    [Required(ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."),
-     StringLength(64, MinimumLength = 3, ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər."),
-     RegularExpression(@"^[\p{L}\p{N}._-]+$", ErrorMessage = "İstifadəçi adı 3–64 simvol olmalı, yalnız hərf, rəqəm, nöqtə, defis və alt xətt ola bilər.")] string UserName,
-    [Required(ErrorMessage = "Parol ən azı 8 simvol olmalıdır."), StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string Password,
+    [Required(ErrorMessage = ValidationRules.FullNameMessage), StringLength(128, MinimumLength = 2, ErrorMessage = ValidationRules.FullNameMessage)] string FullName,
+    [Required(ErrorMessage = ValidationRules.UserNameMessage),
+     StringLength(64, MinimumLength = 3, ErrorMessage = ValidationRules.UserNameMessage),
+     RegularExpression(ValidationRules.UserNamePattern, ErrorMessage = ValidationRules.UserNameMessage)] string UserName,
+    [Required(ErrorMessage = ValidationRules.PasswordMessage), StringLength(128, MinimumLength = 8, ErrorMessage = ValidationRules.PasswordMessage)] string Password,
     [Required(ErrorMessage = "Ən azı bir rol seçin."), MinLength(1, ErrorMessage = "Ən azı bir rol seçin.")] IReadOnlyList<string> RoleCodes,
     string? Email = null,
     string? Phone = null);
@@ -41,9 +41,9 @@ public sealed record CreateUserRequest(
 /// length rule applies only when a value is given. Email and Phone carry no validation here.
 /// </summary>
 public sealed record UpdateUserRequest(
-    [Required(ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır."), StringLength(128, MinimumLength = 2, ErrorMessage = "Ad və soyad 2–128 simvol olmalıdır.")] string FullName,
+    [Required(ErrorMessage = ValidationRules.FullNameMessage), StringLength(128, MinimumLength = 2, ErrorMessage = ValidationRules.FullNameMessage)] string FullName,
     bool IsActive,
     [Required(ErrorMessage = "Ən azı bir rol seçin."), MinLength(1, ErrorMessage = "Ən azı bir rol seçin.")] IReadOnlyList<string> RoleCodes,
-    [StringLength(128, MinimumLength = 8, ErrorMessage = "Parol ən azı 8 simvol olmalıdır.")] string? NewPassword,
+    [StringLength(128, MinimumLength = 8, ErrorMessage = ValidationRules.PasswordMessage)] string? NewPassword,
     string? Email = null,
     string? Phone = null);

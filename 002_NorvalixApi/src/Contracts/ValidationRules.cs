@@ -1,5 +1,3 @@
-using System.ComponentModel.DataAnnotations;
-
 namespace Norvalix.Api.Contracts;
 
 /// <summary>Ortaq doğrulama daşıyıcıları (validation attribute-larında string literal kimi istifadə olunur).</summary>
