@@ -52,6 +52,8 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", content_type)
         self.send_header("Content-Length", str(len(data)))
+        # Said outright, so a client never sends a second request on the closed connection.
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(data)
 
