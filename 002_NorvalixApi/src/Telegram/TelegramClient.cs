@@ -43,7 +43,7 @@ public sealed class TelegramClient
     /// Detaches any registered webhook so the long-poll <c>getUpdates</c> path
     /// works: while a webhook is registered Telegram rejects <c>getUpdates</c> with
     /// HTTP 409, which would otherwise spin the poller's loop forever. Called once
-    /// for each bot token the poller starts with; DropPendingUpdates = false leaves
+    /// when a polling session starts; DropPendingUpdates = false leaves
     /// pending updates queued, so nothing typed while polling was off is dropped.
     /// </summary>
     public Task<bool> DeleteWebhookAsync(string token, CancellationToken ct)
