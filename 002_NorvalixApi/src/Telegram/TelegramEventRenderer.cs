@@ -1,5 +1,6 @@
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
+using Norvalix.Api.Controllers;
 using Norvalix.Api.Data;
 using Norvalix.Core.Entities;
 
@@ -124,34 +125,13 @@ public sealed class TelegramEventRenderer(NorvalixDbContext db, TelegramMessages
         // event that arrives before the close was saved.
         if (shift?.ClosedAtUtc is not { } closedAt) return null;
 
-        var sales = await db.Sales.AsNoTracking()
-            .Where(s => s.ShiftId == shift.Id)
-            .Select(s => new { s.Type, s.Total, s.DiscountTotal })
-            .ToListAsync(ct);
-        // Payments are joined to the shift's sales so that each amount carries the sale type
-        // needed for the signed sum below.
-        var payments = await db.SalePayments.AsNoTracking()
-            .Join(db.Sales.Where(s => s.ShiftId == shift.Id), p => p.SaleId, s => s.Id,
-                  (p, s) => new { s.Type, p.Method, p.Amount })
-            .ToListAsync(ct);
-
-        var salesTotal = sales.Where(s => s.Type == SaleType.Sale).Sum(s => s.Total);
-        var returnsTotal = sales.Where(s => s.Type == SaleType.Return).Sum(s => s.Total);
-        var salesCount = sales.Count(s => s.Type == SaleType.Sale);
-        var returnsCount = sales.Count(s => s.Type == SaleType.Return);
-        var discounts = sales.Where(s => s.Type == SaleType.Sale).Sum(s => s.DiscountTotal);
-
-        // Payments on returns are subtracted. With a 500 cash sale and a 120 cash refund, NetPaid
-        // gives 380.
-        decimal NetPaid(PaymentMethod method) =>
-            payments.Where(p => p.Method == method).Sum(p => p.Type == SaleType.Sale ? p.Amount : -p.Amount);
-        var cash = NetPaid(PaymentMethod.Cash);
-        var card = NetPaid(PaymentMethod.Card);
-        var credit = NetPaid(PaymentMethod.Credit);
+        // The same totals as the POS shift report; returns are subtracted from each payment
+        // method.
+        var summary = (await PosController.SummariesAsync(db, [shift], ct))[shift.Id];
 
         // The expected cash stored on the shift wins. Otherwise it is the opening cash plus net
         // cash takings, e.g. 1000 + 380 = 1380.
-        var expected = shift.ExpectedCash ?? shift.OpeningCash + cash;
+        var expected = shift.ExpectedCash ?? shift.OpeningCash + summary.CashTotal;
 
         return t => TelegramMessages.Lines(
             "🔴 <b>" + t.ShiftClosed + "</b>",
@@ -159,13 +139,13 @@ public sealed class TelegramEventRenderer(NorvalixDbContext db, TelegramMessages
             $"👤 {t.Cashier}: {TelegramMessages.H(shift.ClosedByName ?? e.Actor ?? "—")}",
             $"🕒 {fmt.Time(shift.OpenedAtUtc)} – {fmt.Clock(closedAt)}",
             "",
-            $"🛒 {t.Sales}: <b>{TelegramMessages.Money(salesTotal)}</b> · {t.Receipts(salesCount)}",
-            "💵 " + t.Payment(PaymentMethod.Cash) + ": " + TelegramMessages.Money(cash),
-            "💳 " + t.Payment(PaymentMethod.Card) + ": " + TelegramMessages.Money(card),
-            credit != 0 ? "📒 " + t.Payment(PaymentMethod.Credit) + ": " + TelegramMessages.Money(credit) : null,
-            $"↩️ {t.Returns}: {TelegramMessages.Money(returnsTotal)} · {t.Receipts(returnsCount)}",
-            discounts > 0 ? "🏷 " + t.Discounts + ": " + TelegramMessages.Money(discounts) : null,
-            $"📊 {t.Net}: <b>{TelegramMessages.Money(salesTotal - returnsTotal)}</b>",
+            $"🛒 {t.Sales}: <b>{TelegramMessages.Money(summary.SalesTotal)}</b> · {t.Receipts(summary.SalesCount)}",
+            "💵 " + t.Payment(PaymentMethod.Cash) + ": " + TelegramMessages.Money(summary.CashTotal),
+            "💳 " + t.Payment(PaymentMethod.Card) + ": " + TelegramMessages.Money(summary.CardTotal),
+            summary.CreditTotal != 0 ? "📒 " + t.Payment(PaymentMethod.Credit) + ": " + TelegramMessages.Money(summary.CreditTotal) : null,
+            $"↩️ {t.Returns}: {TelegramMessages.Money(summary.ReturnsTotal)} · {t.Receipts(summary.ReturnsCount)}",
+            summary.DiscountTotal > 0 ? "🏷 " + t.Discounts + ": " + TelegramMessages.Money(summary.DiscountTotal) : null,
+            $"📊 {t.Net}: <b>{TelegramMessages.Money(summary.NetTotal)}</b>",
             "",
             "💼 " + t.ExpectedCash + ": " + TelegramMessages.Money(expected),
             shift.ClosingCash is { } counted
