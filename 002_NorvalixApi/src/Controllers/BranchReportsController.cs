@@ -58,7 +58,7 @@ public sealed class BranchReportsController(
             itemPage,
             itemPageSize,
             rows.Sum(r => r.Value),
-            await SnapshotInfosAsync(branches, ct),
+            SnapshotInfos(branches),
             branches);
     }
 
@@ -104,7 +104,7 @@ public sealed class BranchReportsController(
             itemPage,
             itemPageSize,
             items.Sum(r => r.Value),
-            await SnapshotInfosAsync(branches, ct),
+            SnapshotInfos(branches),
             branches);
     }
 
@@ -351,7 +351,7 @@ public sealed class BranchReportsController(
     public async Task<IReadOnlyList<BranchSnapshotInfo>> Snapshots(CancellationToken ct)
     {
         RequireHeadOffice();
-        return await SnapshotInfosAsync(await BranchInfoAsync(ct), ct);
+        return SnapshotInfos(await BranchInfoAsync(ct));
     }
 
     // GET /api/reports/branches/sales — {from?,to?}.
@@ -540,11 +540,8 @@ public sealed class BranchReportsController(
 
     /// <summary>Every branch's latest complete snapshot time.</summary>
     // BranchInfoAsync already holds each branch's newest complete snapshot (self: now, read live).
-    private static Task<IReadOnlyList<BranchSnapshotInfo>> SnapshotInfosAsync(
-        IReadOnlyList<BranchSyncInfoDto> branches,
-        CancellationToken ct) =>
-        Task.FromResult<IReadOnlyList<BranchSnapshotInfo>>(
-            branches.Select(b => new BranchSnapshotInfo(b.BranchId, b.LastSnapshotAtUtc)).ToList());
+    private static IReadOnlyList<BranchSnapshotInfo> SnapshotInfos(IReadOnlyList<BranchSyncInfoDto> branches) =>
+        branches.Select(b => new BranchSnapshotInfo(b.BranchId, b.LastSnapshotAtUtc)).ToList();
 
     /// <summary>Existencia por sucursal: en vivo para la sucursal propia y desde cortes completos para las demás. Sin branchId trae todas.</summary>
     private async Task<(List<BranchStockRowDto> Rows, IReadOnlyList<BranchSyncInfoDto> Branches)> StockRowsAsync(SyncActive self, string? branchId, string? search, CancellationToken ct)
